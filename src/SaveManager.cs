@@ -47,7 +47,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
         // Read once before the loop. It decides placement for every live player whose snapshot is
         // not flagged as the host.
         var transportNonSaved = UiGetTransportNonSavedPlayers();
-        var envelopeHumanPlayers = new List<Player>();
+        var envelopeHumanPlayers = new List<Photon.Realtime.Player>();
         try
         {
             foreach (var player in PhotonNetwork.PlayerList)
@@ -59,16 +59,12 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                     continue;
                 }
 
-                // Matches a live player to a snapshot by rebuilding the Photon nickname from the
-                // saved nickname and the stamina value cast to int, which truncates it. The
-                // formatted name must equal NickName exactly and the snapshot must carry wasHost.
-                var snapshotWasHost = envelope.players.Any(s => s != null &&
-                                                                FormatPhotonNickname(s.nickname,
-                                                                    (int)s.currentStamina) == player.NickName &&
-                                                                s.wasHost);
-                // A player whose snapshot was the host is placed only if their name is in
-                // _placeAtHostNames. Every other player follows the single transportNonSaved flag.
-                var placeAt = snapshotWasHost
+                // Matches a live player to a snapshot by the saved player name, ignoring case.
+                var inSave = envelope.players.Any(s => s != null &&
+                                                       string.Equals(s.playerName, player.NickName, StringComparison.OrdinalIgnoreCase));
+                // A player in the save is placed only if their name is in _placeAtHostNames.
+                // Every other player follows the single transportNonSaved flag.
+                var placeAt = inSave
                     ? _placeAtHostNames.Contains(player.NickName)
                     : transportNonSaved;
                 if (placeAt)
@@ -224,7 +220,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                         yield break;
                     }
                 }
-                else if (!(TryReadItemUsageBool(flares[i].data, DataEntryKey.Lit, out var flareIsLit) && flareIsLit))
+                else if (!(TryReadItemUsageBool(flares[i].data, DataEntryKey.FlareLit, out var flareIsLit) && flareIsLit))
                 {
                     // Not lit yet - ignite it; the next pass checks again.
                     if (!continuous && lightTried[i])

@@ -25,7 +25,7 @@ namespace GarreLor
         /// input so the caller can configure and read it. The input is created before the label, so
         /// the horizontal layout places it on the left.
         /// </summary>
-        private TMP_InputField CreateMultiEntryInputRow(Transform parent, string labelText, Color labelColor, float rowHeight)
+        private TMP_InputField CreateMultiEntryInputRow(Transform parent, string labelText, Color labelColor, float rowHeight = 40f)
         {
             RectTransform row = CreateRow(parent, rowHeight);
             HorizontalLayoutGroup rowLayout = row.GetComponent<HorizontalLayoutGroup>();

@@ -323,7 +323,7 @@ namespace GarreLor
             // button always reflects the real pause state.
             bool manualPauseActive = plugin.UiGetGamePaused();
             SetButtonText(pauseToggleButton.gameObject, manualPauseActive ? "TIMEOUT ENGAGED" : "TIMEOUT");
-            ApplyButtonVisualStyle(pauseToggleButton, manualPauseActive ? ButtonVisualStyle.RedsDeep : ButtonVisualStyle.Purples);
+            ApplyButtonVisualStyle(pauseToggleButton, manualPauseActive ? ButtonVisualStyle.Reds : ButtonVisualStyle.Purple);
         }
 
         private void TogglePauseClicked()

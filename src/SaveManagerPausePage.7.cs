@@ -580,7 +580,7 @@ namespace GarreLor
             bool isLoading = plugin != null && plugin.UiIsLoading();
             // The popup is turned off here because this only refreshes button states; the save
             // buttons ask with the popup on.
-            bool canSaveNow = plugin != null && plugin.UiCanSaveNow(showUnavailablePopup: false);
+            bool canSaveNow = plugin != null && plugin.UiCanSaveNow(showReason: false);
             bool isQuitSaveChoice = plugin != null && plugin.UiHasPendingQuitSaveDecision();
             string saveName = GetDisplaySaveName(entry);
             if (slotActionLabel != null)
@@ -609,7 +609,7 @@ namespace GarreLor
                 // whether saving is possible rather than on save compatibility.
                 SetButtonText(loadSelectedButton.gameObject, isQuitSaveChoice ? "OVERWRITE & QUIT" : "LOAD");
                 ButtonVisualStyle loadOrQuitStyle = isQuitSaveChoice
-                    ? ButtonVisualStyle.TommyCyan
+                    ? ButtonVisualStyle.Cyan
                     : ButtonVisualStyle.Greens;
                 ApplyButtonLabelStyle(loadSelectedButton.gameObject, loadOrQuitStyle);
                 ApplyButtonVisualStyle(loadSelectedButton, loadOrQuitStyle);
@@ -780,7 +780,7 @@ namespace GarreLor
 
             // Here the popup is turned on so the player sees why saving failed, and the status
             // label is refreshed to match.
-            if (!plugin.UiCanSaveNow(showUnavailablePopup: true))
+            if (!plugin.UiCanSaveNow(showReason: true))
             {
                 UpdateStatusLabel();
                 return;
@@ -798,7 +798,7 @@ namespace GarreLor
                 return;
             }
 
-            if (!plugin.UiCanSaveNow(showUnavailablePopup: true))
+            if (!plugin.UiCanSaveNow(showReason: true))
             {
                 UpdateStatusLabel();
                 return;

@@ -264,7 +264,7 @@ namespace GarreLor
                     + (option.loaded ? "  [loaded]" : "  [needs bundle load]");
                 // Color precedence: the default option is always green, even when not loaded.
                 // Otherwise loaded options are blue and unloaded ones purple.
-                ButtonVisualStyle style = option.isDefault ? ButtonVisualStyle.Greens : option.loaded ? ButtonVisualStyle.Blues : ButtonVisualStyle.Purples;
+                ButtonVisualStyle style = option.isDefault ? ButtonVisualStyle.Greens : option.loaded ? ButtonVisualStyle.Blues : ButtonVisualStyle.Purple;
                 bool filled = true;
                 int outlineThickness = 9;
                 float buttonHeight = 60.8f;

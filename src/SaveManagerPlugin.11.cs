@@ -622,6 +622,14 @@ namespace GarreLor
             return new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(value ?? string.Empty, c => char.IsLetter(c)))).ToLowerInvariant();
         }
 
+        // The variant names known per biome label (as VariantBiomeLabel gives it), in the order
+        // BuildVariantText lists them.
+        private static readonly Dictionary<string, string[]> KnownBiomeVariants = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "Shore", new[] { "Default", "Red Sand", "Blue Sand" } },
+            { "Mesa", new[] { "Default", "Scorpions Hell", "Cacus Hell", "Tumbler Hell" } }
+        };
+
         // Readable variant text for a biome: the known variant names the entries mention (at
         // most three), otherwise the prettified object names, swapper entries first.
         internal static string BuildVariantText(string biomeLabel, List<string> entries)

@@ -12,9 +12,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using Newtonsoft.Json;
+using Peak;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -1125,6 +1127,422 @@ namespace GarreLor
                 case "white": color = Color.white; return true;
                 default: color = Color.red; return false;
             }
+        }
+
+        private static GameObject GetSegmentParentObject(object mapSegment)
+        {
+            if (mapSegment == null)
+            {
+                return null;
+            }
+            PropertyInfo property = mapSegment.GetType().GetProperty("segmentParent", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (property != null)
+            {
+                return property.GetValue(mapSegment, null) as GameObject;
+            }
+            FieldInfo field = mapSegment.GetType().GetField("segmentParent", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            return field?.GetValue(mapSegment) as GameObject;
+        }
+
+        private static bool VoidSegmentReallyActive(MapHandler mapHandler)
+        {
+            try
+            {
+                if (!IsVoidBiomeActiveNow() || mapHandler == null || mapHandler.segments == null || mapHandler.segments.Length < 6)
+                {
+                    return false;
+                }
+                GameObject parent = GetSegmentParentObject(mapHandler.segments[5]);
+                return parent != null && parent.activeInHierarchy;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Re-enables the VoidBiome object if something disabled it.
+        /// </summary>
+        private static void EnsureVoidBiomeObjectEnabled()
+        {
+            try
+            {
+                if (VoidBiome.instance != null && !VoidBiome.instance.gameObject.activeSelf)
+                {
+                    VoidBiome.instance.gameObject.SetActive(true);
+                    LogInfoIfEnabled("[VoidDiag] Re-enabled the VoidBiome object before jumping back into the Void.");
+                }
+            }
+            catch (Exception error)
+            {
+                LogWarningIfEnabled("[VoidDiag] Could not re-enable the VoidBiome object: " + error.Message);
+            }
+        }
+
+        /// <summary>
+        /// Deactivates the Void biome and switches the main map group back on.
+        /// </summary>
+        private static void LeaveVoidBiome(MapHandler mapHandler)
+        {
+            try
+            {
+                if (VoidBiome.instance != null)
+                {
+                    VoidBiome.instance.Deactivate();
+                }
+                if (mapHandler != null && mapHandler.segments != null && mapHandler.segments.Length > 3)
+                {
+                    GameObject volcanoParent = GetSegmentParentObject(mapHandler.segments[3]);
+                    if (volcanoParent != null && volcanoParent.transform.parent != null)
+                    {
+                        volcanoParent.transform.parent.gameObject.SetActive(true);
+                    }
+                }
+                LogInfoIfEnabled("[VoidDiag] Left the Void: VoidBiome deactivated and the main map group switched back on.");
+            }
+            catch (Exception error)
+            {
+                LogWarningIfEnabled("[VoidDiag] Could not cleanly leave the Void: " + error.Message);
+            }
+        }
+
+        /// <summary>
+        /// Accepts indexes for every exposed segment (0-5) plus the in-game Void index (6).
+        /// </summary>
+        private static Segment ClampSegment(int raw)
+        {
+            if (raw == 6)
+            {
+                return (Segment)(byte)raw;
+            }
+            if (raw < 0)
+            {
+                return Segment.Beach;
+            }
+            if (raw > 5)
+            {
+                raw = 5;
+            }
+            return (Segment)(byte)raw;
+        }
+
+        private static Vector3 GetCharacterPosition(Character character)
+        {
+            if (character == null)
+            {
+                return Vector3.zero;
+            }
+
+            if (character.Center != Vector3.zero)
+            {
+                return character.Center;
+            }
+
+            if (character.refs != null && character.refs.hip != null && character.refs.hip.Rig != null)
+            {
+                return character.refs.hip.Rig.position;
+            }
+
+            return character.transform.position;
+        }
+
+        private static string SanitizeFileName(string value)
+        {
+            string safe = string.IsNullOrWhiteSpace(value) ? "save" : value.Trim();
+            char[] invalid = Path.GetInvalidFileNameChars();
+            foreach (char c in invalid)
+            {
+                safe = safe.Replace(c, '_');
+            }
+            return safe;
+        }
+
+        private static string BuildTransformPath(Transform transform)
+        {
+            if (transform == null)
+            {
+                return string.Empty;
+            }
+
+            var parts = new System.Text.StringBuilder(128);
+            while (transform != null)
+            {
+                if (parts.Length == 0)
+                {
+                    parts.Insert(0, transform.name);
+                }
+                else
+                {
+                    parts.Insert(0, '/');
+                    parts.Insert(0, transform.name);
+                }
+
+                transform = transform.parent;
+            }
+
+            return parts.ToString();
+        }
+
+        internal static string ResolveSegmentNameForSave(string segmentName)
+        {
+            try
+            {
+                MapHandler mapHandler = UnityEngine.Object.FindFirstObjectByType<MapHandler>();
+                if (mapHandler != null && mapHandler.segments != null)
+                {
+                    string biome = mapHandler.GetCurrentBiome().ToString();
+                    if (biome.Equals("Roots", StringComparison.OrdinalIgnoreCase)) return "Roots";
+                    if (biome.Equals("Tropics", StringComparison.OrdinalIgnoreCase)) return "Tropics";
+                    if (biome.IndexOf("Mesa", StringComparison.OrdinalIgnoreCase) >= 0) return "Mesa";
+                    if (biome.IndexOf("Swamp", StringComparison.OrdinalIgnoreCase) >= 0
+                        || biome.IndexOf("Gloom", StringComparison.OrdinalIgnoreCase) >= 0
+                        || biome.IndexOf("Citadel", StringComparison.OrdinalIgnoreCase) >= 0) return "Citadel";
+                }
+            }
+            catch (Exception) { }
+
+            return segmentName;
+        }
+
+        internal static string ToDisplaySegmentName(string segmentName)
+        {
+            return ToDisplaySegmentName(segmentName, string.Empty);
+        }
+
+        internal static string ToDisplaySegmentName(string segmentName, string biomeId)
+        {
+            string normalized = NormalizeSegmentName(segmentName);
+            if (normalized.Equals("Mesa", StringComparison.OrdinalIgnoreCase) ||
+                normalized.Equals("Citadel", StringComparison.OrdinalIgnoreCase))
+            {
+                return normalized;
+            }
+
+            string variantDisplay = NormalizeBiomeDisplayName(biomeId, normalized);
+            if (!string.IsNullOrWhiteSpace(variantDisplay))
+            {
+                return variantDisplay;
+            }
+
+            if (string.IsNullOrWhiteSpace(normalized))
+            {
+                return "-";
+            }
+
+            if (normalized.Equals("Beach", StringComparison.OrdinalIgnoreCase) ||
+                normalized.Equals("Shore", StringComparison.OrdinalIgnoreCase))
+            {
+                return "Shore";
+            }
+
+            if (normalized.Equals("Tropics", StringComparison.OrdinalIgnoreCase))
+            {
+                return "Tropics/Roots";
+            }
+
+            if (normalized.Equals("Alpine", StringComparison.OrdinalIgnoreCase))
+            {
+                return "Alpine/Mesa";
+            }
+
+            return normalized;
+        }
+
+        private static string NormalizeSegmentName(string segmentName)
+        {
+            if (string.IsNullOrWhiteSpace(segmentName))
+            {
+                return string.Empty;
+            }
+
+            string value = segmentName.Trim();
+            if (value.Equals("Tropics/Roots", StringComparison.OrdinalIgnoreCase))
+            {
+                return "Tropics";
+            }
+
+            if (value.Equals("Alpine/Mesa", StringComparison.OrdinalIgnoreCase))
+            {
+                return "Alpine";
+            }
+
+            return value;
+        }
+
+        private static string NormalizeBiomeDisplayName(string biomeId, string normalizedSegment)
+        {
+            if (string.IsNullOrWhiteSpace(biomeId))
+            {
+                return string.Empty;
+            }
+
+            string value = biomeId.Trim();
+            if (value.StartsWith("Biome_", StringComparison.OrdinalIgnoreCase))
+            {
+                value = value.Substring("Biome_".Length);
+            }
+
+            if (value.IndexOf("Roots", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                return "Roots";
+            }
+            if (value.IndexOf("Tropics", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                return "Tropics";
+            }
+            if (value.IndexOf("Alpine", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                return "Alpine";
+            }
+            if (value.IndexOf("Mesa", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                return "Mesa";
+            }
+
+            string compact = value.Replace("_", string.Empty).Replace("-", string.Empty).Trim();
+            if (compact.Length >= 4)
+            {
+                int idx = GetBiomeCodeIndexForSegment(normalizedSegment);
+                if (idx >= 0 && idx < compact.Length && TryGetBiomeNameFromCode(compact[idx], out string biomeName))
+                {
+                    return biomeName;
+                }
+            }
+
+            return string.Empty;
+        }
+
+        private static int GetBiomeCodeIndexForSegment(string normalizedSegment)
+        {
+            if (string.IsNullOrWhiteSpace(normalizedSegment))
+            {
+                return -1;
+            }
+
+            if (normalizedSegment.Equals("Beach", StringComparison.OrdinalIgnoreCase) ||
+                normalizedSegment.Equals("Shore", StringComparison.OrdinalIgnoreCase))
+            {
+                return 0;
+            }
+            if (normalizedSegment.Equals("Tropics", StringComparison.OrdinalIgnoreCase) ||
+                normalizedSegment.Equals("Roots", StringComparison.OrdinalIgnoreCase))
+            {
+                return 1;
+            }
+            if (normalizedSegment.Equals("Alpine", StringComparison.OrdinalIgnoreCase) ||
+                normalizedSegment.Equals("Mesa", StringComparison.OrdinalIgnoreCase))
+            {
+                return 2;
+            }
+            if (normalizedSegment.Equals("Volcano", StringComparison.OrdinalIgnoreCase))
+            {
+                return 3;
+            }
+            if (normalizedSegment.Equals("Peak", StringComparison.OrdinalIgnoreCase))
+            {
+                return 4;
+            }
+
+            return -1;
+        }
+
+        private static bool TryGetBiomeNameFromCode(char code, out string biomeName)
+        {
+            biomeName = string.Empty;
+            switch (char.ToUpperInvariant(code))
+            {
+                case 'S':
+                    biomeName = "Shore";
+                    return true;
+                case 'T':
+                    biomeName = "Tropics";
+                    return true;
+                case 'R':
+                    biomeName = "Roots";
+                    return true;
+                case 'A':
+                    biomeName = "Alpine";
+                    return true;
+                case 'M':
+                    biomeName = "Mesa";
+                    return true;
+                case 'V':
+                    biomeName = "Volcano";
+                    return true;
+                case 'P':
+                    biomeName = "Peak";
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        private static string NormalizeObjectName(string objectName)
+        {
+            if (string.IsNullOrWhiteSpace(objectName))
+            {
+                return string.Empty;
+            }
+
+            const string suffix = "(Clone)";
+            string normalized = objectName.Trim();
+            if (normalized.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+            {
+                normalized = normalized.Substring(0, normalized.Length - suffix.Length).TrimEnd();
+            }
+
+            return normalized;
+        }
+
+        private static bool IsGroundItemCandidate(Item item)
+        {
+            if (item == null || !item.gameObject.activeInHierarchy)
+            {
+                return false;
+            }
+
+            if (Instance != null && (Instance.IsTimeoutFlare(item) || Instance.IsTimeoutBugle(item)))
+            {
+                return false;
+            }
+
+            if (item.itemState == ItemState.InBackpack)
+            {
+                return false;
+            }
+
+            if (item.holderCharacter != null || item.trueHolderCharacter != null)
+            {
+                return false;
+            }
+
+            Transform t = item.transform;
+            if (t == null)
+            {
+                return false;
+            }
+            if (t.GetComponentInParent<Player>() != null || t.GetComponentInParent<Character>() != null)
+            {
+                return false;
+            }
+
+            return true;
+        }
+
+        private static float GetMagicBeanVineCurrentLength(MagicBeanVine vine)
+        {
+            return GetFloatFieldValue(vine, MagicBeanVineCurrentLengthField, 0f);
+        }
+
+        private static float GetMagicBeanVineInitialLength(MagicBeanVine vine)
+        {
+            return GetFloatFieldValue(vine, MagicBeanVineInitialLengthField, 0f);
+        }
+
+        private static float GetMagicBeanVineMaxLength(MagicBeanVine vine)
+        {
+            return GetFloatFieldValue(vine, MagicBeanVineMaxLengthField, 0f);
         }
     }
 }

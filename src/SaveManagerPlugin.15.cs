@@ -12,6 +12,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -27,6 +28,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Zorro.Core;
 using TMPro;
+using Object = UnityEngine.Object;
 
 namespace GarreLor;
 
@@ -312,6 +314,27 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
         }
 
         return view != null ? (view.Owner != null ? view.Owner.ActorNumber : view.OwnerActorNr) : 0;
+    }
+
+    /// <summary>
+    /// One living player offered in the swap picker: the actor number the UI sends back, and the
+    /// name it shows.
+    /// </summary>
+    internal sealed class SwapCandidate
+    {
+        public int actor;
+        public string name;
+    }
+
+    /// <summary>
+    /// Two players to swap, each with the snapshot taken before anything moved.
+    /// </summary>
+    private sealed class SwapPair
+    {
+        public Player a;
+        public Player b;
+        public PlayerSnapshot snapA;
+        public PlayerSnapshot snapB;
     }
 
     /// <summary>
@@ -942,7 +965,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
             }
 
             var campfire = entryZone != null ? entryZone.GetComponent<Campfire>() : null;
-            if (campfire == null || campfire.state != Campfire.FireState.Spent)
+            if (campfire == null || campfire.state != Campfire.FireState.Extinguished)
             {
                 LogWarningIfEnabled("[GamePause] Entry campfire isn't lit and couldn't be relit (no Spent campfire safe zone within 25m of the entry spawn) - players parked there will NOT be protected from the Gloom.");
                 return;
@@ -993,6 +1016,481 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
         catch (Exception ex)
         {
             LogWarningIfEnabled("[GamePause] Extinguishing the relit campfire failed: " + ex.Message);
+        }
+    }
+
+    private static void SetMagicBeanVineCurrentLength(MagicBeanVine vine, float value)
+    {
+        SetFloatFieldValue(vine, MagicBeanVineCurrentLengthField, UnityEngine.Mathf.Max(0f, value));
+    }
+    private static bool GetCloudFungusAlreadyBroke(CloudFungus fungus)
+    {
+        return GetBoolFieldValue(fungus, CloudFungusAlreadyBrokeField, false);
+    }
+    private static float GetCloudFungusTimeAlive(CloudFungus fungus)
+    {
+        return GetFloatFieldValue(fungus, CloudFungusTimeAliveField, 0f);
+    }
+    private static void SetCloudFungusAlreadyBroke(CloudFungus fungus, bool value)
+    {
+        SetBoolFieldValue(fungus, CloudFungusAlreadyBrokeField, value);
+    }
+    private static void SetCloudFungusTimeAlive(CloudFungus fungus, float value)
+    {
+        SetFloatFieldValue(fungus, CloudFungusTimeAliveField, UnityEngine.Mathf.Max(0f, value));
+    }
+    private static float[] GetCheckpointStatuses(CheckpointFlag flag)
+    {
+        if (flag == null)
+        {
+            return Array.Empty<float>();
+        }
+        if (CheckpointFlagStatusesField != null)
+        {
+            try
+            {
+                object value = CheckpointFlagStatusesField.GetValue(flag);
+                if (value is float[] floatArray && floatArray != null)
+                {
+                    return floatArray;
+                }
+            }
+            catch
+            {
+            }
+        }
+        return Array.Empty<float>();
+    }
+    private static void SetCheckpointStatuses(CheckpointFlag flag, float[] statuses)
+    {
+        if (flag == null || CheckpointFlagStatusesField == null || statuses == null)
+        {
+            return;
+        }
+        try
+        {
+            CheckpointFlagStatusesField.SetValue(flag, statuses);
+        }
+        catch
+        {
+        }
+    }
+    private static Character? GetCheckpointPlanter(CheckpointFlag flag)
+    {
+        if (flag == null)
+        {
+            return null;
+        }
+        if (CheckpointFlagPlanterField != null)
+        {
+            try
+            {
+                object? value = CheckpointFlagPlanterField.GetValue(flag);
+                return value is Character ch ? ch : null;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+        return null;
+    }
+    private static void SetCheckpointPlanter(CheckpointFlag flag, Character? planter)
+    {
+        if (flag == null || CheckpointFlagPlanterField == null)
+        {
+            return;
+        }
+        try
+        {
+            CheckpointFlagPlanterField.SetValue(flag, planter);
+        }
+        catch
+        {
+        }
+    }
+    private static int GetMirageLuggageVisualState(MirageLuggage mirage)
+    {
+        if (mirage == null)
+        {
+            return 0;
+        }
+        Renderer[]? renderers = null;
+        if (MirageLuggageRenderersField != null)
+        {
+            try
+            {
+                renderers = MirageLuggageRenderersField.GetValue(mirage) as Renderer[];
+            }
+            catch
+            {
+            }
+        }
+        if (renderers == null || renderers.Length == 0)
+        {
+            return ((Component)mirage).gameObject.activeSelf ? 1 : 0;
+        }
+        foreach (Renderer renderer in renderers)
+        {
+            if (!((Object)renderer == (Object)null) && renderer.enabled)
+            {
+                return 1;
+            }
+        }
+        return 0;
+    }
+    private static float GetFloatFieldValue(object? target, FieldInfo? field, float fallback)
+    {
+        if (target == null || field == null)
+        {
+            return fallback;
+        }
+        try
+        {
+            object raw = field.GetValue(target);
+            if (raw is float value)
+            {
+                return value;
+            }
+            if (raw is int value4)
+            {
+                return (float)value4;
+            }
+        }
+        catch
+        {
+        }
+        return fallback;
+    }
+    private static bool GetBoolFieldValue(object? target, FieldInfo? field, bool fallback)
+    {
+        if (target == null || field == null)
+        {
+            return fallback;
+        }
+        try
+        {
+            object raw = field.GetValue(target);
+            if (raw is bool value)
+            {
+                return value;
+            }
+        }
+        catch
+        {
+        }
+        return fallback;
+    }
+    private static void SetFloatFieldValue(object? target, FieldInfo? field, float value)
+    {
+        if (target == null || field == null)
+        {
+            return;
+        }
+        try
+        {
+            field.SetValue(target, value);
+        }
+        catch
+        {
+        }
+    }
+    private static void SetBoolFieldValue(object? target, FieldInfo? field, bool value)
+    {
+        if (target == null || field == null)
+        {
+            return;
+        }
+        try
+        {
+            field.SetValue(target, value);
+        }
+        catch
+        {
+        }
+    }
+    private static bool IsGroundRopeShooterCandidate(RopeShooter? ropeShooter)
+    {
+        if (ropeShooter == null)
+        {
+            return false;
+        }
+        if (!((Component)ropeShooter).gameObject.activeInHierarchy)
+        {
+            return false;
+        }
+        if ((Object)((ItemComponent)ropeShooter).item != (Object)null)
+        {
+            return IsGroundItemCandidate(((ItemComponent)ropeShooter).item);
+        }
+        Transform transform = ((Component)ropeShooter).transform;
+        if ((Object)transform == (Object)null)
+        {
+            return false;
+        }
+        if ((Object)((Component)transform).GetComponentInParent<Player>() != (Object)null || (Object)((Component)transform).GetComponentInParent<global::Character>() != (Object)null)
+        {
+            return false;
+        }
+        Scene scene = ((Component)transform).gameObject.scene;
+        Scene val = scene;
+        return val.IsValid();
+    }
+    private static Campfire[] FindNonSegmentCampfires(List<Campfire>? prescannedCampfires)
+    {
+        Campfire[] allCampfires = prescannedCampfires?.ToArray() ?? Object.FindObjectsByType<Campfire>((FindObjectsSortMode)0);
+        if (allCampfires.Length == 0)
+        {
+            return Array.Empty<Campfire>();
+        }
+        HashSet<Campfire> segmentCampfires = GetSegmentCampfires();
+        return [.. allCampfires.Where(campfire => (Object)campfire != (Object)null && !segmentCampfires.Contains(campfire))];
+    }
+    private static HashSet<Campfire> GetSegmentCampfires()
+    {
+        HashSet<Campfire> campfires = new HashSet<Campfire>();
+        MapHandler? mapHandler = Object.FindFirstObjectByType<MapHandler>();
+        if ((Object)mapHandler == (Object)null || mapHandler.segments == null)
+        {
+            return campfires;
+        }
+        for (int i = 0; i < mapHandler.segments.Length; i++)
+        {
+            MapHandler.MapSegment? segment = mapHandler.segments[i];
+            if (segment != null && !((Object)segment.segmentCampfire == (Object)null))
+            {
+                Campfire? campfire = segment.segmentCampfire.GetComponentInChildren<Campfire>(true);
+                if ((Object)campfire != (Object)null)
+                {
+                    campfires.Add(campfire);
+                }
+            }
+        }
+        return campfires;
+    }
+    private static WobbleSpinBounce[] FindBounceFungusObjects(List<WobbleSpinBounce>? prescannedWobbleSpinBounces)
+    {
+        WobbleSpinBounce[] allBounceObjects = prescannedWobbleSpinBounces?.ToArray() ?? Object.FindObjectsByType<WobbleSpinBounce>((FindObjectsSortMode)0);
+        if (allBounceObjects.Length == 0)
+        {
+            return Array.Empty<WobbleSpinBounce>();
+        }
+        return [.. allBounceObjects.Where(IsBounceFungusCandidate)];
+    }
+    private static bool IsBounceFungusCandidate(WobbleSpinBounce? component)
+    {
+        if (component == null || !((Component)component).gameObject.activeInHierarchy)
+        {
+            return false;
+        }
+        Transform transform = ((Component)component).transform;
+        if ((Object)transform == (Object)null)
+        {
+            return false;
+        }
+        Scene scene = ((Component)transform).gameObject.scene;
+        Scene val = scene;
+        if (!val.IsValid())
+        {
+            return false;
+        }
+        if ((Object)((Component)transform).GetComponentInParent<Player>() != (Object)null || (Object)((Component)transform).GetComponentInParent<global::Character>() != (Object)null)
+        {
+            return false;
+        }
+        string name = NormalizeObjectName(((Object)component).name);
+        if (!string.IsNullOrWhiteSpace(name) && (name.IndexOf("fung", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("bounce", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("mushroom", StringComparison.OrdinalIgnoreCase) >= 0))
+        {
+            return true;
+        }
+        return (Object)((Component)component).GetComponent<PhotonView>() != (Object)null;
+    }
+    private static int GetChainLauncherAmmo(RopeShooter? ropeShooter)
+    {
+        if ((Object)ropeShooter == (Object)null)
+        {
+            return 0;
+        }
+        try
+        {
+            object raw;
+            if (RopeShooterAmmoProperty != null)
+            {
+                raw = RopeShooterAmmoProperty.GetValue(ropeShooter, null);
+                if (raw is int ammo)
+                {
+                    return Mathf.Max(0, ammo);
+                }
+            }
+        }
+        catch
+        {
+        }
+        if ((Object)((ItemComponent)ropeShooter).item != (Object)null && ItemTotalUsesField != null)
+        {
+            try
+            {
+                object raw2 = ItemTotalUsesField.GetValue(((ItemComponent)ropeShooter).item);
+                if (raw2 is int props)
+                {
+                    return Mathf.Max(0, props);
+                }
+            }
+            catch
+            {
+            }
+        }
+        return 0;
+    }
+    private static void SetChainLauncherAmmo(RopeShooter? ropeShooter, int ammo)
+    {
+        if ((Object)ropeShooter == (Object)null)
+        {
+            return;
+        }
+        int clampedAmmo = Mathf.Max(0, ammo);
+        bool itemDataWritten = false;
+        try
+        {
+            if (RopeShooterAmmoProperty != null && RopeShooterAmmoProperty.CanWrite)
+            {
+                RopeShooterAmmoProperty.SetValue(ropeShooter, clampedAmmo, null);
+                itemDataWritten = true;
+            }
+        }
+        catch
+        {
+        }
+        if (!itemDataWritten && (Object)((ItemComponent)ropeShooter).item != (Object)null && ItemTotalUsesField != null)
+        {
+            try
+            {
+                ItemTotalUsesField.SetValue(((ItemComponent)ropeShooter).item, clampedAmmo);
+            }
+            catch
+            {
+            }
+        }
+    }
+
+    private static string NormalizeSaveDisplayName(string? value)
+    {
+        string normalized = string.IsNullOrWhiteSpace(value) ? "Save" : value!.Trim();
+        if (normalized.Length > 64)
+        {
+            normalized = normalized.Substring(0, 64).Trim();
+        }
+        if (!string.IsNullOrWhiteSpace(normalized))
+        {
+            return normalized;
+        }
+        return "Save";
+    }
+
+    private string BuildUniqueSavePath(string saveName)
+    {
+        string baseFileName = SanitizeFileName(saveName);
+        if (string.IsNullOrWhiteSpace(baseFileName))
+        {
+            baseFileName = "save";
+        }
+        string candidatePath = Path.Combine(saveDirectory, baseFileName + ".peaksave.json");
+        int suffix = 2;
+        while (File.Exists(candidatePath) && suffix < 10000)
+        {
+            candidatePath = Path.Combine(saveDirectory, $"{baseFileName}_{suffix}.peaksave.json");
+            suffix++;
+        }
+        return candidatePath;
+    }
+
+    private string GetOrCreateCurrentExpeditionPrefix()
+    {
+        Guid currentRunId = Guid.Empty;
+        try
+        {
+            RunManager? runManager = RunManager.Instance;
+            if ((Object)runManager != (Object)null)
+            {
+                currentRunId = runManager.RunId;
+            }
+        }
+        catch
+        {
+
+        }
+
+        if (expeditionRunIdSyncPending)
+        {
+            if (currentRunId != Guid.Empty)
+            {
+                lastExpeditionRunId = currentRunId;
+                expeditionRunIdSyncPending = false;
+                if (enableLogs) Logger.LogInfo($"[Expedition] Synced run id after load: {currentRunId}");
+            }
+            return currentExpeditionPrefix;
+        }
+
+        bool expeditionChanged = currentRunId != Guid.Empty && currentRunId != lastExpeditionRunId;
+        if (string.IsNullOrEmpty(currentExpeditionPrefix) || expeditionChanged)
+        {
+            currentExpeditionPrefix = GenerateExpeditionPrefix();
+            lastExpeditionRunId = currentRunId;
+            if (enableLogs) Logger.LogInfo($"[Expedition] New expedition started: {currentExpeditionPrefix}");
+        }
+        return currentExpeditionPrefix;
+    }
+
+    internal string UiPeekCurrentExpeditionPrefix() => currentExpeditionPrefix;
+
+    internal string? UiPeekLastLoadedSavePath() => lastLoadedSaveFullPath;
+
+    private string ExpeditionNotesPath => Path.Combine(saveDirectory, "ExpeditionNotes.json");
+
+    private void EnsureExpeditionNotesLoaded()
+    {
+        lock (expeditionNotesLock)
+        {
+            if (expeditionNotes != null)
+            {
+                return;
+            }
+            expeditionNotes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            try
+            {
+                if (!string.IsNullOrEmpty(saveDirectory) && File.Exists(ExpeditionNotesPath))
+                {
+                    string json = File.ReadAllText(ExpeditionNotesPath);
+                    Dictionary<string, string>? loaded = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
+                    if (loaded != null)
+                    {
+                        foreach (KeyValuePair<string, string> kvp in loaded)
+                        {
+                            if (!string.IsNullOrEmpty(kvp.Key) && !string.IsNullOrWhiteSpace(kvp.Value))
+                            {
+                                expeditionNotes[kvp.Key] = kvp.Value;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogWarningIfEnabled("[ExpeditionNotes] Failed to load " + ExpeditionNotesPath + ": " + ex.Message);
+            }
+        }
+    }
+
+    internal string? UiGetExpeditionNote(string? prefix)
+    {
+        if (string.IsNullOrEmpty(prefix))
+        {
+            return null;
+        }
+        EnsureExpeditionNotesLoaded();
+        lock (expeditionNotesLock)
+        {
+            return expeditionNotes.TryGetValue(prefix, out string? note) ? note : null;
         }
     }
 }

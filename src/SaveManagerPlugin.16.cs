@@ -650,6 +650,34 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, Photon.Realtime
 
 
     /// <summary>
+    /// The number a numbered expedition prefix ends with after an underscore, for example 4 for
+    /// "Expedition_4"; 0 for any other prefix, such as the date prefixes.
+    /// </summary>
+    internal static int GetExpeditionRequestNumber(string? prefix)
+    {
+        if (string.IsNullOrEmpty(prefix)) return 0;
+        var underscore = prefix!.LastIndexOf('_');
+        return underscore >= 0 && int.TryParse(prefix.Substring(underscore + 1), NumberStyles.None, CultureInfo.InvariantCulture, out var number) ? number : 0;
+    }
+
+    /// <summary>
+    /// The newest date embedded in the file names of an expedition's saves, or null when none
+    /// carries one.
+    /// </summary>
+    internal static DateTime? GetExpeditionDate(List<SaveListEntry> entries)
+    {
+        DateTime? newest = null;
+        if (entries == null) return null;
+        foreach (var entry in entries)
+        {
+            var date = entry != null ? ParseEmbeddedSaveDate(entry.fileName) : null;
+            if (date.HasValue && (!newest.HasValue || date.Value > newest.Value)) newest = date;
+        }
+        return newest;
+    }
+
+
+    /// <summary>
     /// Files without a prefix leave the current expedition unchanged. Otherwise the prefix becomes
     /// current, and a run-id sync is marked pending and settled later by a coroutine.
     /// </summary>

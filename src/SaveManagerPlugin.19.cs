@@ -206,6 +206,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
         public bool loaded;
         public bool isDefault;
         public bool isCurrent;
+        public bool variantsMatch;
         public int score;
     }
 

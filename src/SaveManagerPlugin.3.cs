@@ -26,7 +26,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.Networking;
-using Player = global::Player;
 
 namespace GarreLor
 {
@@ -466,7 +465,7 @@ namespace GarreLor
         private string BuildDefaultSaveFileNameCore(bool quick)
         {
             // Beach is the fallback segment when no MapHandler exists.
-            string segment = Segment._0_Beach.ToString();
+            string segment = Segment.Beach.ToString();
             string biomeId = string.Empty;
 
             if (MapHandler.Exists)
@@ -716,7 +715,7 @@ namespace GarreLor
             // Without a LevelGeneration object the seed is saved as 0.
             int seed = levelGeneration != null ? levelGeneration.seed : 0;
             int currentSegmentRaw = 0;
-            string currentSegmentName = Segment._0_Beach.ToString();
+            string currentSegmentName = Segment.Beach.ToString();
             if (MapHandler.Exists)
             {
                 MapHandler mapHandler = FindFirstObjectByType<MapHandler>();

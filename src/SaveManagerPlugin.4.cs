@@ -545,5 +545,236 @@ namespace GarreLor
             ApplyHazardStateToReconnectData(ref reconnectData, snapshot);
             return reconnectData;
         }
+
+        private static CharacterSnapshot CaptureCharacter(Character character)
+        {
+            var snapshot = new CharacterSnapshot();
+            if (character == null)
+            {
+                return snapshot;
+            }
+
+            snapshot.dead = character.data.dead;
+            snapshot.passedOut = character.data.passedOut;
+            snapshot.fullyPassedOut = character.data.fullyPassedOut;
+            snapshot.isGrounded = character.data.isGrounded;
+            snapshot.isClimbing = character.data.isClimbing;
+            snapshot.isRopeClimbing = character.data.isRopeClimbing;
+            snapshot.isVineClimbing = character.data.isVineClimbing;
+            snapshot.isSprinting = character.data.isSprinting;
+            snapshot.currentStamina = character.data.currentStamina;
+            snapshot.extraStamina = character.data.extraStamina;
+            snapshot.sinceGrounded = character.data.sinceGrounded;
+            snapshot.lookValues = new Vector2Snapshot(character.data.lookValues);
+            snapshot.checkpointFlagPaths = CaptureCharacterCheckpointPaths(character);
+            snapshot.statuses = CaptureCharacterStatuses(character);
+
+            return snapshot;
+        }
+
+        private static List<string> CaptureCharacterCheckpointPaths(Character character)
+        {
+            var result = new List<string>();
+            if (character == null || character.data == null || CharacterDataCheckpointFlagsField == null)
+            {
+                return result;
+            }
+
+            try
+            {
+                if (CharacterDataCheckpointFlagsField.GetValue(character.data) is not IEnumerable checkpointCollection)
+                {
+                    return result;
+                }
+
+                foreach (var entry in checkpointCollection)
+                {
+                    var flag = entry as CheckpointFlag;
+                    if (flag == null || flag == null)
+                    {
+                        continue;
+                    }
+
+                    var path = BuildTransformPath(flag.transform);
+                    if (!string.IsNullOrWhiteSpace(path))
+                    {
+                        result.Add(path);
+                    }
+                }
+            }
+            catch
+            {
+            }
+
+            return result;
+        }
+
+        private static void CaptureCharacterVelocity(Character character, out Vector3 velocity, out Vector3 angularVelocity)
+        {
+            velocity = Vector3.zero;
+            angularVelocity = Vector3.zero;
+            if (character == null)
+            {
+                return;
+            }
+
+            var rig = character.refs != null && character.refs.hip != null
+                ? character.refs.hip.Rig
+                : null;
+            if (rig != null)
+            {
+                velocity = rig.linearVelocity;
+                angularVelocity = rig.angularVelocity;
+                return;
+            }
+
+            if (character.data != null)
+            {
+                velocity = character.data.avarageVelocity;
+                angularVelocity = character.data.avarageLastFrameVelocity;
+            }
+        }
+
+        private static List<CharacterStatusSnapshot> CaptureCharacterStatuses(Character character)
+        {
+            var result = new List<CharacterStatusSnapshot>();
+            if (character == null || character.refs == null || character.refs.afflictions == null)
+            {
+                return result;
+            }
+
+            var afflictions = character.refs.afflictions;
+            var values = Enum.GetValues(typeof(CharacterAfflictions.STATUSTYPE));
+            for (var i = 0; i < values.Length; i++)
+            {
+                var statusType = (CharacterAfflictions.STATUSTYPE)values.GetValue(i);
+                if (SkippedSavedStatuses.Contains(statusType))
+                {
+                    continue;
+                }
+
+                var amount = afflictions.GetCurrentStatus(statusType);
+                if (amount <= 0f)
+                {
+                    continue;
+                }
+
+                result.Add(new CharacterStatusSnapshot
+                {
+                    statusType = statusType.ToString(),
+                    amount = amount
+                });
+            }
+
+            return result;
+        }
+
+        private static InventorySnapshot CaptureInventory(Player player, Character character)
+        {
+            var inventory = new InventorySnapshot();
+            if (player == null)
+            {
+                return inventory;
+            }
+
+            if (player.itemSlots != null)
+            {
+                for (var i = 0; i < player.itemSlots.Length; i++)
+                {
+                    inventory.mainSlots.Add(CaptureItemSlot(player.itemSlots[i]));
+                }
+            }
+
+            inventory.tempSlot = CaptureItemSlot(player.tempFullSlot);
+            inventory.backpackItemSlot = CaptureItemSlot(player.backpackSlot);
+            inventory.hasBackpack = player.backpackSlot != null && !((ItemSlot)player.backpackSlot).IsEmpty();
+
+            if (inventory.hasBackpack && TryGetBackpackData(player, out var backpackSlotData) && backpackSlotData != null)
+            {
+                if (backpackSlotData.itemSlots != null)
+                {
+                    for (var i = 0; i < backpackSlotData.itemSlots.Length; i++)
+                    {
+                        inventory.backpackSlots.Add(CaptureItemSlot(backpackSlotData.itemSlots[i]));
+                    }
+                }
+            }
+
+            CaptureEquippedSelection(player, character, inventory);
+            return inventory;
+        }
+
+        private static void CaptureEquippedSelection(Player player, Character character, InventorySnapshot snapshot)
+        {
+            if (snapshot == null)
+            {
+                return;
+            }
+
+            Item currentItem = character != null && character.data != null
+                ? character.data.currentItem
+                : null;
+
+            if (currentItem != null)
+            {
+                snapshot.heldItemId = currentItem.itemID;
+            }
+
+            if (TryGetCharacterSelectedSlot(character, out var selectedSlotRaw))
+            {
+                snapshot.selectedSlotId = selectedSlotRaw;
+                if (player != null && player.itemSlots != null && selectedSlotRaw >= 0 && selectedSlotRaw < player.itemSlots.Length)
+                {
+                    snapshot.equippedMainSlotIndex = selectedSlotRaw;
+                }
+            }
+
+            if (!snapshot.equippedMainSlotIndex.HasValue && snapshot.heldItemId != 65535 && player != null && player.itemSlots != null)
+            {
+                for (var i = 0; i < player.itemSlots.Length; i++)
+                {
+                    var slot = player.itemSlots[i];
+                    if (slot != null && slot.prefab != null && slot.prefab.itemID == snapshot.heldItemId)
+                    {
+                        snapshot.equippedMainSlotIndex = i;
+                        break;
+                    }
+                }
+            }
+
+            if (snapshot.heldItemId != 65535 && player != null && player.tempFullSlot != null && player.tempFullSlot.prefab != null && player.tempFullSlot.prefab.itemID == snapshot.heldItemId)
+            {
+                snapshot.equippedTempSlot = true;
+            }
+
+            if (snapshot.heldItemId != 65535 && player != null && TryGetBackpackData(player, out var backpackData) && backpackData != null && backpackData.itemSlots != null)
+            {
+                for (var i = 0; i < backpackData.itemSlots.Length; i++)
+                {
+                    var slot = backpackData.itemSlots[i];
+                    if (slot != null && slot.prefab != null && slot.prefab.itemID == snapshot.heldItemId)
+                    {
+                        snapshot.equippedBackpackSlotIndex = i;
+                        break;
+                    }
+                }
+            }
+        }
+
+        private static ItemSlotSnapshot CaptureItemSlot(ItemSlot slot)
+        {
+            if (slot == null || slot.prefab == null)
+            {
+                return ItemSlotSnapshot.Empty();
+            }
+
+            var snapshot = new ItemSlotSnapshot
+            {
+                itemId = slot.prefab.itemID
+            };
+
+            CaptureItemUsageData(slot.data, snapshot);
+            return snapshot;
+        }
     }
 }

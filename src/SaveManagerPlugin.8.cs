@@ -511,7 +511,7 @@ namespace GarreLor
 
                     switch (targetState)
                     {
-                        case Campfire.FireState.Off:
+                        case Campfire.FireState.Cold:
                             if (component.fireParticles != null) component.fireParticles.Stop();
                             if (component.smokeParticlesLit != null) component.smokeParticlesLit.Stop();
                             if (component.smokeParticlesOff != null) component.smokeParticlesOff.Play();
@@ -521,7 +521,7 @@ namespace GarreLor
                             if (component.smokeParticlesOff != null) component.smokeParticlesOff.Stop();
                             if (component.smokeParticlesLit != null) component.smokeParticlesLit.Play();
                             break;
-                        case Campfire.FireState.Empty:
+                        case Campfire.FireState.Extinguished:
                             if (component.fireParticles != null) component.fireParticles.Stop();
                             if (component.smokeParticlesOff != null) component.smokeParticlesOff.Stop();
                             if (component.smokeParticlesLit != null) component.smokeParticlesLit.Stop();

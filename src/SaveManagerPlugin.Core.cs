@@ -35,7 +35,7 @@ namespace GarreLor
     public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallback
     {
         /// <summary>
-        /// The GUID also serves as the Harmony instance id, so UnpatchSelf in OnDestroy removes
+        /// The GUID also serves as the Harmony instance id, so UnpatchAll(Id) in OnDestroy removes
         /// only the patches registered under this id.
         /// </summary>
         public const string PluginGuid = "com.renrevel.peakexpeditionsavemanager";
@@ -152,9 +152,9 @@ namespace GarreLor
         private readonly List<SaveListEntry> saveEntries = new List<SaveListEntry>();
         /// <summary>
         /// Each cached entry also stores the file's last write time and length, so it can be
-        /// checked against the file on disk before the parsed entry and its note lines are reused.
+        /// checked against the file on disk before the parsed entry and its player names are reused.
         /// </summary>
-        private readonly Dictionary<string, (DateTime LastWriteUtc, long Length, SaveListEntry Entry, List<string> NoteLines)> saveListEntryCache =
+        private readonly Dictionary<string, (DateTime lastWriteUtc, long length, SaveListEntry entry, List<string> players)> saveListEntryCache =
             new Dictionary<string, (DateTime, long, SaveListEntry, List<string>)>();
         /// <summary>
         /// The notes dictionary is paired with its own lock object, so reads and writes of the
@@ -565,9 +565,9 @@ namespace GarreLor
             // Ensure directory structure
             try
             {
-                // Called with createIfMissing false, so startup doesn't create the folder. Any
+                // Called with showStatus false, so startup sets no status line. Any
                 // exception is caught so the plugin still finishes loading.
-                EnsureSaveDirectoryReady(createIfMissing: false);
+                EnsureSaveDirectoryReady(showStatus: false);
             }
             catch (Exception e)
             {
@@ -627,7 +627,7 @@ namespace GarreLor
 
             try
             {
-                harmony?.UnpatchSelf();
+                harmony?.UnpatchAll(harmony.Id);
             }
             catch (Exception e)
             {

@@ -42,7 +42,7 @@ namespace GarreLor
 			{
 				// When the folder is not ready the list stays empty, because both collections were
 				// cleared above.
-				if (!EnsureSaveDirectoryReady(showToastOnCreate: false))
+				if (!EnsureSaveDirectoryReady(showStatus: false))
 				{
 					return;
 				}

@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace GarreLor {
     internal static class TfaBridge {
-        internal const string Guid = "com.modmaker.peak.truefinalascent";
+        internal const string Guid = "com.CptPICHU.peak.truefinalascent";
         internal const string FolderName = "TFA";
         internal const string SidecarExtension = ".tfa";
         const string Tag = "[TFA] ";
@@ -536,6 +536,25 @@ namespace GarreLor {
             }
         }
 
+        // A daily clock parked by ApplyForTfaLoad until OnLoadSucceeded sees a
+        // load of the same path.
+        static string pendingClockPath;
+        static double pendingClockSeconds;
+
+        internal static void ScheduleDailyClock(string fullPath, double elapsedSeconds) {
+            pendingClockPath = fullPath;
+            pendingClockSeconds = elapsedSeconds;
+        }
+
+        internal static void CancelDailyClock() { pendingClockPath = null; }
+
+        internal static void OnLoadSucceeded(string fullPath) {
+            if (pendingClockPath == null || !string.Equals(pendingClockPath, fullPath, StringComparison.OrdinalIgnoreCase)) return;
+            double seconds = pendingClockSeconds;
+            CancelDailyClock();
+            RestoreDailyElapsed(seconds);
+        }
+
         // --- Apocalypse ---------------------------------------------------------
         internal static List<TfaRoomValue> CaptureApocalypseValues() {
             List<TfaRoomValue> result = new List<TfaRoomValue>();
@@ -624,6 +643,16 @@ namespace GarreLor {
                 Warn("Could not read the TFA recipe of '" + savePath + "': " + ex.Message);
                 return null;
             }
+        }
+
+        internal static bool IsDailySave(string savePath) {
+            TfaRecipe recipe = ReadSidecar(savePath);
+            return recipe != null && recipe.daily;
+        }
+
+        internal static bool SidecarHasApocalypse(string savePath) {
+            TfaRecipe recipe = ReadSidecar(savePath);
+            return recipe != null && recipe.apocalypse;
         }
 
         internal static void DeleteSidecar(string savePath) {

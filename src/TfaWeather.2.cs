@@ -20,23 +20,6 @@ using UnityEngine;
 namespace GarreLor;
 
 /// <summary>
-/// What the pause file remembers about TFA's weather cycle.
-/// Times are relative to TFA's cycle clock at capture.
-/// </summary>
-internal sealed class TfaWeatherSnapshot
-{
-	public int format = 1;
-	public int phase;                        // TFA's Phase enum value
-	public double untilLeft;                 // when the current phase ends, in seconds; -1 = no end
-	public string? running;                  // current weather key, empty when there is none
-	public string? lastKey;                  // the previous pick (_lastKey)
-	public double? lastEndAgo;               // tfaCycleNow - _lastEnd, null when there is no last end
-	public double? darkLeft;                 // _darkEnd - tfaCycleNow, null when there is no dark end
-	public float restFactor = 1f;            // TFA's rest pause factor (_restFactor), 1 normally
-	public double? runElapsed;               // seconds since the room clock APOT0
-}
-
-/// <summary>
 /// TFA's weather cycle during a pause.
 /// </summary>
 internal static class TfaWeather

@@ -21,6 +21,39 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace GarreLor
 {
+    /// <summary>
+    /// What the pause file remembers about TFA's weather cycle.
+    /// Times are relative to TFA's cycle clock at capture.
+    /// </summary>
+    internal sealed class TfaWeatherSnapshot
+    {
+        public int format = 1;
+        public int phase;                        // TFA's Phase enum value
+        public double untilLeft;                 // when the current phase ends, in seconds; -1 = no end
+        public string? running;                  // current weather key, empty when there is none
+        public string? lastKey;                  // the previous pick (_lastKey)
+        public double? lastEndAgo;               // tfaCycleNow - _lastEnd, null when there is no last end
+        public double? darkLeft;                 // _darkEnd - tfaCycleNow, null when there is no dark end
+        public float restFactor = 1f;            // TFA's rest pause factor (_restFactor), 1 normally
+        public double? runElapsed;               // seconds since the room clock APOT0
+    }
+
+    /// <summary>
+    /// The cacti and giant mushrooms standing in the world at save time, as parallel arrays:
+    /// eight floats per cactus and five per mushroom in the spots, one kind, id and stage each.
+    /// </summary>
+    internal sealed class TfaWeatherProps
+    {
+        public float[] cactusSpots;
+        public int[] cactusKinds;
+        public int[] cactusIds;
+        public int[] cactusStages;
+        public float[] shroomSpots;
+        public int[] shroomKinds;
+        public int[] shroomIds;
+        public int[] shroomStages;
+    }
+
     internal static class TfaWeather
     {
         private const string Tag = "[TFA Weather] ";

@@ -77,6 +77,53 @@ public sealed class GloomFogSnapshot
 }
 
 [Serializable]
+public sealed class GroundItemSnapshot
+{
+    /// <summary>
+    /// 65535 (ushort.MaxValue) means no item; the ground restore skips such entries.
+    /// </summary>
+    public ushort itemId = 65535;
+    public string objectName;
+    public string objectPath;
+    public Vector3Snapshot position = new Vector3Snapshot();
+    public Vector3Snapshot rotation = new Vector3Snapshot();
+    public Vector3Snapshot velocity = new Vector3Snapshot();
+    public Vector3Snapshot angularVelocity = new Vector3Snapshot();
+    public bool isKinematic;
+    /// <summary>
+    /// Nullable, so a usage value the item does not carry stays null.
+    /// </summary>
+    public int? itemUses;
+    public int? petterItemUses;
+    public float? useRemainingPercentage;
+    public bool? used;
+    public float? fuel;
+    public int? cookedAmount;
+    public bool? flareActive;
+    public float? screamTime;
+    public bool? spawnedBees;
+    public List<ItemDataEntrySnapshot> dataEntries = new List<ItemDataEntrySnapshot>();
+}
+
+[Serializable]
+public sealed class InventorySnapshot
+{
+    public List<ItemSlotSnapshot> mainSlots = new List<ItemSlotSnapshot>();
+    public List<ItemSlotSnapshot> backpackSlots = new List<ItemSlotSnapshot>();
+    public ItemSlotSnapshot tempSlot = ItemSlotSnapshot.Empty();
+    public ItemSlotSnapshot backpackItemSlot = ItemSlotSnapshot.Empty();
+    public bool hasBackpack;
+    /// <summary>
+    /// 65535 (ushort.MaxValue) when nothing is held.
+    /// </summary>
+    public ushort heldItemId = 65535;
+    public int? selectedSlotId;
+    public int? equippedMainSlotIndex;
+    public bool equippedTempSlot;
+    public int? equippedBackpackSlotIndex;
+}
+
+[Serializable]
 public sealed class ItemDataEntrySnapshot
 {
     public int keyValue;
@@ -97,6 +144,35 @@ public sealed class ItemDataEntrySnapshot
     /// </summary>
     public Vector4Snapshot colorValue = new Vector4Snapshot();
     public List<ItemSlotSnapshot> backpackSlots = new List<ItemSlotSnapshot>();
+}
+
+[Serializable]
+public sealed class ItemSlotSnapshot
+{
+    /// <summary>
+    /// 65535 (ushort.MaxValue) marks an empty slot.
+    /// </summary>
+    public ushort itemId = 65535;
+    public int? itemUses;
+    public int? petterItemUses;
+    public float? useRemainingPercentage;
+    public bool? used;
+    public float? fuel;
+    public int? cookedAmount;
+    public bool? flareActive;
+    public float? screamTime;
+    public bool? spawnedBees;
+    public List<ItemDataEntrySnapshot> dataEntries = new List<ItemDataEntrySnapshot>();
+
+    public static ItemSlotSnapshot Empty()
+    {
+        return new ItemSlotSnapshot();
+    }
+
+    public bool HasItem()
+    {
+        return itemId != 65535;
+    }
 }
 
 [Serializable]
@@ -141,6 +217,39 @@ public sealed class PlayerSnapshot
     /// Created empty, so a player with no stored indices has an empty list.
     /// </summary>
     public List<ushort> stuckThornIndices = new List<ushort>();
+
+    /// <summary>
+    /// True when the room player has this snapshot's (positive) actor number.
+    /// </summary>
+    public bool MatchesActor(Photon.Realtime.Player player)
+    {
+        return player != null && actorNumber > 0 && player.ActorNumber == actorNumber;
+    }
+}
+
+/// <summary>
+/// The root of a save file. pluginName marks the file as this plug-in's, and formatVersion 7 is
+/// the newest layout the restore code checks for.
+/// </summary>
+[Serializable]
+public sealed class SaveEnvelope
+{
+    public string pluginName = GarreLor.SaveManagerPlugin.PluginName;
+    public int formatVersion = 7;
+    public SaveMetadata metadata = new SaveMetadata();
+    public List<PlayerSnapshot> players = new List<PlayerSnapshot>();
+    public List<CampfireSnapshot> campfires = new List<CampfireSnapshot>();
+    public List<LuggageSnapshot> luggageStates = new List<LuggageSnapshot>();
+    public List<ContainerSnapshot> containerStates = new List<ContainerSnapshot>();
+    public List<GroundItemSnapshot> groundItems = new List<GroundItemSnapshot>();
+    public List<WorldObjectSnapshot> worldObjects = new List<WorldObjectSnapshot>();
+    public List<TempleSnapshot> temples = new List<TempleSnapshot>();
+    public List<LavaRisingSnapshot> lavaRising = new List<LavaRisingSnapshot>();
+    public List<SpawnHistorySnapshot> spawnHistory = new List<SpawnHistorySnapshot>();
+    /// <summary>
+    /// Stays null until CaptureGloomFogState finds the gloom fog.
+    /// </summary>
+    public GloomFogSnapshot gloomFog;
 }
 
 /// <summary>
@@ -156,6 +265,43 @@ public sealed class SaveListEntry
     public SaveMetadata metadata;
     public DateTime fileTime;
     public long fileSize;
+}
+
+[Serializable]
+public sealed class SaveMetadata
+{
+    public string saveName;
+    public DateTime savedAtUtc;
+    public string sceneName;
+    public string levelName;
+    public int? levelNumber;
+    public int? dailyLevelIndex;
+    public string biomeId;
+    public int levelSeed;
+    public int currentSegment;
+    public string currentSegmentName;
+    public int ascent;
+    public int playerCount;
+    /// <summary>
+    /// Run values are nullable, so a value that could not be read at save time stays null and is
+    /// not restored.
+    /// </summary>
+    public int? runDay;
+    public float? runTimeSeconds;
+    public bool? runTimerActive;
+    public float? timeOfDay;
+    public string inGameTime;
+    public float? fogProgressPercent;
+    public int? fogCurrentID;
+    public float? fogCurrentSize;
+    public bool? fogHasArrived;
+    public bool? fogIsMoving;
+    public float? fogCurrentWaitTime;
+    public float? gloomFogHeight;
+    public string expeditionName;
+    public string gameBuildVersion;
+    public Dictionary<string, List<string>> biomeVariants = new Dictionary<string, List<string>>();
+    public string currentVariant;
 }
 
 [Serializable]
