@@ -83,7 +83,7 @@ public static class Levels
         map.segments = segments.ToArray();
         map.biomes = types;
 
-        BuildVariants(segments[0].segmentParent.transform, n, types);
+        BuildVariants(segments[0].segmentParent.transform, n);
         BuildRun(segments);
         BuildBeach(segments[0].segmentParent.transform, SegmentStart(0));
         BuildSegmentObjects(segments, types);
@@ -168,8 +168,8 @@ public static class Levels
         }
     }
 
-    // The beach's variant objects (one of three sands is on) and the Mesa's (one of four deserts).
-    static void BuildVariants(Transform beach, int n, List<Biome.BiomeType> types)
+    // The beach's variant objects: one of three sands is on (as MapBaker's table says).
+    static void BuildVariants(Transform beach, int n)
     {
         GameObject selector = New("BeachVariantSelector", beach, beach.position, typeof(VariantObjectSelector));
         string[] sands = { "NoVariant", "RedSand_Variant", "BlueSand_Variant" };

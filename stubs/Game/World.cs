@@ -51,7 +51,7 @@ public class MapHandler : Singleton<MapHandler>
         {
             MapSegment seg = CurrentMapSegment;
             if (seg == null) return null;
-            Campfire previous = PreviousCampfire;
+            Campfire previous = Instance.currentSegment > 0 ? CampfireOf(Instance.SegmentAt(Instance.currentSegment - 1)) : null;
             return previous != null ? previous.transform : seg.reconnectSpawnPos;
         }
     }
@@ -111,7 +111,7 @@ public class MapBaker : SingletonAsset<MapBaker>
         selectedBiomes = LevelIds.Select((id, i) => new BiomeResult
         {
             biomeTypes = TypesOf(id),
-            variantNames = new List<string> { i % 3 == 1 ? "RedSand" : "None", "None", i % 4 == 2 ? "CactusHell" : "None", "None" }
+            variantNames = new List<string> { new[] { "None", "RedSand", "BlueSand" }[i % 3], "None", "None", "None" }
         }).ToList();
     }
 

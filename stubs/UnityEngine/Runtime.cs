@@ -162,7 +162,20 @@ namespace UnityEngine
         public static IEnumerable<KeyCode> KeysDownThisFrame => s_down;
         public static int FrameCount => Time.frameCount;
 
-        public static void Step(float deltaTime = 1f / 60f) => Runtime.Step(deltaTime);
+        // when true, Step lasts at least deltaTime of wall-clock time, so background work (file writes, HTTP) keeps pace with frames
+        public static bool RealTime;
+        static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
+        static double s_nextFrameAt;
+        public static void Step(float deltaTime = 1f / 60f)
+        {
+            if (RealTime)
+            {
+                double now = s_clock.Elapsed.TotalSeconds;
+                if (now < s_nextFrameAt) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(s_nextFrameAt - now));
+                s_nextFrameAt = Math.Max(now, s_nextFrameAt) + deltaTime;
+            }
+            Runtime.Step(deltaTime);
+        }
         public static void Run(int frames, float deltaTime = 1f / 60f) { for (int i = 0; i < frames; i++) Runtime.Step(deltaTime); }
         public static bool RunUntil(Func<bool> condition, int maxFrames = 600, float deltaTime = 1f / 60f)
         {

@@ -110,7 +110,6 @@ namespace UnityEngine.SceneManagement
                 Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
                 return;
             }
-            Debug.Log("[SceneManager] Loading scene '" + sceneName + "' (" + mode + ")");
             Scene old = GetActiveScene();
             if (mode == LoadSceneMode.Single)
                 foreach (int h in s_loaded.ToArray()) UnloadNow(h);
