@@ -59,12 +59,16 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                     continue;
                 }
 
-                // Matches a live player to a snapshot by the saved player name, ignoring case.
-                var inSave = envelope.players.Any(s => s != null &&
-                                                       string.Equals(s.playerName, player.NickName, StringComparison.OrdinalIgnoreCase));
-                // A player in the save is placed only if their name is in _placeAtHostNames.
-                // Every other player follows the single transportNonSaved flag.
-                var placeAt = inSave
+                // Matches a live player to a snapshot by rebuilding the Photon nickname from the
+                // saved nickname and the stamina value cast to int, which truncates it. The
+                // formatted name must equal NickName exactly and the snapshot must carry wasHost.
+                var snapshotWasHost = envelope.players.Any(s => s != null &&
+                                                                FormatPhotonNickname(s.playerName,
+                                                                    (int)s.character.currentStamina) == player.NickName &&
+                                                                s.wasHost);
+                // A player whose snapshot was the host is placed only if their name is in
+                // _placeAtHostNames. Every other player follows the single transportNonSaved flag.
+                var placeAt = snapshotWasHost
                     ? _placeAtHostNames.Contains(player.NickName)
                     : transportNonSaved;
                 if (placeAt)
@@ -494,6 +498,7 @@ internal static class MapHandler_PreviousCampfire_BeachFallback_Patch
 
 // When SpawnAndTrackFromItemHistory throws, the exception is logged and swallowed and an empty list is returned,
 // so segment setup and the character spawn can go on.
+[HarmonyPatch(typeof(SpawnedItemTracker), nameof(SpawnedItemTracker.SpawnAndTrackFromItemHistory))]
 internal static class SpawnedItemTracker_SpawnAndTrackFromItemHistory_ExceptionGuard_Patch
 {
     /// <summary>

@@ -547,10 +547,10 @@ namespace GarreLor
                 return;
             }
 
-            UpdateSlotActionPanelState();
             // Moving the panel to the last sibling makes it draw on top of the list rows.
             slotActionPanel.transform.SetAsLastSibling();
             slotActionPanel.SetActive(true);
+            UpdateSlotActionPanelState();
         }
 
         private void HideSlotActionPanel()

@@ -407,12 +407,10 @@ namespace GarreLor
             RestoreRunMetadata(envelope.metadata);
             Peak.Quicksave.DestroySaveData();
 
-            // Stats are bumped only on this success path; every abort above returns before
-            // reaching them.
+            // The load's stats are bumped once, by LoadSaveRoutineCore, which goes on after this
+            // bridge.
             AdoptExpeditionFromLoadedFile(fullPath);
             Logger.LogInfo("[NativeQuicksave] Load finished for '" + fullPath + "'. Host restored; other players are best-effort only.");
-            BumpStat(statLoaded);
-            BumpLoadedTfaStats(fullPath);
             SetStatus("Loaded save (host fully restored; other players best-effort).", Color.green, 6f);
         }
 

@@ -767,6 +767,8 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                 TfaBridge.WriteSidecar(savePath, tfaSidecarRecipe);
             }
             RefreshSaveFileList();
+            // The page's rows were rebuilt before the file was written: show the new save there.
+            if (!isAutosave && pauseMenuPage != null) pauseMenuPage.RefreshFromSource();
             BumpStat(statSaved);
             // Every successful save counts once in the total and once in either the autosave or
             // the manual counter.
@@ -851,6 +853,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                 TfaBridge.WriteSidecar(fullPath, tfaOverwriteRecipe);
             }
             RefreshSaveFileList();
+            if (pauseMenuPage != null) pauseMenuPage.RefreshFromSource();
             BumpStat(statSaved);
             BumpStat(statManualSaved);
             if (tfaOverwriteRecipe != null) BumpStat(statTfaSaved);

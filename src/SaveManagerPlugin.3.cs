@@ -1233,6 +1233,7 @@ namespace GarreLor
                 playerName = playerName,
                 actorNumber = actorNumber,
                 userId = userId,
+                wasHost = PhotonNetwork.IsMasterClient,
                 position = new Vector3Snapshot(position),
                 rotation = new Vector3Snapshot(euler),
                 velocity = new Vector3Snapshot(velocity),

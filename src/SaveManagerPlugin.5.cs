@@ -1740,6 +1740,12 @@ namespace GarreLor
         }
 
         /// <summary>
+        /// The Photon nickname a snapshot was saved under. CapturePlayer stores the owner's NickName
+        /// whole, so the saved nickname is returned as it is and the number adds nothing to it.
+        /// </summary>
+        private static string FormatPhotonNickname(string nickname, int number) => nickname;
+
+        /// <summary>
         /// Example: with four non-null snapshots, the host in a room requires 4 matches, while a
         /// client or an offline session requires only 1. With one snapshot the result is 1, and
         /// with zero it is 0.

@@ -584,9 +584,9 @@ namespace GarreLor
             }
 
             // The default comes first, then levels that can be loaded, then levels with matching
-            // variants, then lower scores. Level number breaks ties, and scene names without a
+            // variants, then higher scores. Level number breaks ties, and scene names without a
             // parsable number go last through 9999.
-            options = options.OrderByDescending(o => o.isDefault).ThenByDescending(o => o.loaded).ThenByDescending(o => o.variantsMatch).ThenBy(o => o.score).ThenBy(o => ParseLevelNumber(o.scene) ?? 9999).ToList();
+            options = options.OrderByDescending(o => o.isDefault).ThenByDescending(o => o.loaded).ThenByDescending(o => o.variantsMatch).ThenByDescending(o => o.score).ThenBy(o => ParseLevelNumber(o.scene) ?? 9999).ToList();
 
             string savedBiomes = ToDisplaySegmentName(metadata.currentSegmentName, metadata.biomeId);
             string variantText = savedVariants.Count > 0

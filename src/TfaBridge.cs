@@ -284,6 +284,9 @@ namespace GarreLor {
                         recipe.roomValues.Add(harm);
                     }
                 } catch (Exception) { }
+                recipe.apocalypse = IsApocalypseOn;
+                recipe.weather = TfaWeather.Capture();
+                recipe.props = TfaWeather.CaptureProps();
                 Log("Recipe captured: seed " + recipe.seed + ", stage " + recipe.stage + ", ascent " + recipe.ascent
                     + ", " + recipe.roomValues.Count + " room values, " + recipe.thinningCounts.Count + " thinning counts"
                     + (skipped > 0 ? ", " + skipped + " unsupported values skipped" : "")

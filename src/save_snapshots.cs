@@ -203,6 +203,11 @@ public sealed class PlayerSnapshot
     public string playerName;
     public int actorNumber;
     public string userId;
+    /// <summary>
+    /// True when the host (the room's master client) captured the snapshot, as it does for every
+    /// save; a record made up later leaves it false.
+    /// </summary>
+    public bool wasHost;
     public bool skeletonStateSaved;
     public bool isSkeleton;
     public bool hazardStateSaved;

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GarreLor;
@@ -48,7 +49,12 @@ namespace GarreLor.Host
 
         public static void Frames(int count)
         {
-            for (int i = 0; i < count; i++) StandInHost.Step();
+            // A frame takes at least a millisecond, so that the plug-in's background file writes keep up.
+            for (int i = 0; i < count; i++)
+            {
+                StandInHost.Step();
+                Thread.Sleep(1);
+            }
         }
 
         /// <summary>Carries out one typed line; returns what it prints.</summary>
@@ -65,8 +71,9 @@ namespace GarreLor.Host
                     break;
                 case "click":
                 case "rightclick":
+                    // A label that no uGUI button carries goes to IMGUI: its button of that text answers in the next frame.
                     if (!StandInScreen.Click(arg, verb == "click" ? PointerEventData.InputButton.Left : PointerEventData.InputButton.Right))
-                        return "no button '" + arg + "'\n";
+                        StandInHost.ClickGuiButton(arg);
                     break;
                 case "type":
                     StandInHost.TypedText = arg;

@@ -32,6 +32,9 @@ public static class Levels
     {
         if (string.Equals(sceneName, "Airport", StringComparison.OrdinalIgnoreCase)) BuildAirport();
         else if (sceneName.StartsWith("Level_", StringComparison.OrdinalIgnoreCase) && int.TryParse(sceneName.Substring(6), out int n)) BuildLevel(n);
+        // In play the cursor is locked until a menu frees it.
+        Cursor.visible = false;
+        Cursor.lockState = CursorLockMode.Locked;
     }
 
     static void BuildAirport()

@@ -11,13 +11,12 @@ namespace UnityEngine
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
         public object Current => null;
         public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
+        public void Reset() { }
     }
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
@@ -34,7 +33,6 @@ namespace UnityEngine
                 return false;
             }
         }
-        public override void Reset() { m_until = -1f; }
     }
     public sealed class WaitUntil : CustomYieldInstruction
     {
@@ -53,7 +51,6 @@ namespace UnityEngine
     {
         internal MonoBehaviour m_owner;
         internal IEnumerator m_root;
-        internal string m_method;
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal Func<bool> m_wait;
         internal int m_minFrame;
@@ -63,48 +60,22 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         internal bool m_done;
-        internal float m_progress;
-        internal Action<AsyncOperation> m_completed;
         public bool isDone { get { if (!m_done) Poll(); return m_done; } }
         internal virtual void Poll() { }
-        public float progress { get { if (!m_done) Poll(); return m_done ? 1f : m_progress; } }
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_done) value?.Invoke(this); else m_completed += value; }
-            remove { m_completed -= value; }
-        }
-        internal void Complete()
-        {
-            if (m_done) return;
-            m_done = true; m_progress = 1f;
-            var c = m_completed; m_completed = null;
-            try { c?.Invoke(this); } catch (Exception e) { Debug.LogException(e); }
-        }
+        internal void Complete() => m_done = true;
     }
 
     public static class Time
     {
-        internal static float s_time, s_unscaledTime, s_delta = 1f / 60f, s_unscaledDelta = 1f / 60f, s_levelLoadTime, s_realtime;
+        internal static float s_time, s_unscaledTime, s_delta = 1f / 60f, s_unscaledDelta = 1f / 60f, s_realtime;
         internal static int s_frame;
         public static float time => s_time;
-        public static double timeAsDouble => s_time;
         public static float unscaledTime => s_unscaledTime;
-        public static double unscaledTimeAsDouble => s_unscaledTime;
         public static float deltaTime => s_delta;
         public static float unscaledDeltaTime => s_unscaledDelta;
-        public static float smoothDeltaTime => s_delta;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float fixedTime => s_time;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => s_frame;
         public static float realtimeSinceStartup => s_realtime;
-        public static double realtimeSinceStartupAsDouble => s_realtime;
-        public static float timeSinceLevelLoad => s_time - s_levelLoadTime;
-        public static bool inFixedTimeStep => false;
     }
 
     // Host-facing controls of the stand-in engine (the host program and tests drive the frame loop through this class).
@@ -117,7 +88,6 @@ namespace UnityEngine
         public static string PersistentDataPath;
         public static int ScreenWidth = 1920, ScreenHeight = 1080;
         public static Vector3 MousePosition;
-        public static string GameRoot;                       // folder that stands for the game's install folder (Application.dataPath's parent)
         public static List<string> LoadableScenes;          // scenes in the build (index = build index); null = any name loads
         public static readonly Dictionary<string, Object> Resources = new Dictionary<string, Object>();  // Resources.Load paths
 
@@ -129,12 +99,8 @@ namespace UnityEngine
             foreach (var t in components) go.AddComponent(t);
             return go;
         }
-        public static void AddToPrefab(GameObject prefab, GameObject child)
-        {
-            child.transform.SetParent(prefab.transform, false);
-        }
         internal static readonly List<GameObject> s_prefabs = new List<GameObject>();
-        internal static IEnumerable<Object> s_prefabObjects(Type type)
+        internal static IEnumerable<Object> PrefabObjects(Type type)
         {
             foreach (var p in s_prefabs)
                 foreach (var g in p.SelfAndDescendants())
@@ -152,15 +118,12 @@ namespace UnityEngine
 
         public static void PressKey(KeyCode key) => s_pressedNext.Add(key);
         // what the IMGUI calls drew in the last frame's Repaint pass, in order: labels as they are, buttons as [text], text fields as <text|>
-        public static IReadOnlyList<string> GuiTexts => GUI.s_lastAll;
+        public static IReadOnlyList<string> GuiTexts => GUI.s_lastDrawn;
         // an IMGUI button (GUI.Button / GUILayout.Button) whose text equals label returns true during the next Step
         public static void ClickGuiButton(string label) => s_guiClicksNext.Add(label);
         public static bool IsKeyDownThisFrame(KeyCode key) => s_down.Contains(key);
         public static bool IsKeyHeld(KeyCode key) => s_down.Contains(key);
         public static bool IsKeyUpThisFrame(KeyCode key) => s_up.Contains(key);
-        public static bool AnyKeyDownThisFrame => s_down.Count > 0;
-        public static IEnumerable<KeyCode> KeysDownThisFrame => s_down;
-        public static int FrameCount => Time.frameCount;
 
         // when true, Step lasts at least deltaTime of wall-clock time, so background work (file writes, HTTP) keeps pace with frames
         public static bool RealTime;
@@ -175,12 +138,6 @@ namespace UnityEngine
                 s_nextFrameAt = Math.Max(now, s_nextFrameAt) + deltaTime;
             }
             Runtime.Step(deltaTime);
-        }
-        public static void Run(int frames, float deltaTime = 1f / 60f) { for (int i = 0; i < frames; i++) Runtime.Step(deltaTime); }
-        public static bool RunUntil(Func<bool> condition, int maxFrames = 600, float deltaTime = 1f / 60f)
-        {
-            for (int i = 0; i < maxFrames; i++) { if (condition()) return true; Runtime.Step(deltaTime); }
-            return condition();
         }
     }
 
@@ -221,38 +178,30 @@ namespace UnityEngine
         }
         static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
-        sealed class Timer { public float at; public Action action; public MonoBehaviour owner; public string method; public float repeat; }
-        static readonly List<Timer> s_timers = new List<Timer>();
+        static readonly List<(float at, Action action)> s_timers = new List<(float, Action)>();
         internal static readonly List<Action> s_frameStart = new List<Action>();
         static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
 
         // ---- reflection calls ----
-        // lifecycle messages are found by name (any visibility) on the class or its bases; with allowArg a one-parameter method also answers
-        internal static MethodInfo FindMethod(Type type, string name, bool allowArg = false)
+        // lifecycle messages: a parameterless method of that name (any visibility) on the class or its bases, called through its
+        // MethodInfo so that Harmony patches on it run; an exception is logged, as Unity does
+        internal static MethodInfo FindMethod(Type type, string name)
         {
-            if (s_methods.TryGetValue((type, name + (allowArg ? "/1" : "")), out var m)) return m;
-            for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Object); t = t.BaseType)
-            {
-                m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .Where(x => x.Name == name && x.GetParameters().Length <= (allowArg ? 1 : 0) && !x.IsGenericMethodDefinition)
-                    .OrderBy(x => x.GetParameters().Length).FirstOrDefault();
-                if (m != null) break;
-            }
-            s_methods[(type, name + (allowArg ? "/1" : ""))] = m;
-            return m;
+            if (s_methods.TryGetValue((type, name), out var m)) return m;
+            for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Object) && m == null; t = t.BaseType)
+                m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            return s_methods[(type, name)] = m;
         }
-        internal static object Invoke(object target, string name, object arg = null, bool allowArg = false)
+        internal static void Invoke(object target, string name)
         {
-            var m = FindMethod(target.GetType(), name, allowArg);
-            if (m == null) return null;
+            var m = FindMethod(target.GetType(), name);
+            if (m == null) return;
             try
             {
-                var ps = m.GetParameters();
-                object r = m.Invoke(target, ps.Length == 0 ? null : new[] { arg });
-                if (r is IEnumerator e && target is MonoBehaviour mb && !mb.m_destroyed && mb.gameObject.activeInHierarchy) StartCoroutine(mb, e, name);
-                return r;
+                object r = m.Invoke(target, null);
+                if (r is IEnumerator e && target is MonoBehaviour mb && !mb.m_destroyed && mb.gameObject.activeInHierarchy) StartCoroutine(mb, e);
             }
-            catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); return null; }
+            catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
         }
 
         // ---- lifecycle ----
@@ -288,7 +237,6 @@ namespace UnityEngine
         internal static void DestroyBehaviour(MonoBehaviour mb)
         {
             s_behaviours.Remove(mb);
-            CancelInvoke(mb, null);
             if (mb.m_awoken) Invoke(mb, "OnDestroy");
         }
         internal static void ResetBehaviourState(Component c)
@@ -348,9 +296,9 @@ namespace UnityEngine
         }
 
         // ---- coroutines ----
-        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator e, string method)
+        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator e)
         {
-            var co = new Coroutine { m_owner = owner, m_root = e, m_method = method };
+            var co = new Coroutine { m_owner = owner, m_root = e };
             co.m_stack.Push(e);
             s_coroutines.Add(co);
             Advance(co);
@@ -400,28 +348,18 @@ namespace UnityEngine
         }
         internal static void StopCoroutine(Coroutine co) { if (co != null) Finish(co); }
         internal static void StopCoroutine(MonoBehaviour mb, IEnumerator e) { foreach (var co in s_coroutines.ToArray()) if (co.m_owner == (object)mb && co.m_root == e) Finish(co); }
-        internal static void StopCoroutine(MonoBehaviour mb, string method) { foreach (var co in s_coroutines.ToArray()) if (co.m_owner == (object)mb && co.m_method == method) Finish(co); }
         internal static void StopCoroutinesOf(MonoBehaviour mb) { foreach (var co in s_coroutines.ToArray()) if (co.m_owner == (object)mb) Finish(co); }
         internal static void StopCoroutinesOf(GameObject g) { foreach (var co in s_coroutines.ToArray()) if (co.m_owner is object o && ((MonoBehaviour)o).m_gameObject == (object)g) Finish(co); }
 
-        // ---- timers / Invoke ----
-        internal static void Schedule(float at, Action a) => s_timers.Add(new Timer { at = at, action = a });
-        internal static void ScheduleInvoke(MonoBehaviour mb, string method, float delay, float repeat) =>
-            s_timers.Add(new Timer { at = Time.time + delay, owner = mb, method = method, repeat = repeat });
-        internal static void CancelInvoke(MonoBehaviour mb, string method) => s_timers.RemoveAll(t => t.owner == (object)mb && (method == null || t.method == method));
-        internal static bool IsInvoking(MonoBehaviour mb, string method) => s_timers.Any(t => t.owner == (object)mb && (method == null || t.method == method));
+        // ---- timers (Destroy with a delay) ----
+        internal static void Schedule(float at, Action a) => s_timers.Add((at, a));
         static void RunTimers()
         {
             foreach (var t in s_timers.ToArray())
             {
-                if (t.at > Time.time || !s_timers.Contains(t)) continue;
-                if (t.owner != null)
-                {
-                    if (t.owner.m_destroyed) { s_timers.Remove(t); continue; }
-                    if (t.repeat > 0) t.at += t.repeat; else s_timers.Remove(t);
-                    if (t.owner.isActiveAndEnabled) Invoke(t.owner, t.method);
-                }
-                else { s_timers.Remove(t); try { t.action(); } catch (Exception e) { Debug.LogException(e); } }
+                if (t.at > Time.time) continue;
+                s_timers.Remove(t);
+                try { t.action(); } catch (Exception e) { Debug.LogException(e); }
             }
         }
 
@@ -447,7 +385,7 @@ namespace UnityEngine
             StandInHost.s_guiClicksNext.Clear();
 
             EnsureContext();
-            foreach (var a in s_frameStart.ToArray()) { s_frameStart.Remove(a); a(); }
+            foreach (var a in s_frameStart.ToArray()) { s_frameStart.Remove(a); try { a(); } catch (Exception e) { Debug.LogException(e); } }
             foreach (var b in Running())
                 if (!b.m_started && b.m_enabledRunning && !b.m_destroyed) { b.m_started = true; Invoke(b, "Start"); }
             RunTimers();

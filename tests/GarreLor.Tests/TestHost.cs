@@ -26,8 +26,17 @@ namespace GarreLor.Tests
             foreach (GameObject old in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 UnityEngine.Object.DestroyImmediate(old);
             Chainloader.PluginInfos.Clear();
+            foreach (Photon.Realtime.Player other in Photon.Pun.PhotonNetwork.PlayerListOthers)
+                Photon.Pun.PhotonNetwork.StandInRemovePlayer(other);
+            Photon.Pun.PhotonNetwork.CurrentRoom.CustomProperties.Clear();
+            StandInHost.QuitRequested = false;
+            Peak.Quicksave.DestroySaveData();
             log = new StringWriter();
             Console.SetOut(log);
+            // The update check reads the release API: tests point it at this machine, where nothing answers unless a test
+            // starts the release server.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GARRELOR_GITHUB_API")))
+                Environment.SetEnvironmentVariable("GARRELOR_GITHUB_API", "http://127.0.0.1:9");
             Folder = Path.Combine(Path.GetTempPath(), "garrelor-tests", Guid.NewGuid().ToString("N"));
             return Program.Boot(Folder, tfa);
         }
@@ -36,6 +45,13 @@ namespace GarreLor.Tests
         public static string Do(params string[] lines) => string.Concat(lines.Select(Program.Do));
 
         public static string Screen => Program.Do("screen");
+
+        /// <summary>Runs frames until the condition holds (the plug-in writes files in the background); false after about 10 s.</summary>
+        public static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 2000 && !condition(); i++) Program.Frames(1);
+            return condition();
+        }
 
         public static string Config => File.ReadAllText(Path.Combine(Paths.ConfigPath, SaveManagerPlugin.PluginGuid + ".cfg"));
     }
