@@ -84,6 +84,20 @@ namespace GarreLor.Host
                 case "player":
                     PhotonNetwork.StandInAddPlayer(arg);
                     break;
+                case "tfa":
+                    // What a player does through the TFA mod's own menu: tfa run SEED VARIANTS | tfa daily | tfa end |
+                    // tfa apocalypse DIFFICULTY | tfa apocalypse off
+                    string[] words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    switch (words.FirstOrDefault())
+                    {
+                        case "run": TrueFinalAscent.TrueFinalAscentPlugin.StartRun(int.Parse(words[1]), words.Length > 2 ? words[2] : ""); break;
+                        case "daily": TrueFinalAscent.TrueFinalAscentPlugin.StartDailyRun(); break;
+                        case "end": TrueFinalAscent.TrueFinalAscentPlugin.EndRun(); break;
+                        case "apocalypse" when words.Length > 1 && words[1] == "off": TrueFinalAscent.TrueFinalAscentPlugin.StopApocalypse(); break;
+                        case "apocalypse": TrueFinalAscent.TrueFinalAscentPlugin.StartApocalypse(words.Length > 1 ? int.Parse(words[1]) : 1); break;
+                        default: return "unknown line: " + line + "\n";
+                    }
+                    break;
                 case "frames":
                     Frames(int.Parse(arg));
                     return "";
