@@ -765,6 +765,8 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
             if (tfaSidecarRecipe != null)
             {
                 TfaBridge.WriteSidecar(savePath, tfaSidecarRecipe);
+                // A list read between the two writes cached the save without its sidecar's marks.
+                saveListEntryCache.Remove(savePath);
             }
             RefreshSaveFileList();
             // The page's rows were rebuilt before the file was written: show the new save there.
