@@ -1497,7 +1497,7 @@ namespace GarreLor
 
         private static bool IsGroundItemCandidate(Item item)
         {
-            if (item == null || !item.gameObject.activeInHierarchy)
+            if (item == null || !item.gameObject.activeInHierarchy || TfaApocalypse.IsTransientWeatherItem(item))
             {
                 return false;
             }

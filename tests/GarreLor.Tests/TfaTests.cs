@@ -302,6 +302,25 @@ namespace GarreLor.Tests
         }
 
         [Fact]
+        public void CactusRain_IsNeitherSavedNorMatchedOnLoad_TheGroundItemsAre()
+        {
+            BootInLevel();
+            static bool Rain(Item i) => i.GetComponent<PhotonView>()?.InstantiationData?[0] as string == "FA_CactusRain";
+            int ground = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Count(i => i.itemState == ItemState.Ground);
+            StartCactusRain();
+            Item rain = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Single(Rain);
+            string save = QuickSave();
+
+            Assert.True(ground > 0);
+            Assert.Equal(ground, ((JArray)JObject.Parse(File.ReadAllText(save))["groundItems"]).Count);
+            rain.transform.position += Vector3.up;
+            Vector3 falling = rain.transform.position;
+            Load(save, "WITH APOCALYPSE");
+            Assert.Equal(falling, rain.transform.position);
+            Assert.Single(UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None), Rain);
+        }
+
+        [Fact]
         public void DeleteVaultMap_RefusesAMapOutsideTheVaultFolder()
         {
             BootInLevel();
