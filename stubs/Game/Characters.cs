@@ -93,7 +93,8 @@ public class CharacterAfflictions : MonoBehaviourPun
     }
     // The game sends the statuses to the other clients here; offline there is nobody to send to.
     public void PushStatuses() => pushCount++;
-    public void ClearPoisonAfflictions() => SetStatus(STATUSTYPE.Poison, 0f, false);
+    // Ends the ongoing poison effects (venom ticking over time); the stand-in holds none, and the Poison status stays.
+    public void ClearPoisonAfflictions() { }
 
     [PunRPC]
     public void RPC_ApplyStatusesFromFloatArray(float[] deltas)
@@ -258,23 +259,31 @@ public static class CharacterSyncer
 }
 
 // Spawns the characters: the level builder calls SpawnMyPlayerCharacter (or StandInSpawn); players who join the room get one too.
+// A remote player's character appears once that player's own game has loaded the level: RemoteSpawnDelay seconds later.
 public class CharacterSpawner : MonoBehaviourPunCallbacks
 {
     public static CharacterSpawner instance;
+    public const float RemoteSpawnDelay = 2f;
 
     void Awake() => instance = this;
 
-    // Players already in the room whose characters were not spawned with the local one get theirs now.
+    // Players already in the room whose characters were not spawned with the local one get theirs too.
     void Start()
     {
         Vector3 near = Character.localCharacter != null ? Character.localCharacter.transform.position : transform.position;
         int i = 1;
         foreach (PhotonPlayer other in PhotonNetwork.PlayerListOthers)
-            if (FindCharacter(other) == null) StandInSpawn(other, near + new Vector3(2f * i++, 0f, 0f));
+            if (FindCharacter(other) == null) StartCoroutine(SpawnRemote(other, near + new Vector3(2f * i++, 0f, 0f)));
+    }
+
+    System.Collections.IEnumerator SpawnRemote(PhotonPlayer owner, Vector3 position)
+    {
+        yield return new WaitForSecondsRealtime(RemoteSpawnDelay);
+        if (FindCharacter(owner) == null && PhotonNetwork.PlayerList.Contains(owner)) StandInSpawn(owner, position);
     }
 
     // The game's spawn of the local player's character at the spawn point (or spawnOverride + spawnOffset);
-    // the stand-in also spawns the characters of the other players already in the room, beside it.
+    // the stand-in also spawns the characters of the other players already in the room, beside it, once their games have loaded.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnMyPlayerCharacter(Transform spawnOverride = null, Vector3 spawnOffset = default(Vector3))
     {
@@ -282,14 +291,14 @@ public class CharacterSpawner : MonoBehaviourPunCallbacks
         StandInSpawn(PhotonNetwork.LocalPlayer, position);
         int i = 1;
         foreach (PhotonPlayer other in PhotonNetwork.PlayerListOthers)
-            if (FindCharacter(other) == null) StandInSpawn(other, position + new Vector3(2f * i++, 0f, 0f));
+            if (FindCharacter(other) == null) StartCoroutine(SpawnRemote(other, position + new Vector3(2f * i++, 0f, 0f)));
     }
 
     public override void OnPlayerEnteredRoom(PhotonPlayer newPlayer)
     {
         if (FindCharacter(newPlayer) != null) return;
         Vector3 near = Character.localCharacter != null ? Character.localCharacter.transform.position : transform.position;
-        StandInSpawn(newPlayer, near + new Vector3(2f, 0f, 2f));
+        StartCoroutine(SpawnRemote(newPlayer, near + new Vector3(2f, 0f, 2f)));
     }
 
     public override void OnPlayerLeftRoom(PhotonPlayer otherPlayer)

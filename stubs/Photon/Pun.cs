@@ -247,9 +247,10 @@ namespace Photon.Pun
             if (local) ExecuteRpc(view, methodName, parameters);
         }
 
+        // Every player of the stand-in room lives in this process: an RPC to one of them runs on the view's object, as their game would.
         internal static void RpcToPlayer(PhotonView view, string methodName, Player targetPlayer, object[] parameters)
         {
-            if (targetPlayer != null && targetPlayer.IsLocal) ExecuteRpc(view, methodName, parameters);
+            if (targetPlayer != null && PlayerList.Contains(targetPlayer)) ExecuteRpc(view, methodName, parameters);
         }
 
         public static void RemoveBufferedRPCs(int viewId = 0, string methodName = null, int[] callerActorNumbers = null)

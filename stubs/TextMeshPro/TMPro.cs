@@ -2,6 +2,7 @@
 // fixed-advance model; TMP_InputField keeps text, focus and selection, and takes typed text (StandInTypeIntoFocused).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -355,7 +356,8 @@ namespace TMPro
             return new Entry { gameObject = go, text = text, control = control, clickable = clickable, interactable = control == null || control.IsInteractable() };
         }
 
-        // The visible texts (active, enabled, not empty) in drawing order, back to front.
+        // The visible texts (active, enabled, not empty) in drawing order, back to front; a clickable icon without text
+        // stands in its place under its object's name.
         public static List<Entry> Texts()
         {
             var list = new List<Entry>();
@@ -363,6 +365,10 @@ namespace TMPro
                 if (t.isActiveAndEnabled && t.VisibleText(t.text).Trim().Length > 0) list.Add(Make(t.gameObject, t.VisibleText(t.text).Trim()));
             foreach (var t in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
                 if (t.isActiveAndEnabled && (t.text ?? "").Trim().Length > 0) list.Add(Make(t.gameObject, Regex.Replace(t.text, "<[^<>]*>", "").Trim()));
+            var texts = list.ToArray();
+            foreach (var b in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+                if (b is IPointerClickHandler && b.isActiveAndEnabled && !texts.Any(e => e.gameObject.transform.IsChildOf(b.transform)))
+                    list.Add(Make(b.gameObject, b.gameObject.name));
             list.Sort((a, b) => Compare(a.gameObject.transform, b.gameObject.transform));
             return list;
         }
@@ -380,15 +386,20 @@ namespace TMPro
             return sb.ToString();
         }
 
-        // The front-most object whose visible text equals label (case-insensitive) and that can be clicked; else the
-        // front-most active clickable object of that name.
+        // The front-most object whose text, as Describe prints it, equals label (case-insensitive) and that can be
+        // clicked; "LABEL N" picks the Nth of them in screen order. Else the front-most active clickable object of that name.
         public static GameObject Find(string label)
         {
             label = (label ?? "").Trim();
-            GameObject found = null;
-            foreach (var e in Texts())
-                if (e.clickable && string.Equals(e.text, label, StringComparison.OrdinalIgnoreCase)) found = e.gameObject;
-            if (found != null) return found;
+            List<Entry> Matching(string text) => Texts().Where(e => e.clickable && string.Equals(e.text.Replace("\n", " | "), text, StringComparison.OrdinalIgnoreCase)).ToList();
+            List<Entry> found = Matching(label);
+            if (found.Count > 0) return found[found.Count - 1].gameObject;
+            Match nth = Regex.Match(label, @"^(.+?)\s+(\d+)$");
+            if (nth.Success && (found = Matching(nth.Groups[1].Value)).Count > 0)
+            {
+                int n = int.Parse(nth.Groups[2].Value);
+                return n >= 1 && n <= found.Count ? found[n - 1].gameObject : null;
+            }
             var byName = new List<Transform>();
             foreach (var b in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
                 if (b is IPointerClickHandler && b.isActiveAndEnabled && string.Equals(b.gameObject.name, label, StringComparison.OrdinalIgnoreCase)) byName.Add(b.transform);

@@ -91,10 +91,12 @@ namespace GarreLor.Tests
         public void LoadInPlace_PutsBackWhatTheSaveHolds()
         {
             TestHost.Boot();
-            TestHost.Do("scene Level_1", "frames 30");
-            Character me = Character.localCharacter;
+            TestHost.Do("scene Level_1", "frames 30", "player Bob", "frames 130");
+            Character me = Character.localCharacter, bob = Named("Bob");
             me.transform.position = new Vector3(3f, 1f, 20f);
             me.refs.afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Hunger, 0.3f);
+            me.refs.afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Poison, 0.2f);
+            bob.refs.afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.4f);
             DayNightManager.instance.timeOfDay = 14f;
             OrbFogHandler fog = OrbFogHandler.Instance;
             fog.currentSize = 300f;
@@ -107,6 +109,8 @@ namespace GarreLor.Tests
             me.transform.position = new Vector3(50f, 1f, 150f);
             me.player.itemSlots[0].EmptyOut();
             me.refs.afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Cold, 0.5f);
+            me.refs.afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Poison, 0f);
+            bob.refs.afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Injury, 0f);
             DayNightManager.instance.timeOfDay = 20f;
             fog.currentSize = 120f;
             fire.Light_Rpc(false, 10f);
@@ -119,11 +123,13 @@ namespace GarreLor.Tests
             Assert.Equal(ItemDatabase.AirlineFood, me.player.itemSlots[0].prefab.itemID);
             Assert.Equal(0.3f, me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger), 3);
             Assert.Equal(0f, me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold), 3);
+            Assert.Equal(0.2f, me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison), 3);
+            Assert.Equal(0.4f, bob.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 3);
             Assert.Equal(14f, DayNightManager.instance.timeOfDay, 1);
             Assert.Equal(300f, fog.currentSize, 1);
             Assert.Equal(Campfire.FireState.Cold, fire.state);
             Assert.Contains(UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None), i => i.itemID == ItemDatabase.RopeSpool && i.transform.position == ropeAt);
-            Assert.Contains("Loaded save successfully (1/1 players).", PageScreen());
+            Assert.Contains("Loaded save successfully (2/2 players).", PageScreen());
             Assert.Contains("Loaded = 1", TestHost.Config);
         }
 
@@ -169,7 +175,7 @@ namespace GarreLor.Tests
             Assert.Contains("Load cancelled.", TestHost.Screen);
             OpenRow(file);
             TestHost.Do("click LOAD");
-            ClickContaining("Level_11 ");
+            TestHost.Do("click 4.  Level_11  [loaded] | Shore/Blue Beach, Roots, Mesa, Swamp");
             Assert.True(TestHost.WaitFor(() => Count("Load succeeded") == 2));
             Assert.Equal("Level_11", Scene);
             Assert.Contains("Using the replacement level the host picked: 'Level_11'", TestHost.Log);
@@ -184,38 +190,35 @@ namespace GarreLor.Tests
         }
 
         [Fact]
-        public void RoomLoad_WaitsForSavedPlayers_PlacesOthersAtTheHost_AndRestoresLateJoiners()
+        public void RoomLoad_WaitsForPlayersStillLoading_PlacesOthersAtTheHost_AndRestoresLateJoiners()
         {
             TestHost.Boot();
-            TestHost.Do("scene Level_1", "frames 30", "player Bob", "frames 10");
+            TestHost.Do("scene Level_1", "frames 30", "player Bob", "frames 130");
             Named("Bob").transform.position = new Vector3(10f, 1f, 30f);
             Character.localCharacter.transform.position = new Vector3(3f, 1f, 20f);
             string file = QuickSave();
 
-            // Carol (not in the save) joins; everyone moves on to another level; the host loads the save.
+            // Bob leaves and Carol (not in the save) joins; everyone moves on to another level; the host loads the save.
+            PhotonNetwork.StandInRemovePlayer(PhotonNetwork.PlayerListOthers.Single());
             TestHost.Do("player Carol", "scene Level_2", "frames 30");
             OpenRow(file);
             TestHost.Do("click LOAD");
             Assert.True(TestHost.WaitFor(() => TestHost.Log.Contains("Scene/character wait finished")));
             Assert.Contains("[NativeQuicksave] Multiplayer cross-level load detected", TestHost.Log);
 
-            // Bob's game is still loading the level: he is in the room without a character, and the host stops waiting.
-            Character bob = Named("Bob");
-            UnityEngine.Object.Destroy(bob.player.gameObject);
-            UnityEngine.Object.Destroy(bob.gameObject);
-            Assert.True(TestHost.WaitFor(() => TestHost.Screen.Contains("Waiting for Bob to join... (press C to dismiss)")));
-            TestHost.Do("key C");
+            // Carol's game is still loading the level: the host waits for her, then she is placed next to the host.
+            Assert.True(TestHost.WaitFor(() => TestHost.Screen.Contains("Waiting for Carol to join... (press C to dismiss)")));
+            Assert.True(TestHost.WaitFor(() => TestHost.Log.Contains("Carol joined and was placed next to the host.")));
             Assert.True(TestHost.WaitFor(() => TestHost.Log.Contains("Load succeeded")));
-            Assert.Contains("[Waiting] Notice ended", TestHost.Log);
-            Assert.Contains("dismissed with the Continue key", TestHost.Log);
+            Assert.Contains("everyone joined or left", TestHost.Log);
             Assert.Equal("Level_1", Scene);
             Assert.Equal(new Vector3(3f, 1f, 20f), Character.localCharacter.transform.position);
             Assert.True(Vector3.Distance(Named("Carol").transform.position, Character.localCharacter.transform.position) < 3f);
             Assert.Contains("Loaded = 1", TestHost.Config);
 
-            // Bob's character arrives: he is put where the save says.
-            CharacterSpawner.StandInSpawn(PhotonNetwork.PlayerListOthers.First(p => p.NickName == "Bob"), Vector3.zero);
-            Assert.True(TestHost.WaitFor(() => TestHost.Log.Contains("Bob joined and was placed where the save says.")));
+            // Bob comes back after the load: he is put where the save says.
+            TestHost.Do("player Bob");
+            Assert.True(TestHost.WaitFor(() => TestHost.Log.Contains("Bob joined and was placed where the save says.")), TestHost.Log);
             Assert.Equal(new Vector3(10f, 1f, 30f), Named("Bob").transform.position);
         }
 
@@ -309,11 +312,11 @@ namespace GarreLor.Tests
         public void PlacementAtTheHost_MovesOnlyPlayersNotInTheSave_WhileTheSettingIsOn()
         {
             TestHost.Boot();
-            TestHost.Do("scene Level_1", "frames 30", "player Bob", "frames 10");
+            TestHost.Do("scene Level_1", "frames 30", "player Bob", "frames 130");
             Named("Bob").transform.position = new Vector3(10f, 1f, 30f);
             string file = QuickSave();
             Named("Bob").transform.position = new Vector3(60f, 1f, 130f);
-            TestHost.Do("player Carol", "frames 10");
+            TestHost.Do("player Carol", "frames 130");
             Named("Carol").transform.position = new Vector3(-40f, 1f, 100f);
 
             Load(file);
@@ -332,13 +335,13 @@ namespace GarreLor.Tests
         public void PlayerMatching_ByActorNumber_ElseByNameIgnoringCase()
         {
             TestHost.Boot();
-            TestHost.Do("scene Level_1", "frames 30", "player Bob", "frames 10");
+            TestHost.Do("scene Level_1", "frames 30", "player Bob", "frames 130");
             Named("Bob").player.itemSlots[1].EmptyOut();
             string file = QuickSave();
 
             // Bob comes back under a new actor number, spelled otherwise (with a fresh inventory): found by his name.
             PhotonNetwork.StandInRemovePlayer(PhotonNetwork.PlayerListOthers.First());
-            TestHost.Do("player BOB", "frames 10");
+            TestHost.Do("player BOB", "frames 130");
             Assert.False(Named("BOB").player.itemSlots[1].IsEmpty());
             Load(file);
             Assert.Contains("(2/2 players)", TestHost.Log);

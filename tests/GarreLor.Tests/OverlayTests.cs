@@ -25,7 +25,7 @@ namespace GarreLor.Tests
             TestHost.Do("frames 1");
             Assert.Equal("0:02", Gui);
 
-            TestHost.Do("player Bob", "key Escape", "click Expedition Save Manager", "click PLAYER SWAP", "click SWAP PLAYERS");
+            TestHost.Do("player Bob", "frames 130", "key Escape", "click Expedition Save Manager", "click PLAYER SWAP", "click SWAP PLAYERS");
             Assert.Contains("Swapped Host and Bob (positions and items).", Gui);
             TestHost.Do("frames 300");
             Assert.DoesNotContain("Swapped", Gui);
@@ -46,7 +46,7 @@ namespace GarreLor.Tests
         public void WaitingNotice_NamesThePlayerWithoutACharacter_UntilDismissed()
         {
             TimeoutTests.Boot();
-            TestHost.Do("scene Level_1", "frames 30", "player Bob", "key Escape", "click Expedition Save Manager", "click QUICK SAVE");
+            TestHost.Do("scene Level_1", "frames 30", "player Bob", "frames 130", "key Escape", "click Expedition Save Manager", "click QUICK SAVE");
             string saves = Path.Combine(TestHost.Folder, "PeakTSaves");
             Assert.True(TestHost.WaitFor(() => Directory.Exists(saves) && Directory.GetFiles(saves).Length == 1));
             string save = Path.GetFileName(Directory.GetFiles(saves).Single()).Split("--")[1].Replace(".peaksave.json", "");
@@ -55,12 +55,11 @@ namespace GarreLor.Tests
             EventSystem.StandInClick(StandInScreen.Texts().Last(e => e.clickable && e.text.StartsWith("START:")).gameObject);
             TestHost.Do("click " + save, "click LOAD");
 
-            // Back in Level_1, Bob's character is not there yet when the load looks for everyone.
-            Assert.True(TestHost.WaitFor(() => TestHost.Log.Contains("Scene/character wait finished")));
-            Object.DestroyImmediate(TimeoutTests.Named("Bob").gameObject);
+            // Back in Level_1, Bob's game is still loading the level when the load looks for everyone.
             Assert.True(TestHost.WaitFor(() => Gui.Contains("Waiting for Bob to join... (press C to dismiss)")));
-            TestHost.Do("key C", "frames 60");
-            Assert.DoesNotContain("Waiting for", Gui);
+            TestHost.Do("key C");
+            Assert.True(TestHost.WaitFor(() => !Gui.Contains("Waiting for")));
+            Assert.DoesNotContain(Character.AllCharacters, c => c.characterName == "Bob");
         }
     }
 }

@@ -217,11 +217,15 @@ namespace GarreLor.Tests
             Assert.Single(Saves());
             Assert.DoesNotContain("[button] Camp one", TestHost.Screen);
 
-            TestHost.Do("click EXPEDITIONS MENU", "click ExpeditionDeleteButton");
+            // An older expedition's card stands after this one: the first card's trash icon is picked by its place on the screen.
+            string other = "20200101100AM--Old.peaksave.json";
+            File.Copy(Path.Combine(SaveFolder, Saves()[0]), Path.Combine(SaveFolder, other));
+            File.SetLastWriteTimeUtc(Path.Combine(SaveFolder, other), DateTime.UtcNow.AddDays(-1));
+            TestHost.Do("click EXPEDITIONS MENU", "click REFRESH");
+            TestHost.Do("click ExpeditionDeleteButton 1");
             Assert.Contains("Delete this entire expedition (1 save file) permanently?", TestHost.Screen);
             TestHost.Do("click CONFIRM");
-            Assert.Empty(Saves());
-            Assert.Contains("No expeditions found.", TestHost.Screen);
+            Assert.Equal(new[] { other }, Saves());
         }
 
         [Fact]

@@ -44,7 +44,7 @@ namespace GarreLor.Tests
         public void Timeout_KeyT_FreezesAndGathersEveryone_TheButtonEndsIt()
         {
             Boot();
-            TestHost.Do("scene Level_1", "frames 30", "player Bob");
+            TestHost.Do("scene Level_1", "frames 30", "player Bob", "frames 130");
             Character bob = Named("Bob");
             var bobWasAt = new Vector3(30f, 1f, 60f);
             bob.transform.position = bobWasAt;
@@ -174,7 +174,7 @@ namespace GarreLor.Tests
         public void PlayerSwap_TradesPositionsAndItems()
         {
             Boot();
-            TestHost.Do("scene Level_1", "frames 30", "player Bob");
+            TestHost.Do("scene Level_1", "frames 30", "player Bob", "frames 130");
             Character host = Character.localCharacter, bob = Named("Bob");
             bob.transform.position = new Vector3(20f, 1f, 50f);
             ItemDatabase.TryGetItem(ItemDatabase.Marshmallow, out Item marshmallow);
@@ -200,7 +200,7 @@ namespace GarreLor.Tests
             TestHost.Do("scene Level_1", "frames 30", "key Escape", "click Expedition Save Manager", "click PLAYER SWAP");
             Assert.Contains("At least 2 living players are needed.", TestHost.Screen);
             Assert.DoesNotContain("SWAP PLAYERS", TestHost.Screen);
-            TestHost.Do("click CLOSE", "player Bob", "player Cy");
+            TestHost.Do("click CLOSE", "player Bob", "player Cy", "frames 130");
             Named("Cy").data.dead = true;
 
             // Only the living are offered; Bob dies before the swap: nobody moves.
