@@ -492,7 +492,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
         var isMine = photonView == null || photonView.IsMine;
 
         if (enableLogs)
-        Logger.LogInfo($"[InvDiag] '{character.characterName}': isMine={isMine} hasPhotonView={photonView != null} itemSlotsLen={slotCount} snapshotMainSlots={snapshot.mainSlots.Count} snapshotHasBackpack={snapshot.hasBackpack} backpackSlotNull={player.backpackSlot == null}");
+        Logger.LogInfo($"[InvDiag] '{character?.characterName}': isMine={isMine} hasPhotonView={photonView != null} itemSlotsLen={slotCount} snapshotMainSlots={snapshot.mainSlots.Count} snapshotHasBackpack={snapshot.hasBackpack} backpackSlotNull={player.backpackSlot == null}");
 
         var mainSlotsApplied = 0;
         for (var i = 0; i < snapshot.mainSlots.Count && i < slotCount; i++)
@@ -504,7 +504,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                 if (player.itemSlots[i].prefab == null)
                 {
                     if (enableLogs)
-                    Logger.LogWarning($"[InvDiag] '{character.characterName}': main slot {i} expected itemId={slotSnapshot.itemId} but slot is empty after SetItemSlot (ItemDatabase lookup likely failed).");
+                    Logger.LogWarning($"[InvDiag] '{character?.characterName}': main slot {i} expected itemId={slotSnapshot.itemId} but slot is empty after SetItemSlot (ItemDatabase lookup likely failed).");
                 }
                 else
                 {
@@ -513,7 +513,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
             }
         }
         if (enableLogs)
-        Logger.LogInfo($"[InvDiag] '{character.characterName}': main slots applied {mainSlotsApplied}/{snapshot.mainSlots.Count}.");
+        Logger.LogInfo($"[InvDiag] '{character?.characterName}': main slots applied {mainSlotsApplied}/{snapshot.mainSlots.Count}.");
 
         if (snapshot.hasBackpack && player.backpackSlot != null)
         {
@@ -529,7 +529,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
             {
                 player.backpackSlot.backpackType = BackpackSlot.BackpackType.Default;
                 if (enableLogs)
-                Logger.LogWarning($"[InvDiag] '{character.characterName}': backpack snapshot has no itemID (a save from before this was tracked) - can't resolve which backpack item to restore.");
+                Logger.LogWarning($"[InvDiag] '{character?.characterName}': backpack snapshot has no itemID (a save from before this was tracked) - can't resolve which backpack item to restore.");
             }
 
             var backpackInstanceData = GetBackpackSlotInstanceData(player);
@@ -545,11 +545,11 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
             }
 
             if (enableLogs)
-            Logger.LogInfo($"[InvDiag] '{character.characterName}': SetBackpackSlotInstanceData succeeded={hasInstanceData} instanceDataNull={backpackInstanceData == null}");
+            Logger.LogInfo($"[InvDiag] '{character?.characterName}': SetBackpackSlotInstanceData succeeded={hasInstanceData} instanceDataNull={backpackInstanceData == null}");
 
             var hasBackpackData = TryEnsureBackpackData(backpackInstanceData, out var backpackData);
             if (enableLogs)
-            Logger.LogInfo($"[InvDiag] '{character.characterName}': TryEnsureBackpackData succeeded={hasBackpackData} backpackSlotsLen={(hasBackpackData && backpackData.itemSlots != null ? backpackData.itemSlots.Length : -1)} snapshotBackpackSlots={snapshot.backpackSlots.Count}");
+            Logger.LogInfo($"[InvDiag] '{character?.characterName}': TryEnsureBackpackData succeeded={hasBackpackData} backpackSlotsLen={(hasBackpackData && backpackData.itemSlots != null ? backpackData.itemSlots.Length : -1)} snapshotBackpackSlots={snapshot.backpackSlots.Count}");
             if (hasBackpackData)
             {
                 var backpackSlotCount = backpackData.itemSlots != null ? backpackData.itemSlots.Length : 0;
@@ -567,16 +567,16 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                         }
                         else if (enableLogs)
                         {
-                            Logger.LogWarning($"[InvDiag] '{character.characterName}': backpack slot {i} expected itemId={slotSnapshot.itemId} but ItemDatabase lookup failed.");
+                            Logger.LogWarning($"[InvDiag] '{character?.characterName}': backpack slot {i} expected itemId={slotSnapshot.itemId} but ItemDatabase lookup failed.");
                         }
                     }
                 }
                 if (enableLogs)
-                Logger.LogInfo($"[InvDiag] '{character.characterName}': backpack slots applied {backpackSlotsApplied}/{snapshot.backpackSlots.Count}.");
+                Logger.LogInfo($"[InvDiag] '{character?.characterName}': backpack slots applied {backpackSlotsApplied}/{snapshot.backpackSlots.Count}.");
             }
         }
         else if (enableLogs) {
-            Logger.LogInfo($"[InvDiag] '{character.characterName}': skipped backpack restore (hasBackpack={snapshot.hasBackpack}, backpackSlotNull={player.backpackSlot == null}).");
+            Logger.LogInfo($"[InvDiag] '{character?.characterName}': skipped backpack restore (hasBackpack={snapshot.hasBackpack}, backpackSlotNull={player.backpackSlot == null}).");
         }
 
         if (player.itemSlots != null)
@@ -587,15 +587,15 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
             {
                 syncView.RPC("SyncInventoryRPC", RpcTarget.All, syncPayload, true);
                 if (enableLogs)
-                Logger.LogInfo($"[InvDiag] '{character.characterName}': SyncInventoryRPC sent (payload {syncPayload.Length} bytes).");
+                Logger.LogInfo($"[InvDiag] '{character?.characterName}': SyncInventoryRPC sent (payload {syncPayload.Length} bytes).");
                 if (!isMine)
                 {
-                    StartCoroutine(ResendInventoryRpcAfterDelay(syncView, syncPayload, character.characterName));
+                    StartCoroutine(ResendInventoryRpcAfterDelay(syncView, syncPayload, character?.characterName));
                 }
             }
             else if (enableLogs)
             {
-                Logger.LogWarning($"[InvDiag] '{character.characterName}': SyncInventoryRPC NOT sent - GetPhotonView returned null.");
+                Logger.LogWarning($"[InvDiag] '{character?.characterName}': SyncInventoryRPC NOT sent - GetPhotonView returned null.");
             }
         }
 
