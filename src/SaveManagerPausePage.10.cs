@@ -144,9 +144,9 @@ namespace GarreLor
                 return;
             }
 
-            UpdateSlotActionPanelState();
             slotActionPanel.transform.SetAsLastSibling();
             slotActionPanel.SetActive(true);
+            UpdateSlotActionPanelState();
         }
 
         private void HideSlotActionPanel()
