@@ -81,8 +81,7 @@ namespace GarreLor
             element5.preferredHeight = LevelPickerButtonHeight;
             element5.minHeight = LevelPickerButtonHeight;
             this.nameEntryInput5 = CreateInput(rectTransform);
-            var buttonRow = CreateRow(rectTransform, SettingsButtonRowGap);
-            buttonRow = CreateRow(rectTransform, 20f);
+            var buttonRow = CreateRow(rectTransform, 20f);
             var hlGroup = buttonRow.GetComponent<HorizontalLayoutGroup>();
             if (hlGroup != null)
             {
