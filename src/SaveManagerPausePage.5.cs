@@ -525,7 +525,7 @@ namespace GarreLor
             titleLabel.fontStyle = FontStyles.UpperCase;
             // Bytes are divided by 1024²: 3,670,016 bytes shows as "3.5 MB". The word is singular
             // only when usedBy is exactly 1, so 0 reads "used by 0 saves".
-            string row2 = $"{(map.bytes / (1024d * 1024d)).ToString("0.0", CultureInfo.InvariantCulture)} MB   •   saved {map.written.ToString("MM/dd/yyyy h:mm tt")}   •   used by {map.usedBy} save{(map.usedBy == 1 ? "" : "s")}";
+            string row2 = $"{(map.bytes / (1024d * 1024d)).ToString("0.0", CultureInfo.InvariantCulture)} MB   •   saved {map.written.ToString("MM/dd/yyyy h:mm tt", CultureInfo.InvariantCulture)}   •   used by {map.usedBy} save{(map.usedBy == 1 ? "" : "s")}";
             TextMeshProUGUI row2Label = CreateLabel(slotRect, row2, 24f, TextAlignmentOptions.Left, 19);
             row2Label.color = templateButtonText != null
                 ? templateButtonText.color
@@ -651,7 +651,9 @@ namespace GarreLor
             // Children are destroyed from the last index down.
             for (int i = saveListContent.childCount - 1; i >= 0; i--)
             {
-                Destroy(saveListContent.GetChild(i).gameObject);
+                GameObject oldRow = saveListContent.GetChild(i).gameObject;
+                oldRow.SetActive(false);
+                Destroy(oldRow);
             }
             // The icon queues are emptied together with the rows; PositionApocalypseIcons consumes
             // them only after the expedition rows are laid out again.

@@ -346,7 +346,7 @@ internal sealed partial class SaveManagerPausePage : UIPage
         string text2 = $"<color=#FFD700><noparse>{text}</noparse></color>   •   seed {map.seed}{((map.daily ? "   •   <color=#55E6C1>daily map</color>" : empty))}";
         TextMeshProUGUI val = CreateLabel(component, text2, 26f, TextAlignmentOptions.Left, 20);
         val.fontStyle = FontStyles.UpperCase;
-        string text3 = ((double)map.bytes / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture) + " MB   •   saved " + map.written.ToString("MM/dd/yyyy h:mm tt") + "   •   used by " + map.usedBy + " save" + ((map.usedBy != 1) ? "s" : "");
+        string text3 = ((double)map.bytes / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture) + " MB   •   saved " + map.written.ToString("MM/dd/yyyy h:mm tt", CultureInfo.InvariantCulture) + "   •   used by " + map.usedBy + " save" + ((map.usedBy != 1) ? "s" : "");
         TMP_Text tMP_Text = CreateLabel(component, text3, 24f, TextAlignmentOptions.Left, 19);
         ((Graphic)tMP_Text).color = ((templateButtonText != null) ? ((Graphic)templateButtonText).color : Color.white);
         CreateExpeditionDeleteButton(component, delegate
@@ -456,7 +456,9 @@ internal sealed partial class SaveManagerPausePage : UIPage
             UpdateExpeditionNoteBanner();
             for (int num = ((Transform)saveListContent).childCount - 1; num >= 0; num--)
             {
-                UnityEngine.Object.Destroy((UnityEngine.Object)(object)((Component)((Transform)saveListContent).GetChild(num)).gameObject);
+                GameObject oldRow = ((Component)((Transform)saveListContent).GetChild(num)).gameObject;
+                oldRow.SetActive(false);
+                UnityEngine.Object.Destroy((UnityEngine.Object)(object)oldRow);
             }
             pendingApocalypseIcons.Clear();
             pendingApocalypseIconCharCounts.Clear();
