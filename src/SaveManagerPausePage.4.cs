@@ -677,11 +677,13 @@ namespace GarreLor
 
             // activePressAnimations maps each button to its running press coroutine. Stopping the
             // old one before starting a new one means that rapid repeated clicks never leave two
-            // coroutines animating the same button.
+            // coroutines animating the same button. The scale is put back first, so the new
+            // press does not start from the half-pressed size.
             Coroutine existing;
             if (activePressAnimations.TryGetValue(rectTransform, out existing) && existing != null)
             {
                 StopCoroutine(existing);
+                rectTransform.localScale = Vector3.one;
                 activePressAnimations.Remove(rectTransform);
             }
 

@@ -424,6 +424,7 @@ namespace GarreLor
             if (activePressAnimations.TryGetValue(rectTransform, out existing) && existing != null)
             {
                 StopCoroutine(existing);
+                rectTransform.localScale = Vector3.one;
                 activePressAnimations.Remove(rectTransform);
             }
             Coroutine animation = StartCoroutine(AnimateButtonPress(rectTransform));
