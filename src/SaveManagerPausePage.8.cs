@@ -541,12 +541,12 @@ namespace GarreLor
             }
             multiNameEntryPanel.SetActive(true);
             multiNameEntryPanel.transform.SetAsLastSibling();
-            if (nameEntryInput != null)
+            if (nameEntryInput1 != null)
             {
-                nameEntryInput.ActivateInputField();
-                nameEntryInput.Select();
-                nameEntryInput.selectionAnchorPosition = 0;
-                nameEntryInput.selectionFocusPosition = nameEntryInput.text.Length;
+                nameEntryInput1.ActivateInputField();
+                nameEntryInput1.Select();
+                nameEntryInput1.selectionAnchorPosition = 0;
+                nameEntryInput1.selectionFocusPosition = nameEntryInput1.text.Length;
             }
         }
 
