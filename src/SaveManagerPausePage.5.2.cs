@@ -79,7 +79,7 @@ namespace GarreLor
         columnsLayout.childAlignment = TextAnchor.UpperLeft;
         columnsLayout.childControlWidth = true;
         columnsLayout.childControlHeight = true;
-        columnsLayout.childForceExpandWidth = true;
+        columnsLayout.childForceExpandWidth = false;
         columnsLayout.childForceExpandHeight = true;
 
         Transform leftColumn = CreateSettingsColumn(columns.transform, "SettingsLeftColumn");

@@ -102,8 +102,8 @@ internal sealed partial class SaveManagerPausePage
         fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
         Color sectionColor = new Color(0.44f, 0.67f, 0.4f, 1f);
-        // The three columns share the width through forced expansion. The two dividers and the
-        // stats column opt out of that sharing through their own LayoutElement widths.
+        // The left and right columns share the width through their flexible widths. The two
+        // dividers and the stats column opt out of that sharing through their own LayoutElement widths.
         GameObject columns = new GameObject("SettingsColumns", typeof(RectTransform), typeof(HorizontalLayoutGroup));
         columns.transform.SetParent(panel, false);
         HorizontalLayoutGroup columnsLayout = columns.GetComponent<HorizontalLayoutGroup>();
@@ -111,7 +111,7 @@ internal sealed partial class SaveManagerPausePage
         columnsLayout.childAlignment = TextAnchor.UpperLeft;
         columnsLayout.childControlWidth = true;
         columnsLayout.childControlHeight = true;
-        columnsLayout.childForceExpandWidth = true;
+        columnsLayout.childForceExpandWidth = false;
         columnsLayout.childForceExpandHeight = true;
 
         // Sibling order here is the order shown on screen: left column, a 3px divider built
