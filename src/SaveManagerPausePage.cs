@@ -353,6 +353,7 @@ namespace GarreLor
 
             // Rebuilds the list and closes every popup, so each entry starts on a fresh list with
             // nothing open.
+            selectedExpeditionPrefix = null;
             RefreshFromSource();
         }
 

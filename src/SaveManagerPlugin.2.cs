@@ -229,9 +229,9 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
             }
             return;
         }
-        // The page refreshes its list before being shown, so it reflects the files currently on
-        // disk.
-        savePage.RefreshFromSource();
+        // The page is entered before being shown, so it starts on the expedition list and reflects
+        // the files currently on disk.
+        savePage.OnPageEnter();
         BumpStat(statOpened);
         // The page is normally swapped by toggling active flags directly; the handler's own
         // transition runs only if that throws.

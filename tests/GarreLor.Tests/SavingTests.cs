@@ -193,6 +193,11 @@ namespace GarreLor.Tests
             Assert.Contains("[button] Old run", TestHost.Screen);
             Assert.DoesNotContain("[button] Camp one", TestHost.Screen);
 
+            // The page opens again on the expedition list.
+            TestHost.Do("key Escape", "click Expedition Save Manager");
+            Assert.Contains("EXPEDITIONS:", TestHost.Screen);
+            TestHost.Do("click " + Line("01/02/2025"));
+
             TestHost.Do("click EXPEDITIONS MENU");
             Assert.Contains("EXPEDITIONS:", TestHost.Screen);
             File.Copy(Path.Combine(SaveFolder, current), Path.Combine(SaveFolder, Prefix(current) + "--Camp two.peaksave.json"));
