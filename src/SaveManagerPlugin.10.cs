@@ -166,7 +166,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
 
     private static bool TempleLayoutMatches(TempleConfig temple, TempleSnapshot snapshot)
     {
-        for (int i = 0; i < temple.columns.Count; i++)
+        for (int i = 0; temple.columns != null && i < temple.columns.Count; i++)
         {
             GameObject column = temple.columns[i];
             if (column == null) continue;
@@ -194,7 +194,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
 
     private static void ApplyTempleLayout(TempleConfig temple, TempleSnapshot snapshot)
     {
-        for (int i = 0; i < temple.columns.Count; i++)
+        for (int i = 0; temple.columns != null && i < temple.columns.Count; i++)
         {
             GameObject column = temple.columns[i];
             if (column == null) continue;
@@ -579,6 +579,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                 if (spawned == null) continue;
                 T component = spawned.GetComponent<T>();
                 if (component != null) return component;
+                PhotonNetwork.Destroy(spawned);
             }
             catch
             {
