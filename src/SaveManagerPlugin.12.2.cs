@@ -111,6 +111,8 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                 T component = spawned.GetComponent<T>();
                 if (component != null)
                     return component;
+
+                PhotonNetwork.Destroy(spawned);
             }
             catch
             {
