@@ -281,6 +281,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, Photon.Realtime
             // above OrbFogClearedSize, it is kept as is.
             var cleared = Mathf.Max(handler.currentSize, OrbFogClearedSize);
             handler.currentSize = cleared;
+            handler.isMoving = false;
             var fogSphere = handler.GetComponentInChildren<FogSphere>();
             if (fogSphere != null) fogSphere.currentSize = cleared;
 

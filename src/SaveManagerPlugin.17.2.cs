@@ -559,6 +559,7 @@ namespace GarreLor
 
                 float clearedSize = Mathf.Max(orb.currentSize, OrbFogClearedSize);
                 orb.currentSize = clearedSize;
+                orb.isMoving = false;
                 FogSphere sphere = orb.GetComponentInChildren<FogSphere>();
                 if (sphere != null)
                 {
