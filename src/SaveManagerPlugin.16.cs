@@ -772,8 +772,8 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, Photon.Realtime
     
     /// <summary>
     /// Caps the number of autosaves per expedition at the configured count, clamped to 1 through
-    /// 100. When the cap is reached, only the single oldest file by last write time is deleted
-    /// before the new path is returned.
+    /// 100. When the cap is reached, the oldest files by last write time are deleted until one
+    /// slot is free, before the new path is returned.
     /// </summary>
     private string ResolveAutosaveSlotPath()
     {
@@ -789,9 +789,8 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, Photon.Realtime
             // Only files matching this expedition's prefix are counted, so other expeditions'
             // autosaves are never rotated out.
             var existing = new DirectoryInfo(saveDirectory).GetFiles(autosavePattern, SearchOption.TopDirectoryOnly);
-            if (existing.Length >= slotCap)
+            foreach (var oldest in existing.OrderBy(f => f.LastWriteTimeUtc).Take(existing.Length - slotCap + 1))
             {
-                var oldest = existing.OrderBy(f => f.LastWriteTimeUtc).First();
                 try
                 {
                     oldest.Delete();

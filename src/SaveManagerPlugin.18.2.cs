@@ -153,9 +153,8 @@ namespace GarreLor
                 DirectoryInfo dir = new DirectoryInfo(saveDirectory);
                 FileInfo[] existing = dir.GetFiles(autosavePattern, SearchOption.TopDirectoryOnly);
 
-                if (existing.Length >= maxSlots)
+                foreach (FileInfo oldest in existing.OrderBy(f => f.LastWriteTimeUtc).Take(existing.Length - maxSlots + 1))
                 {
-                    FileInfo oldest = existing.OrderBy(f => f.LastWriteTimeUtc).First();
                     try
                     {
                         oldest.Delete();

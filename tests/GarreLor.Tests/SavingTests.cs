@@ -292,6 +292,15 @@ namespace GarreLor.Tests
             Assert.Equal(3, seen.Count);
             Assert.Equal(seen.Skip(1).OrderBy(n => n, StringComparer.Ordinal), Saves("*--Autosave-*").Where(n => n != Path.GetFileName(other)));
             Assert.True(File.Exists(other));
+
+            // A lowered limit holds from the next autosave on.
+            Set(plugin, "AutoSave", "Max Autosave Slots", 1);
+            for (int i = 0; i < 400 && seen.Count < 4; i++)
+            {
+                TestHost.Do("frames 10");
+                seen.AddRange(Saves("*--Autosave-*").Where(n => n != Path.GetFileName(other)).Except(seen));
+            }
+            Assert.Equal(new[] { seen[3] }, Saves("*--Autosave-*").Where(n => n != Path.GetFileName(other)));
         }
 
         [Fact]
