@@ -831,8 +831,8 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                 return false;
             }
             // A trimmed name hint is used when given; otherwise the name comes from the file name
-            // with its last extension removed.
-            string displayName = NormalizeSaveDisplayName(string.IsNullOrWhiteSpace(saveNameHint) ? Path.GetFileNameWithoutExtension(fullPath) : saveNameHint.Trim());
+            // with its save extension removed.
+            string displayName = NormalizeSaveDisplayName(string.IsNullOrWhiteSpace(saveNameHint) ? StripPeaksaveExtension(Path.GetFileName(fullPath)) : saveNameHint.Trim());
             SaveEnvelope envelope = CaptureSnapshot(displayName);
             if (envelope.players == null || envelope.players.Count == 0)
             {
