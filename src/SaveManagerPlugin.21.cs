@@ -103,7 +103,7 @@ namespace GarreLor
 
                     Logger.LogInfo($"[LoadDiag] Using fallback scene '{fallbackScene}' for an unresolved save: {fallbackReason}");
                     SetStatus(fallbackReason, Color.yellow, 9f);
-                    ShowToast(fallbackReason, Color.yellow, PauseLeashRadius);
+                    ShowToast(fallbackReason, Color.yellow, 12f);
                     _loadUsedFallbackScene = true;
                     _placeOthersAtHost = true;
                     targetScene = fallbackScene;
