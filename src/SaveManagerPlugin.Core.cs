@@ -397,7 +397,15 @@ namespace GarreLor
 
         public SaveManagerPlugin()
         {
-            File.WriteAllText("SaveManager_BootTest.txt", "The DLL constructor is firing successfully!");
+#if DEBUG
+            try
+            {
+                File.WriteAllText("SaveManager_BootTest.txt", "The DLL constructor is firing successfully!");
+            }
+            catch (Exception)
+            {
+            }
+#endif
         }
         #region play
         /// <summary>

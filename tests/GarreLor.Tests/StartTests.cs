@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace GarreLor.Tests
@@ -7,7 +8,11 @@ namespace GarreLor.Tests
         [Fact]
         public void Load_BindsTheConfigAndFinishes()
         {
-            TestHost.Boot();
+            // It loads in a working folder that it can't write to.
+            File.Delete("SaveManager_BootTest.txt");
+            Directory.CreateDirectory("SaveManager_BootTest.txt");
+            try { TestHost.Boot(); }
+            finally { Directory.Delete("SaveManager_BootTest.txt"); }
 
             Assert.Contains("has completely finished loading", TestHost.Log);
             Assert.Contains("Max Autosave Slots = 10", TestHost.Config);
