@@ -587,7 +587,7 @@ namespace GarreLor
                 }
 
                 string name = NormalizeSaveDisplayName(string.IsNullOrWhiteSpace(saveNameHint)
-                    ? Path.GetFileNameWithoutExtension(fullPath)
+                    ? StripPeaksaveExtension(Path.GetFileName(fullPath))
                     : saveNameHint.Trim());
 
                 SaveEnvelope envelope = CaptureSnapshot(name);
