@@ -79,9 +79,9 @@ namespace GarreLor
                 }
             }
 
-            // This fallback search uses the overload without FindObjectsInactive, unlike the
-            // Luggage search above.
-            List<MirageLuggage> mirageLuggages = prescannedMirageLuggages ?? new List<MirageLuggage>(FindObjectsByType<MirageLuggage>(FindObjectsSortMode.None));
+            // This fallback search also includes inactive objects, like the Luggage search
+            // above.
+            List<MirageLuggage> mirageLuggages = prescannedMirageLuggages ?? new List<MirageLuggage>(FindObjectsByType<MirageLuggage>(FindObjectsInactive.Include, FindObjectsSortMode.None));
             foreach (MirageLuggage mirageLuggage in mirageLuggages)
             {
                 if (!(mirageLuggage == (UnityEngine.Object)null))
