@@ -65,7 +65,7 @@ namespace GarreLor
 
             // Mirage Luggage does not inherit from Luggage, so capture it separately.
             var mirageLuggages = prescannedMirageLuggages ?? new List<MirageLuggage>(
-                UnityEngine.Object.FindObjectsByType<MirageLuggage>(FindObjectsSortMode.None));
+                UnityEngine.Object.FindObjectsByType<MirageLuggage>(FindObjectsInactive.Include, FindObjectsSortMode.None));
 
             foreach (var mirage in mirageLuggages)
             {
