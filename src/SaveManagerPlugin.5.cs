@@ -1274,9 +1274,8 @@ namespace GarreLor
 
 
 
-                // Both fallbacks call Quicksave.LoadSavedGameScene, which takes no scene name, so
-                // targetScene is not passed on in these paths.
-                Quicksave.LoadSavedGameScene();
+                // Both fallbacks load targetScene on this client alone.
+                StartCoroutine(LoadSceneRoutine(targetScene, ascent));
 
 
 
@@ -1300,7 +1299,7 @@ namespace GarreLor
 
 
 
-                Quicksave.LoadSavedGameScene();
+                StartCoroutine(LoadSceneRoutine(targetScene, ascent));
 
 
 

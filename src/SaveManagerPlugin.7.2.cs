@@ -120,14 +120,14 @@ namespace GarreLor
             catch (Exception ex)
             {
                 Logger.LogWarning($"[NativeQuicksave] Could not read run settings, falling back to host-only load: {ex.Message}");
-                Peak.Quicksave.LoadSavedGameScene();
+                StartCoroutine(LoadSceneRoutine(targetScene, ascent));
                 return;
             }
 
             if (serializedRunSettings == null || serializedRunSettings.Length == 0)
             {
                 Logger.LogWarning("[NativeQuicksave] Empty run settings, falling back to host-only load.");
-                Peak.Quicksave.LoadSavedGameScene();
+                StartCoroutine(LoadSceneRoutine(targetScene, ascent));
                 return;
             }
 
