@@ -455,7 +455,7 @@ namespace GarreLor
         }
 
         /// <summary>
-        /// Follows the same open-or-write-state rule as the container version, but with no
+        /// Follows the same open-or-write-state rule as the container version, including the
         /// inactive-object shortcut. A failed open is logged as a warning instead of being silently
         /// ignored.
         /// </summary>
@@ -469,6 +469,11 @@ namespace GarreLor
             int snapshotState = Mathf.Max(0, snapshot.state);
             if (snapshotState > 0)
             {
+                if (!luggage.gameObject.activeInHierarchy)
+                {
+                    SetLuggageStateRaw(luggage, snapshotState);
+                    return;
+                }
                 bool openedByRpc = false;
                 try
                 {

@@ -681,6 +681,11 @@ namespace GarreLor
             int desiredState = Mathf.Max(0, snapshot.state);
             if (desiredState > 0)
             {
+                if (!luggage.gameObject.activeInHierarchy)
+                {
+                    SetLuggageStateRaw(luggage, desiredState);
+                    return;
+                }
                 bool openRpcSucceeded = false;
                 try
                 {
