@@ -568,8 +568,9 @@ namespace GarreLor
                 float normalized = Mathf.Clamp01(snapshot.state > 0 ? 1f : snapshot.floatA);
                 MirageLuggageSetStateMethod.Invoke(mirage, new object[] { normalized });
             }
-            catch
+            catch (Exception ex)
             {
+                LogWarningIfEnabled($"[ContainerRestore] Failed to restore mirage state for '{mirage.name}': {ex.Message}");
             }
         }
 
