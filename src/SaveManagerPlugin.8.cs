@@ -85,13 +85,13 @@ namespace GarreLor
                 // that the banner would pass the top margin.
                 float timerBottom = timerTop - timerFill;
                 // Example at multiplier 1.5: timerTop = 0.1625, timerFill = 0.1725, so timerBottom
-                // = -0.01 and shiftUp = 0.03. roomAbove = 0.98 - 0.8375 = 0.1425, so the full 0.03
+                // = -0.01 and shiftUp = 0.03. roomAbove = 0.98 - 0.95 = 0.03, so the full 0.03
                 // lift is applied and the timer bottom lands exactly on the 0.02 margin.
                 float shiftUp = Mathf.Max(0f, ScreenMargin - timerBottom);
-                // The room above is measured from 0.5 + 0.225 × multiplier. At multiplier 2 this
-                // gives roomAbove = 0.03, so the lift is capped at 0.03 even though the timer
-                // would need 0.2.
-                float roomAbove = Mathf.Max(0f, (1f - ScreenMargin) - (0.5f + 0.225f * sizeMultiplier));
+                // The room above is measured from the banner top, 0.5 + 0.3 × multiplier. At
+                // multiplier 2 this gives roomAbove = 0, so no lift is applied even though the
+                // timer would need 0.2.
+                float roomAbove = Mathf.Max(0f, (1f - ScreenMargin) - (bannerCenter + bannerFill * 0.5f));
                 shiftUp = Mathf.Min(shiftUp, roomAbove);
                 bannerCenter += shiftUp;
                 timerTop += shiftUp;

@@ -380,7 +380,7 @@ namespace GarreLor
                 // screen margin, without pushing the text past the top margin.
                 var currentTopMargin = timerTopY - timerGap;
                 var neededPush = Mathf.Max(0f, 0.02f - currentTopMargin);
-                var maxPush = Mathf.Max(0f, 0.98f - (0.5f + 0.225f * scale));
+                var maxPush = Mathf.Max(0f, 0.98f - (0.5f + textHalfHeightNormalized * 0.5f));
                 neededPush = Mathf.Min(neededPush, maxPush);
                 panelCenterY += neededPush;
                 timerTopY += neededPush;
