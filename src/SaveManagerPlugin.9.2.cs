@@ -369,7 +369,7 @@ namespace GarreLor
             _pauseTimerText.fontSizeMin = 24f * scale;
             _pauseTimerText.fontSizeMax = 90f * scale;
 
-            var textHalfHeightNormalized = PlayerFootprintMaxHeightVariance * scale;
+            var textHalfHeightNormalized = 0.6f * scale;
             var panelCenterY = 0.5f;
 
             var timerGap = 0.115f * scale;
