@@ -351,8 +351,8 @@ internal sealed partial class SaveManagerPausePage
             var rect = buttonObject.GetComponent<RectTransform>();
             rect.SetParent(parent, false);
             var image = buttonObject.GetComponent<Image>();
-            // This colour does not last: ApplyButtonVisualStyle, with no template, sets the
-            // graphic to white and then to the style's normal colour.
+            // This colour does not last: ApplyButtonVisualStyle sets the graphic to white so the
+            // style's tint shows unaltered.
             image.color = new Color(0.14f, 0.36f, 0.31f, 0.98f);
             image.type = Image.Type.Sliced;
             button = buttonObject.GetComponent<Button>();
@@ -696,8 +696,8 @@ internal sealed partial class SaveManagerPausePage
         button.colors = colors;
         if (button.targetGraphic != null)
         {
-            // The graphic's own colour is also set to the normal state colour.
-            button.targetGraphic.color = colors.normalColor;
+            // The graphic's own colour is set to white, because the tint multiplies it.
+            button.targetGraphic.color = Color.white;
         }
     }
 
