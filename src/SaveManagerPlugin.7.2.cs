@@ -473,7 +473,8 @@ namespace GarreLor
                 if (photonView != null && photonView.IsMine)
                 {
                     character.transform.eulerAngles = snapshot.rotation.ToUnity();
-                    character.data.lookValues = snapshot.character.lookValues.ToUnity();
+                    if (snapshot.character != null)
+                        character.data.lookValues = snapshot.character.lookValues.ToUnity();
                     RecalculateLookDirectionsMethod?.Invoke(character, null);
                 }
                 else if (photonView == null)
@@ -484,7 +485,7 @@ namespace GarreLor
                 {
                     // Remote character: the game's own RPCs can't carry orientation, so send
                     // it via a dedicated Photon event, applied only by the owning player.
-                    RaiseSetOrientationEvent(owner.ActorNumber, snapshot.rotation.ToUnity(), snapshot.character.lookValues.ToUnity());
+                    RaiseSetOrientationEvent(owner.ActorNumber, snapshot.rotation.ToUnity(), (snapshot.character != null) ? snapshot.character.lookValues.ToUnity() : character.data.lookValues);
                 }
                 ApplyCharacterVelocity(character, snapshot.velocity, snapshot.angularVelocity);
                 ApplyEquippedSelection(player, character, snapshot.inventory);

@@ -140,7 +140,8 @@ namespace GarreLor
                     if (photonView != null && photonView.IsMine)
                     {
                         character.transform.eulerAngles = snapshot.rotation.ToUnity();
-                        character.data.lookValues = snapshot.character.lookValues.ToUnity();
+                        if (snapshot.character != null)
+                            character.data.lookValues = snapshot.character.lookValues.ToUnity();
                         // The null-conditional call skips the recompute when the reflected method
                         // was not found.
                         RecalculateLookDirectionsMethod?.Invoke(character, null);
@@ -151,7 +152,7 @@ namespace GarreLor
                     }
                     else if (photonPlayer != null)
                     {
-                        RaiseSetOrientationEvent(photonPlayer.ActorNumber, snapshot.rotation.ToUnity(), snapshot.character.lookValues.ToUnity());
+                        RaiseSetOrientationEvent(photonPlayer.ActorNumber, snapshot.rotation.ToUnity(), (snapshot.character != null) ? snapshot.character.lookValues.ToUnity() : character.data.lookValues);
                     }
                     ApplyCharacterVelocity(character, snapshot.velocity, snapshot.angularVelocity);
                     // Equipping runs last, after position and velocity, and starts the held-item
