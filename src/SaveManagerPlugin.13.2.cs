@@ -520,7 +520,7 @@ Level_207=Shore,Tropics,Alpine,Swamp
                         if (!_campfireFallbackToastShown) {
                             // Once per session.
                             _campfireFallbackToastShown = true;
-                            ShowToast("No ground at the saved position (this map layout differs from the save). Placed at the segment's spawn point instead - if fog is near, use Timeout.", new Color(1f, 0.6f, 0.2f), ToastCornerRadius);
+                            ShowToast("No ground at the saved position (this map layout differs from the save). Placed at the segment's spawn point instead - if fog is near, use Timeout.", new Color(1f, 0.6f, 0.2f), 14f);
                         }
                     } else {
                         Logger.LogWarning($"[WarpSafety] '{playerName}': nothing under the saved position {saved:F2} and no safe spawn point could be found - using the saved position anyway.");

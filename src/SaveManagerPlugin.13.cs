@@ -196,7 +196,7 @@ namespace GarreLor
                         {
                             _campfireFallbackToastShown = true;
                             ShowToast("No ground at the saved position (this map layout differs from the save). Placed at the segment's spawn point instead - if fog is near, use Timeout.",
-                                new Color(1f, PlayerFootprintMaxHeightVariance, 0.2f),
+                                new Color(1f, 0.6f, 0.2f),
                                 14f);
                         }
                     }

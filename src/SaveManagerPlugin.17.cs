@@ -218,7 +218,7 @@ namespace GarreLor
             {
                 Logger.LogWarning("[NativeQuicksave] Install failed: " + reason);
                 SetStatus("Can't do a full-party cross-level load: " + reason, Color.yellow, 8f);
-                ShowToast("Load cancelled: " + reason, Color.red, PauseLeashRadius);
+                ShowToast("Load cancelled: " + reason, Color.red, 12f);
                 nativeBridgeLoadAborted = true;
                 yield break;
             }
@@ -287,7 +287,7 @@ namespace GarreLor
                 {
                     Logger.LogWarning(string.Format("[NativeQuicksave] The game did not start reloading '{0}' within 25 s (no loading screen, same scene instance).", targetScene));
                     SetStatus("The game did not reload the level (Airport Load).", Color.red, 8f);
-                    ShowToast("Airport Load failed: the game did not reload the level. Turn Fast Loads back on, or use Return to Airport and load from there.", Color.red, ToastCornerRadius);
+                    ShowToast("Airport Load failed: the game did not reload the level. Turn Fast Loads back on, or use Return to Airport and load from there.", Color.red, 14f);
                     Peak.Quicksave.DestroySaveData();
                     nativeBridgeLoadAborted = true;
                     yield break;

@@ -149,7 +149,7 @@ namespace GarreLor
 
                     Logger.LogInfo("[LoadDiag] Using fallback scene '" + fallbackScene + "' for an unresolved save: " + fallbackReason);
                     SetStatus(fallbackReason, Color.yellow, 9f);
-                    ShowToast(fallbackReason, Color.yellow, PauseLeashRadius);
+                    ShowToast(fallbackReason, Color.yellow, 12f);
                     _loadUsedFallbackScene = true;
                     _placeOthersAtHost = true;
                     // Replacing targetScene lets the load-mode choice below compare the active
@@ -518,7 +518,7 @@ namespace GarreLor
             TfaWeather.OnLoadSucceeded(fullPath);
             if (TfaBridge.IsDailySave(fullPath))
             {
-                ShowToast("Leaderboard is not supported!", new Color(PlayerFootprintCheckRadius, PlayerFootprintMaxHeightVariance, 1f), 10f);
+                ShowToast("Leaderboard is not supported!", new Color(0.35f, 0.6f, 1f), 10f);
             }
             BumpStat(statLoaded);
             BumpLoadedTfaStats(fullPath);

@@ -36,7 +36,7 @@ namespace GarreLor
             {
                 Logger.LogWarning($"[NativeQuicksave] Install failed: {nativeInstallError}");
                 SetStatus($"Can't do a full-party cross-level load: {nativeInstallError}", Color.yellow, 8f);
-                ShowToast($"Load cancelled: {nativeInstallError}", Color.red, PauseLeashRadius);
+                ShowToast($"Load cancelled: {nativeInstallError}", Color.red, 12f);
                 nativeBridgeLoadAborted = true;
                 yield break;
             }
@@ -111,7 +111,7 @@ namespace GarreLor
                 {
                     Logger.LogWarning($"[NativeQuicksave] The game did not start reloading '{targetScene}' within 25 s (no loading screen, same scene instance).");
                     SetStatus("The game did not reload the level (Airport Load).", Color.red, 8f);
-                    ShowToast("Airport Load failed: the game did not reload the level. Turn Fast Loads back on, or use Return to Airport and load from there.", Color.red, ToastCornerRadius);
+                    ShowToast("Airport Load failed: the game did not reload the level. Turn Fast Loads back on, or use Return to Airport and load from there.", Color.red, 14f);
                     Quicksave.DestroySaveData();   // don't leave stale quicksave data in PEAK's save system
                     nativeBridgeLoadAborted = true;
                     yield break;

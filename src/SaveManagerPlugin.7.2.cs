@@ -227,7 +227,7 @@ namespace GarreLor
                 if (routineSameScene && !reloadHappened && Time.realtimeSinceStartup - routineStartedAt > 20f)
                 {
                     Logger.LogWarning($"[LoadDiag] The game did not start reloading '{sceneName}' within 20 s.");
-                    ShowToast("Airport Load failed: the game did not reload the level. Turn Fast Loads back on, or use Return to Airport and load from there.", Color.red, ToastCornerRadius);
+                    ShowToast("Airport Load failed: the game did not reload the level. Turn Fast Loads back on, or use Return to Airport and load from there.", Color.red, 14f);
                     yield break;
                 }
 
