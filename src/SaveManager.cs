@@ -286,7 +286,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                 diagnosed = true;
                 // This grace wait happens once, in the first pass. No slot is checked or relit
                 // while it runs.
-                yield return new WaitForSecondsRealtime(PauseLeashGraceSeconds);
+                yield return new WaitForSecondsRealtime(1.5f);
                 LogTimeoutFlareDiagnostics(flares);
             }
 

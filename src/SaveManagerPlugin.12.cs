@@ -264,10 +264,10 @@ namespace GarreLor
                 if (!bundle.Loading)
                 {
                     // The first idle poll only stamps the time; with a stamp at 2.0 s, the loop
-                    // breaks on the first later idle poll after 2.0 + PauseLeashGraceSeconds.
+                    // breaks on the first later idle poll after 2.0 + 1.5.
                     if (idleSince < 0f)
                         idleSince = Time.realtimeSinceStartup;
-                    else if (Time.realtimeSinceStartup - idleSince > PauseLeashGraceSeconds)
+                    else if (Time.realtimeSinceStartup - idleSince > 1.5f)
                         break;
                 }
 

@@ -66,7 +66,7 @@ namespace GarreLor {
                 if (!bundle.Loading) {
                     if (idleSince < 0f) {
                         idleSince = Time.realtimeSinceStartup;
-                    } else if (Time.realtimeSinceStartup - idleSince > PauseLeashGraceSeconds) {
+                    } else if (Time.realtimeSinceStartup - idleSince > 1.5f) {
                         break;
                     }
                 }

@@ -687,7 +687,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                 StopTimeoutFlareRing();
                 StopTimeoutFanfare();
                 ResumeRestorePlayersFromSafety();
-                StartCoroutine(RearmArrowShootersAfterDelay(PauseLeashGraceSeconds));
+                StartCoroutine(RearmArrowShootersAfterDelay(1.5f));
                 LogGloomFieldHeights("pause end");
             }
 

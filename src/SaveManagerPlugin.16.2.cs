@@ -341,7 +341,7 @@ namespace GarreLor
                 if (!diagnosticsLogged)
                 {
                     diagnosticsLogged = true;
-                    yield return new WaitForSecondsRealtime(PauseLeashGraceSeconds);
+                    yield return new WaitForSecondsRealtime(1.5f);
                     LogTimeoutFlareDiagnostics(slots);
                 }
 
@@ -714,7 +714,7 @@ namespace GarreLor
                     StopTimeoutFlareRing();
                     StopTimeoutFanfare();
                     ResumeRestorePlayersFromSafety();
-                    base.StartCoroutine(RearmArrowShootersAfterDelay(PauseLeashGraceSeconds));
+                    base.StartCoroutine(RearmArrowShootersAfterDelay(1.5f));
                     LogGloomFieldHeights("pause end");
                 }
 

@@ -134,8 +134,8 @@ namespace GarreLor
         private System.Collections.IEnumerator EndMidLoadTimeoutRoutine(SaveEnvelope envelope)
         {
             var elapsed = 0f;
-            yield return new WaitForSecondsRealtime(PauseLeashGraceSeconds);
-            elapsed += PauseLeashGraceSeconds;
+            yield return new WaitForSecondsRealtime(1.5f);
+            elapsed += 1.5f;
             while (elapsed < 10f)
             {
                 var anyWarping = false;

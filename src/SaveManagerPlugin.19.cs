@@ -331,8 +331,8 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
     private IEnumerator ReleasePauseAfterLoadRoutine(SaveEnvelope envelope)
     {
         float waited = 0f;
-        yield return new WaitForSecondsRealtime(PauseLeashGraceSeconds);
-        waited += PauseLeashGraceSeconds;
+        yield return new WaitForSecondsRealtime(1.5f);
+        waited += 1.5f;
 
         while (waited < 10f)
         {

@@ -766,7 +766,7 @@ namespace GarreLor
             // distance and 0.3 higher. For example, slot 2 of 3 lies at 240 degrees, and slotCount
             // 0 is treated as 1.
             float angle = (360f / Mathf.Max(1, slotCount)) * slot * Mathf.Deg2Rad;
-            Vector3 target = anchor + new Vector3(Mathf.Cos(angle) * PauseLeashGraceSeconds, 0.3f, Mathf.Sin(angle) * PauseLeashGraceSeconds);
+            Vector3 target = anchor + new Vector3(Mathf.Cos(angle) * 1.5f, 0.3f, Mathf.Sin(angle) * 1.5f);
             // When the ground search finds nothing, the unadjusted ring point is used.
             if (TryFindSafePlayerPosition(target, playerName, out Vector3 safe))
             {
@@ -811,7 +811,7 @@ namespace GarreLor
                     // A short grace period first: the player may still be mid-fall onto the
                     // level from its scene spawn, and yanking the body underneath it mid-step
                     // looks like a physics glitch.
-                    yield return new WaitForSecondsRealtime(PauseLeashGraceSeconds);
+                    yield return new WaitForSecondsRealtime(1.5f);
                     if (generation != _loadGeneration)
                     {
                         yield break;
