@@ -771,7 +771,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
     /// <returns>Coroutine</returns>
     private IEnumerator LogGloomFogReadback(float target)
     {
-        var checkpoints = new[] { 2f, 6f, FanfareArrivalTimeoutSeconds };
+        var checkpoints = new[] { 2f, 6f, 15f };
         var elapsed = 0f;
 
         foreach (var checkpoint in checkpoints)

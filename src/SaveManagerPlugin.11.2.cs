@@ -202,7 +202,7 @@ namespace GarreLor
         private IEnumerator LogCharacterSpreadAfterWarp(Character character, string playerName, string label, Vector3 target)
         {
             float elapsed = 0f;
-            foreach (float checkpoint in new[] { 1f, 3f, 8f, FanfareArrivalTimeoutSeconds })
+            foreach (float checkpoint in new[] { 1f, 3f, 8f, 15f })
             {
                 yield return new WaitForSecondsRealtime(checkpoint - elapsed);
                 elapsed = checkpoint;

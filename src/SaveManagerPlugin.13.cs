@@ -287,7 +287,7 @@ namespace GarreLor
                 Logger.LogInfo("[Players] Save expects: " + String.Join(", ", expected) + ". Missing from the game: " + String.Join(", ", missing) + ".");
                 // The verb agrees with the count: "is" for one missing player, "are" otherwise.
                 ShowToast("Players expected: " + expectedText + ". " + missingText + " " + (missing.Count == 1 ? "is" : "are") + " missing.",
-                    Color.yellow, FanfareArrivalTimeoutSeconds);
+                    Color.yellow, 15f);
             }
             catch (System.Exception ex)
             {

@@ -283,7 +283,7 @@ namespace GarreLor
                 }
                 // Only for same-level loads. If no reload sign shows up within the window, the
                 // load aborts early instead of waiting the full 150 s.
-                if (sameLevel && !sceneInstanceCycled && Time.realtimeSinceStartup - sceneOpenStart > TimeoutPickupBlockRadius)
+                if (sameLevel && !sceneInstanceCycled && Time.realtimeSinceStartup - sceneOpenStart > 25f)
                 {
                     Logger.LogWarning(string.Format("[NativeQuicksave] The game did not start reloading '{0}' within 25 s (no loading screen, same scene instance).", targetScene));
                     SetStatus("The game did not reload the level (Airport Load).", Color.red, 8f);

@@ -319,9 +319,8 @@ namespace GarreLor
 
             // Don't stall the whole load on players who never connect - continue with whoever
             // is present and restore the late joiners when they do.
-            float waitSeconds = requiredMatchedPlayers <= 1 ? 10f : FanfareArrivalTimeoutSeconds;
-            // The wait is 10 seconds when only one player is needed, and otherwise uses the
-            // arrival timeout above.
+            float waitSeconds = requiredMatchedPlayers <= 1 ? 10f : 15f;
+            // The wait is 10 seconds when only one player is needed, and otherwise 15 seconds.
             Logger.LogInfo(string.Format("[LoadDiag] Entering WaitForPlayersRoutine. requiredMatchedPlayers={0} timeoutSeconds={1} playersInSave={2}", requiredMatchedPlayers, waitSeconds, envelope.players.Count));
             yield return StartCoroutine(WaitForPlayersRoutine(envelope.players, requiredMatchedPlayers, waitSeconds));
             Logger.LogInfo("[LoadDiag] WaitForPlayersRoutine returned.");

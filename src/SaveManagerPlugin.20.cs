@@ -107,7 +107,7 @@ namespace GarreLor
                 // The game may never start reloading the level we are already in, so stop
                 // waiting rather than blocking the full timeout.
                 if (loadingCurrentLevel && !reloadedNewInstance
-                    && (Time.realtimeSinceStartup - sceneWaitStart) > TimeoutPickupBlockRadius)
+                    && (Time.realtimeSinceStartup - sceneWaitStart) > 25f)
                 {
                     Logger.LogWarning($"[NativeQuicksave] The game did not start reloading '{targetScene}' within 25 s (no loading screen, same scene instance).");
                     SetStatus("The game did not reload the level (Airport Load).", Color.red, 8f);

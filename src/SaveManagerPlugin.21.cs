@@ -215,7 +215,7 @@ namespace GarreLor
             {
             }
 
-            var playerWaitTimeout = requiredMatchedPlayers <= 1 ? 10f : FanfareArrivalTimeoutSeconds;
+            var playerWaitTimeout = requiredMatchedPlayers <= 1 ? 10f : 15f;
 
             Logger.LogInfo($"[LoadDiag] Entering WaitForPlayersRoutine. requiredMatchedPlayers={requiredMatchedPlayers} timeoutSeconds={playerWaitTimeout} playersInSave={envelope.players.Count}");
             yield return StartCoroutine(WaitForPlayersRoutine(envelope.players, requiredMatchedPlayers, playerWaitTimeout));

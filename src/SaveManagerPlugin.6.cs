@@ -467,13 +467,13 @@ namespace GarreLor
 
         /// <summary>
         /// Logs the live fog height next to the restored target at three checkpoints after the
-        /// start: 2 seconds, 6 seconds and FanfareArrivalTimeoutSeconds. Each wait covers only the
+        /// start: 2 seconds, 6 seconds and 15 seconds. Each wait covers only the
         /// gap since the previous checkpoint; for example, it waits 2 seconds and then 4 more to
         /// reach 6. This is diagnostic only and changes nothing.
         /// </summary>
         private IEnumerator LogGloomFogReadback(float target)
         {
-            float[] checkpoints = { 2f, 6f, FanfareArrivalTimeoutSeconds };
+            float[] checkpoints = { 2f, 6f, 15f };
             float elapsed = 0f;
             foreach (float checkpoint in checkpoints)
             {

@@ -806,8 +806,8 @@ namespace GarreLor
         }
 
         /// <summary>
-        /// After a teleport, logs a character's position at 1, 3 and 8 seconds and at
-        /// FanfareArrivalTimeoutSeconds, in real time. Each line gives the offset of the
+        /// After a teleport, logs a character's position at 1, 3, 8 and 15 seconds, in real
+        /// time. Each line gives the offset of the
         /// character's center from the target and the span of body part heights, with the floor
         /// height below. It stops if the character goes away or a sample throws.
         /// </summary>
@@ -815,9 +815,8 @@ namespace GarreLor
         {
             float elapsed = 0f;
             // Waits are the differences between checkpoints, so the first three waits are 1, 2 and
-            // 5 seconds. The last is FanfareArrivalTimeoutSeconds minus 8, which assumes the
-            // timeout is above 8.
-            foreach (float checkpoint in new float[] { 1f, 3f, 8f, FanfareArrivalTimeoutSeconds })
+            // 5 seconds, and the last is 7 seconds.
+            foreach (float checkpoint in new float[] { 1f, 3f, 8f, 15f })
             {
                 yield return new WaitForSecondsRealtime(checkpoint - elapsed);
                 elapsed = checkpoint;
