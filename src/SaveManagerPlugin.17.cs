@@ -327,8 +327,8 @@ namespace GarreLor
             // Waits up to 30 s for connected players' characters before anyone is placed.
             yield return StartCoroutine(WaitForAllConnectedCharactersRoutine(30f));
 
-            // A matching live biome switches non-host players to placement at the host.
-            if (CheckLiveBiomeMatchesSave(envelope.metadata))
+            // A live biome that differs from the save's switches non-host players to placement at the host.
+            if (CheckLiveBiomeDiffersFromSave(envelope.metadata))
                 _placeOthersAtHost = true;
 
             PlayerSnapshot hostOwnSnap = null;

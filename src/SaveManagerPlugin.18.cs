@@ -410,7 +410,7 @@ namespace GarreLor
 
             // This can only switch host placement on; a false result keeps whatever was set
             // earlier.
-            if (CheckLiveBiomeMatchesSave(envelope.metadata))
+            if (CheckLiveBiomeDiffersFromSave(envelope.metadata))
             {
                 _placeOthersAtHost = true;
             }

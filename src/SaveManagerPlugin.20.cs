@@ -150,7 +150,7 @@ namespace GarreLor
 
             // 5) Apply the host's own saved snapshot to the host's existing character,
             //    found by the host's own user id.
-            if (CheckLiveBiomeMatchesSave(envelope.metadata))
+            if (CheckLiveBiomeDiffersFromSave(envelope.metadata))
             {
                 _placeOthersAtHost = true;
             }

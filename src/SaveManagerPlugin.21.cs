@@ -277,8 +277,8 @@ namespace GarreLor
             }
 
             UpdateGeometryCorrectionFlag(envelope, false);
-            var localMatchesSaveBiome = CheckLiveBiomeMatchesSave(envelope.metadata);
-            if (localMatchesSaveBiome)
+            var liveBiomeDiffers = CheckLiveBiomeDiffersFromSave(envelope.metadata);
+            if (liveBiomeDiffers)
             {
                 _placeOthersAtHost = true;
             }

@@ -5,7 +5,7 @@
  * cache keyed by full path. It calls BuildSaveListEntry only for files whose write time or size
  * changed. TryReadSaveEnvelope is the stricter reader used at load time, and it fills every absent
  * list so the restore code can loop without null checks. ResolveTargetScene sets
- * _lastResolvedSceneWasLiteral, which CheckLiveBiomeMatchesSave later reads together with
+ * _lastResolvedSceneWasLiteral, which CheckLiveBiomeDiffersFromSave later reads together with
  * _loadUsedFallbackScene, and both late-arrival coroutines stop as soon as _loadGeneration moves
  * on.
  */
@@ -667,7 +667,7 @@ namespace GarreLor
         /// for diagnosis and, if they differ, shows a toast so players know what happened.
         /// </summary>
         /// <returns>true when the live biome differs from the save's biome.</returns>
-        private bool CheckLiveBiomeMatchesSave(SaveMetadata metadata)
+        private bool CheckLiveBiomeDiffersFromSave(SaveMetadata metadata)
         {
             try
             {
@@ -701,12 +701,12 @@ namespace GarreLor
                 LogBiomeIdAlignmentDiagnostic(loadedScene, mh);
                 // When the scene came from the save's own scene fields and no fallback scene was
                 // used, the loaded level is the save's level, so a label difference is no mismatch.
-                bool everTalkedTo = _lastResolvedSceneWasLiteral && !_loadUsedFallbackScene;
+                bool sameLevelAsSave = _lastResolvedSceneWasLiteral && !_loadUsedFallbackScene;
                 // No mismatch is reported when the saved label is empty, so a save without a
                 // segment or biome never warns.
-                bool mismatch = !everTalkedTo && !string.IsNullOrEmpty(saved) && !string.Equals(saved, live, StringComparison.OrdinalIgnoreCase);
+                bool mismatch = !sameLevelAsSave && !string.IsNullOrEmpty(saved) && !string.Equals(saved, live, StringComparison.OrdinalIgnoreCase);
 
-                Logger.LogInfo($"[BiomeCheck] Saved biome '{(string.IsNullOrEmpty(saved) ? "?" : saved)}' (biomeId '{metadata.biomeId}'), live biome '{live}', live level biomes [{all}], mismatch={mismatch} (same level as the save={everTalkedTo}).");
+                Logger.LogInfo($"[BiomeCheck] Saved biome '{(string.IsNullOrEmpty(saved) ? "?" : saved)}' (biomeId '{metadata.biomeId}'), live biome '{live}', live level biomes [{all}], mismatch={mismatch} (same level as the save={sameLevelAsSave}).");
 
                 if (mismatch)
                 {
