@@ -12,7 +12,7 @@ using Xunit;
 
 namespace GarreLor.Tests
 {
-    // Jobs 12-15 (loading) and the rules they rest on.
+    // Loading and the rules it rests on.
     public class LoadingTests : IDisposable
     {
         static string SaveFolder => Path.Combine(TestHost.Folder, "PeakTSaves");

@@ -1,4 +1,4 @@
-// Job 19: the overlays drawn by OnGUI (toasts, the run timer, the waiting notice) and the page's status line.
+// The overlays drawn by OnGUI (toasts, the run timer, the waiting notice) and the page's status line.
 using System.IO;
 using System.Linq;
 using TMPro;

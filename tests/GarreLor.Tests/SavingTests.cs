@@ -1,4 +1,4 @@
-// Jobs 3 to 11 (saving, the save list, notes) and the rules they rest on, through the plug-in as the host boots it.
+// Saving, the save list and notes, and the rules they rest on, through the plug-in as the host boots it.
 using System;
 using System.IO;
 using System.Linq;

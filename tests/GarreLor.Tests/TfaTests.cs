@@ -1,4 +1,4 @@
-// Jobs 22-25 (the TFA mod, through its stand-in loaded beside the plug-in) and the rules they rest on.
+// The TFA mod, through its stand-in loaded beside the plug-in, and the rules they rest on.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Jobs 16-18 (Timeout, player swap, Return to Airport) and the rules they rest on.
+// Timeout, player swap, Return to Airport and the rules they rest on.
 using System;
 using System.IO;
 using System.Linq;
