@@ -496,7 +496,7 @@ namespace GarreLor
 
             VerticalLayoutGroup windowVlg = windowObj.GetComponent<VerticalLayoutGroup>();
             windowVlg.spacing = 10f;
-            windowVlg.padding = new RectOffset(18, 18, RoundedRectRadius, RoundedRectRadius);
+            windowVlg.padding = new RectOffset(18, 18, 16, 16);
             windowVlg.childControlHeight = true;
             windowVlg.childControlWidth = true;
             windowVlg.childForceExpandHeight = false;
@@ -530,7 +530,7 @@ namespace GarreLor
             scroll.horizontal = false;
             scroll.vertical = true;
             scroll.movementType = ScrollRect.MovementType.Clamped;
-            scroll.scrollSensitivity = ToggleButtonHeight;
+            scroll.scrollSensitivity = 32f;
 
             GameObject viewportObj = new GameObject(
                 "Viewport",

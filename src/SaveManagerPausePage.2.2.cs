@@ -39,7 +39,7 @@ namespace GarreLor
 
             VerticalLayoutGroup rootLayout = rootContainer.GetComponent<VerticalLayoutGroup>();
             rootLayout.spacing = 8f;
-            rootLayout.padding = new RectOffset(RoundedRectRadius, RoundedRectRadius, 14, 14);
+            rootLayout.padding = new RectOffset(16, 16, 14, 14);
             rootLayout.childControlHeight = true;
             rootLayout.childControlWidth = true;
             rootLayout.childForceExpandHeight = false;
@@ -185,7 +185,7 @@ namespace GarreLor
 
             quitDecisionObject.SetActive(false);
 
-            sectionHeaderLabel = CreateLabel(rootContainer, "Expeditions:", ExpeditionNotePillHeight, TextAlignmentOptions.Left, 36);
+            sectionHeaderLabel = CreateLabel(rootContainer, "Expeditions:", 60f, TextAlignmentOptions.Left, 36);
             sectionHeaderLabel.fontStyle = FontStyles.UpperCase;
             sectionHeaderLabel.color = new Color(0.3f, 0.55f, 1f, 1f);
             headerIconImage = AddHeaderIcon();
@@ -224,7 +224,7 @@ namespace GarreLor
             statusRowElement.preferredHeight = 58f;
             statusRowElement.flexibleHeight = 0f;
 
-            statusLabel = CreateLabel(statusRow, string.Empty, 26f, TextAlignmentOptions.Left, RoundedRectRadius);
+            statusLabel = CreateLabel(statusRow, string.Empty, 26f, TextAlignmentOptions.Left, 16);
             statusLabel.color = (templateButtonText != null) ? templateButtonText.color : new Color(0.9f, 0.9f, 0.9f, 0.95f);
             BuildExpeditionNoteBanner(statusRow);
 
@@ -251,7 +251,7 @@ namespace GarreLor
             scrollRect.horizontal = false;
             scrollRect.vertical = true;
             scrollRect.movementType = ScrollRect.MovementType.Clamped;
-            scrollRect.scrollSensitivity = ToggleButtonHeight;
+            scrollRect.scrollSensitivity = 32f;
 
             GameObject viewportObject = new GameObject(
                 "Viewport",

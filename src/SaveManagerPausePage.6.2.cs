@@ -138,7 +138,7 @@ namespace GarreLor
 			tex.Apply();
 
 			float bEdge = r + 1f;
-			Sprite s = Sprite.Create(tex, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), PopupColorButtonWidth, 0, SpriteMeshType.FullRect, new Vector4(bEdge, bEdge, bEdge, bEdge));
+			Sprite s = Sprite.Create(tex, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(bEdge, bEdge, bEdge, bEdge));
 			s.name = "GarreLorRoundedBorder" + key;
 			roundedBorderSprites[key] = s;
 			return s;
@@ -174,7 +174,7 @@ namespace GarreLor
 			tex.Apply();
 
 			float edge = r + 1f;
-			Sprite s = Sprite.Create(tex, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), PopupColorButtonWidth, 0, SpriteMeshType.FullRect, new Vector4(edge, edge, edge, edge));
+			Sprite s = Sprite.Create(tex, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(edge, edge, edge, edge));
 			s.name = "GarreLorRoundedRect" + r;
 			roundedRectSprites[r] = s;
 			return s;

@@ -65,7 +65,7 @@ namespace GarreLor
             windowImage.raycastTarget = true;
             VerticalLayoutGroup layout = window.GetComponent<VerticalLayoutGroup>();
             layout.spacing = 14f;
-            layout.padding = new RectOffset(32, 32, 20, ConfirmMessageFontSize);
+            layout.padding = new RectOffset(32, 32, 20, 26);
             layout.childAlignment = TextAnchor.UpperCenter;
             layout.childControlHeight = true;
             layout.childControlWidth = true;

@@ -31,7 +31,7 @@ namespace GarreLor
             rect.anchorMin = new Vector2(0f, 0.5f);
             rect.anchorMax = new Vector2(0f, 0.5f);
             rect.pivot = new Vector2(0f, 0.5f);
-            rect.sizeDelta = new Vector2(ToggleButtonHeight, ToggleButtonHeight);
+            rect.sizeDelta = new Vector2(32f, 32f);
             rect.anchoredPosition = new Vector2(textWidth + 8f, 0f);
 
             iconObject.GetComponent<LayoutElement>().ignoreLayout = true;
@@ -219,7 +219,7 @@ namespace GarreLor
                         if (ImageConversion.LoadImage(texture, bytes))
                         {
                             texture.filterMode = FilterMode.Bilinear;
-                            sprite = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f), PopupColorButtonWidth);
+                            sprite = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f), 100f);
                         }
                     }
                 }

@@ -50,7 +50,7 @@ namespace GarreLor
 
             var vertical = panel.GetComponent<VerticalLayoutGroup>();
             vertical.spacing = 10f;
-            vertical.padding = new RectOffset(18, 18, RoundedRectRadius, RoundedRectRadius);
+            vertical.padding = new RectOffset(18, 18, 16, 16);
             vertical.childControlHeight = true;
             vertical.childControlWidth = true;
             vertical.childForceExpandHeight = false;
@@ -87,7 +87,7 @@ namespace GarreLor
         private void BuildInfoIconButton(Transform parent, TMP_Text title)
         {
             float titleWidth = title != null ? title.GetPreferredValues().x : 0f;
-            if (titleWidth < PopupColorButtonWidth)
+            if (titleWidth < 100f)
             {
                 titleWidth = 420f;
             }
@@ -283,7 +283,7 @@ namespace GarreLor
 
             var vertical = panel.GetComponent<VerticalLayoutGroup>();
             vertical.spacing = 0f;
-            vertical.padding = new RectOffset(18, 18, RoundedRectRadius, RoundedRectRadius);
+            vertical.padding = new RectOffset(18, 18, 16, 16);
             vertical.childControlHeight = true;
             vertical.childControlWidth = true;
             vertical.childForceExpandHeight = false;
@@ -348,16 +348,16 @@ namespace GarreLor
             var vertical = panel.GetComponent<VerticalLayoutGroup>();
             vertical.spacing = 10f;
             vertical.spacing = 20f;
-            vertical.padding = new RectOffset(18, 18, RoundedRectRadius, RoundedRectRadius);
+            vertical.padding = new RectOffset(18, 18, 16, 16);
             vertical.childControlHeight = true;
             vertical.childControlWidth = true;
             vertical.childForceExpandHeight = false;
             vertical.childForceExpandWidth = true;
 
-            nameEntryTitle = CreateLabel(panelRect, "NAME SAVE", ToggleButtonHeight, TextAlignmentOptions.Center, 24);
+            nameEntryTitle = CreateLabel(panelRect, "NAME SAVE", 32f, TextAlignmentOptions.Center, 24);
             var nameTitleLayout = nameEntryTitle.gameObject.AddComponent<LayoutElement>();
-            nameTitleLayout.preferredHeight = LevelPickerButtonHeight;
-            nameTitleLayout.minHeight = LevelPickerButtonHeight;
+            nameTitleLayout.preferredHeight = 38f;
+            nameTitleLayout.minHeight = 38f;
 
             nameEntryInput = CreateInput(panelRect);
 

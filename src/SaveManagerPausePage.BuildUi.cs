@@ -100,7 +100,7 @@ namespace GarreLor
 
                 // ── Update notice label ───────────────────────────────────────────
                 updateNoticeLabel = CreateLabel(rootContainer, string.Empty, 26f,
-                    TextAlignmentOptions.Center, NameEntryCornerRadius);
+                    TextAlignmentOptions.Center, 22);
                 // The update notice starts empty and inactive, so it neither shows nor takes space
                 // until text is assigned and it is activated.
                 updateNoticeLabel.fontStyle = FontStyles.Normal;
@@ -124,7 +124,7 @@ namespace GarreLor
                 noticeRT.anchoredPosition = new Vector2(0f, -56f);
                 updateNoticeLabel.gameObject.SetActive(false);
                 tfaDetectedLabel = CreateLabel(rootContainer, "TFA detected", 26f,
-                    TextAlignmentOptions.Center, NameEntryCornerRadius);
+                    TextAlignmentOptions.Center, 22);
                 tfaDetectedLabel.fontStyle = FontStyles.Normal;
                 tfaDetectedLabel.overflowMode = TextOverflowModes.Overflow;
                 tfaDetectedLabel.color = new Color(0.72f, 0.55f, 1f, 1f);
@@ -300,7 +300,7 @@ namespace GarreLor
                 this.quitDecisionRow.gameObject.SetActive(false);
                 // The section header is the next flow row after the save row, or after the quit
                 // row when that one is active.
-                sectionHeaderLabel = CreateLabel(rootContainer, "Expeditions:", ExpeditionNotePillHeight,
+                sectionHeaderLabel = CreateLabel(rootContainer, "Expeditions:", 60f,
                     TextAlignmentOptions.Left, 36);
                 sectionHeaderLabel.fontStyle = FontStyles.UpperCase;
 
@@ -351,7 +351,7 @@ namespace GarreLor
                 this.statusRowElement.preferredHeight = 58f;
                 this.statusRowElement.flexibleHeight = 0f;
                 this.statusLabel = this.CreateLabel(component3, string.Empty, 26f, TextAlignmentOptions.Left,
-                    RoundedRectRadius);
+                    16);
                 // The label copies templateButtonText's color when one is available, so it matches
                 // the game's button text; otherwise it uses a light grey.
                 this.statusLabel.color = templateButtonText != null ? templateButtonText.color : new Color(0.9f, 0.9f, 0.9f, 0.95f);
@@ -368,9 +368,8 @@ namespace GarreLor
                 component4.SetParent(this.rootContainer, false);
                 Image image = gameObject3.GetComponent<Image>();
                 image.color = new Color(0f, 0f, 0f, 0.35f);
-                // The container's sliced rounded sprite uses a radius 4 smaller than
-                // RoundedRectRadius.
-                image.sprite = GetRoundedRectSprite(RoundedRectRadius - 4);
+                // The container's sliced rounded sprite uses the main list's corner radius.
+                image.sprite = GetRoundedRectSprite(MainListCornerRadius);
                 image.type = UnityEngine.UI.Image.Type.Sliced;
                 image.fillCenter = true;
                 LayoutElement layoutElement3 = gameObject3.GetComponent<LayoutElement>();
@@ -385,9 +384,8 @@ namespace GarreLor
                 scrollRect.horizontal = false;
                 scrollRect.vertical = true;
                 scrollRect.movementType = ScrollRect.MovementType.Clamped;
-                // Scroll sensitivity reuses ToggleButtonHeight, so one wheel step moves the list
-                // by that many units.
-                scrollRect.scrollSensitivity = ToggleButtonHeight;
+                // One wheel step moves the list by 32 units.
+                scrollRect.scrollSensitivity = 32f;
                 GameObject gameObject4 = new GameObject("Viewport", new Type[]
                 {
                     typeof(RectTransform),

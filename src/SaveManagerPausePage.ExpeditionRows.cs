@@ -217,8 +217,8 @@ namespace GarreLor
             rt.anchorMin = new Vector2(0f, 0.5f);
             rt.anchorMax = new Vector2(0f, 0.5f);
             rt.pivot = new Vector2(0f, 0.5f);
-            // The icon is a square of ToggleButtonHeight on each side.
-            rt.sizeDelta = new Vector2(ToggleButtonHeight, ToggleButtonHeight);
+            // The icon is a square of 32 on each side.
+            rt.sizeDelta = new Vector2(32f, 32f);
             rt.anchoredPosition = new Vector2(titleWidth + 8f, 0f);
 
             LayoutElement le = go.GetComponent<LayoutElement>();

@@ -85,7 +85,7 @@ namespace GarreLor
 
             VerticalLayoutGroup windowLayout = window.GetComponent<VerticalLayoutGroup>();
             windowLayout.spacing = 10f;
-            windowLayout.padding = new RectOffset(18, 18, RoundedRectRadius, RoundedRectRadius);
+            windowLayout.padding = new RectOffset(18, 18, 16, 16);
             windowLayout.childControlHeight = true;
             windowLayout.childControlWidth = true;
             windowLayout.childForceExpandHeight = false;
@@ -118,8 +118,8 @@ namespace GarreLor
             scrollRect.horizontal = false;
             scrollRect.vertical = true;
             scrollRect.movementType = ScrollRect.MovementType.Clamped;
-            // Each scroll-wheel step moves the list by ToggleButtonHeight.
-            scrollRect.scrollSensitivity = ToggleButtonHeight;
+            // Each scroll-wheel step moves the list by 32 units.
+            scrollRect.scrollSensitivity = 32f;
 
             GameObject viewport = new GameObject("Viewport", typeof(RectTransform), typeof(Image), typeof(Mask));
             RectTransform viewportRect = viewport.GetComponent<RectTransform>();

@@ -508,9 +508,8 @@ namespace GarreLor
 
             VerticalLayoutGroup slotLayoutGroup = slotRect.GetComponent<VerticalLayoutGroup>();
             slotLayoutGroup.spacing = 2f;
-            // The text is inset from the left by RoundedRectRadius + 86 px and from the right by
-            // RoundedRectRadius - 4 px.
-            slotLayoutGroup.padding = new RectOffset(RoundedRectRadius + 86, RoundedRectRadius - 4, 9, 8);
+            // The text is inset from the left by 102 px and from the right by 12 px.
+            slotLayoutGroup.padding = new RectOffset(102, 12, 9, 8);
             slotLayoutGroup.childControlHeight = true;
             slotLayoutGroup.childControlWidth = true;
             slotLayoutGroup.childForceExpandWidth = true;

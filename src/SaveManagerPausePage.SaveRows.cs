@@ -167,7 +167,7 @@ namespace GarreLor
             string metadataLine = entry.metadata != null
                 ? $"Level: {levelDisplayName}   Segment: {runSegmentDisplay}{SaveManagerPlugin.VariantListSuffix(entry.metadata)}   Seed: {seedDisplay}"
                 : "UNKNOWN OR LEGACY SAVE FORMAT";
-            TextMeshProUGUI metadataLabel = CreateLabel(slot, metadataLine, 24f, TextAlignmentOptions.Left, RoundedRectRadius);
+            TextMeshProUGUI metadataLabel = CreateLabel(slot, metadataLine, 24f, TextAlignmentOptions.Left, 16);
             metadataLabel.color = templateButtonText != null ? templateButtonText.color : new Color(0.90f, 0.90f, 0.90f, 0.92f);
             // The 112 right margin keeps this text clear of the 104-wide icon, which is pinned 12
             // from the right edge.
@@ -176,7 +176,7 @@ namespace GarreLor
             string runSummaryLine = entry.metadata != null
                 ? SaveManagerPlugin.FormatRunSummary(entry.metadata)
                 : "Run: Day -  Time: -  Duration: -";
-            TextMeshProUGUI runSummaryLabel = CreateLabel(slot, runSummaryLine, 24f, TextAlignmentOptions.Left, RoundedRectRadius);
+            TextMeshProUGUI runSummaryLabel = CreateLabel(slot, runSummaryLine, 24f, TextAlignmentOptions.Left, 16);
             runSummaryLabel.color = templateButtonText != null ? templateButtonText.color : new Color(0.86f, 0.86f, 0.86f, 0.90f);
             runSummaryLabel.margin = iconInfoMargin;
 
@@ -214,7 +214,7 @@ namespace GarreLor
                 errorLayout.minHeight = 24f;
                 errorLayout.preferredHeight = 24f;
 
-                TextMeshProUGUI errorLabel = CreateLabel(errorRow, $"MISSING DATA - {entry.incompatibilityReason}", 22f, TextAlignmentOptions.Left, RoundedRectRadius - 4);
+                TextMeshProUGUI errorLabel = CreateLabel(errorRow, $"MISSING DATA - {entry.incompatibilityReason}", 22f, TextAlignmentOptions.Left, 12);
                 errorLabel.color = new Color(1f, 0.87f, 0.55f, 0.98f);
             }
 
@@ -386,7 +386,7 @@ namespace GarreLor
                 TextMeshProUGUI glyph = CreateTextElement(iconRect, "VariantGlyph");
                 glyph.text = "V";
                 glyph.alignment = TextAlignmentOptions.Center;
-                glyph.fontSize = ExpeditionNotePillHeight;
+                glyph.fontSize = 60f;
                 glyph.color = Color.black;
                 glyph.raycastTarget = false;
             }

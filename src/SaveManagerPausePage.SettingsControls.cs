@@ -77,7 +77,7 @@ namespace GarreLor
                 placeholder.overflowMode = TextOverflowModes.Overflow;
             }
 
-            TextMeshProUGUI label = CreateLabel(row, labelText, rowHeight, TextAlignmentOptions.Left, NameEntryCornerRadius);
+            TextMeshProUGUI label = CreateLabel(row, labelText, rowHeight, TextAlignmentOptions.Left, 22);
             TMP_Text labelTmp = label;
             labelTmp.color = labelColor;
             labelTmp.enableAutoSizing = true;
@@ -185,7 +185,7 @@ namespace GarreLor
                 texture,
                 new Rect(0f, 0f, size, size),
                 new Vector2(0.5f, 0.5f),
-                PopupColorButtonWidth,
+                100f,
                 0u,
                 SpriteMeshType.FullRect,
                 new Vector4(margin, margin, margin, margin));
@@ -238,7 +238,7 @@ namespace GarreLor
                 texture,
                 new Rect(0f, 0f, size, size),
                 new Vector2(0.5f, 0.5f),
-                PopupColorButtonWidth,
+                100f,
                 0u,
                 SpriteMeshType.FullRect,
                 new Vector4(margin, margin, margin, margin));
@@ -355,7 +355,7 @@ namespace GarreLor
                 rowLayoutElement.preferredHeight = rowHeight;
             }
 
-            TextMeshProUGUI label = CreateLabel(row, labelText, rowHeight, TextAlignmentOptions.Left, NameEntryCornerRadius);
+            TextMeshProUGUI label = CreateLabel(row, labelText, rowHeight, TextAlignmentOptions.Left, 22);
             TMP_Text labelTmp = label;
             labelTmp.color = labelColor;
             labelTmp.enableAutoSizing = true;

@@ -95,7 +95,7 @@ namespace GarreLor
             windowImage.raycastTarget = true;
             VerticalLayoutGroup windowLayout = window.GetComponent<VerticalLayoutGroup>();
             windowLayout.spacing = 14f;
-            windowLayout.padding = new RectOffset(32, 32, 20, ConfirmMessageFontSize);
+            windowLayout.padding = new RectOffset(32, 32, 20, 26);
             windowLayout.childAlignment = TextAnchor.UpperCenter;
             windowLayout.childControlHeight = true;
             windowLayout.childControlWidth = true;
