@@ -337,7 +337,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
             {
                 // Writing the live position into the snapshot makes applySnapshot leave the object
                 // where it is.
-                snapshot.position = new Vector3Snapshot(((Component)match).transform.position);
+                snapshot.position = new Vector3Snapshot(match.transform.position);
                 if (LogsEnabled)
                     LogInfoIfEnabled($"[WorldObjectMatch] kind={kind}: geometry correction needed - preserving matched live object's current position instead of applying stale saved position.");
             }

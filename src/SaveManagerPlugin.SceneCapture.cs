@@ -51,31 +51,30 @@ namespace GarreLor
             {
                 // Unity's overloaded equality also treats destroyed objects as null, so stale
                 // references in a prescanned list are skipped.
-                if (luggage == (UnityEngine.Object)null)
+                if (luggage == null)
                     continue;
                 // Each container is wrapped on its own, so one failure logs a warning and drops
                 // only that entry, not the rest of the pass.
                 try
                 {
-                    ContainerSnapshot containerSnapshot1 = new ContainerSnapshot();
-                    containerSnapshot1.containerType = ((object)luggage).GetType().FullName;
-                    containerSnapshot1.objectName = NormalizeObjectName(((UnityEngine.Object)luggage).name);
-                    containerSnapshot1.objectPath = BuildTransformPath(((Component)luggage).transform);
-                    containerSnapshot1.position = new Vector3Snapshot(((Component)luggage).transform.position);
-                    containerSnapshot1.state = GetLuggageState(luggage);
-                    ContainerSnapshot containerSnapshot2 = containerSnapshot1;
+                    ContainerSnapshot containerSnapshot = new ContainerSnapshot();
+                    containerSnapshot.containerType = luggage.GetType().FullName;
+                    containerSnapshot.objectName = NormalizeObjectName(luggage.name);
+                    containerSnapshot.objectPath = BuildTransformPath(luggage.transform);
+                    containerSnapshot.position = new Vector3Snapshot(luggage.transform.position);
+                    containerSnapshot.state = GetLuggageState(luggage);
                     // Respawn chests also store whether they are spent in boolA, and boolB is
                     // always set false for them.
                     if (luggage is RespawnChest respawnChest)
                     {
-                        containerSnapshot2.boolA = respawnChest.IsSpent;
-                        containerSnapshot2.boolB = false;
+                        containerSnapshot.boolA = respawnChest.IsSpent;
+                        containerSnapshot.boolB = false;
                     }
-                    output.Add(containerSnapshot2);
+                    output.Add(containerSnapshot);
                 }
                 catch (Exception ex)
                 {
-                    Logger.LogWarning(string.Format("Failed to capture container state for '{0}': {1}", (object)((UnityEngine.Object)luggage).name, (object)ex.Message));
+                    Logger.LogWarning(string.Format("Failed to capture container state for '{0}': {1}", luggage.name, ex.Message));
                 }
             }
 
@@ -84,25 +83,24 @@ namespace GarreLor
             List<MirageLuggage> mirageLuggages = prescannedMirageLuggages ?? new List<MirageLuggage>(FindObjectsByType<MirageLuggage>(FindObjectsInactive.Include, FindObjectsSortMode.None));
             foreach (MirageLuggage mirageLuggage in mirageLuggages)
             {
-                if (!(mirageLuggage == (UnityEngine.Object)null))
+                if (!(mirageLuggage == null))
                 {
                     try
                     {
                         ContainerSnapshot containerSnapshot = new ContainerSnapshot();
-                        containerSnapshot.containerType = ((object)mirageLuggage).GetType().FullName;
-                        containerSnapshot.objectName = NormalizeObjectName(((UnityEngine.Object)mirageLuggage).name);
-                        containerSnapshot.objectPath = BuildTransformPath(((Component)mirageLuggage).transform);
-                        containerSnapshot.position = new Vector3Snapshot(((Component)mirageLuggage).transform.position);
+                        containerSnapshot.containerType = mirageLuggage.GetType().FullName;
+                        containerSnapshot.objectName = NormalizeObjectName(mirageLuggage.name);
+                        containerSnapshot.objectPath = BuildTransformPath(mirageLuggage.transform);
+                        containerSnapshot.position = new Vector3Snapshot(mirageLuggage.transform.position);
                         containerSnapshot.state = GetMirageLuggageVisualState(mirageLuggage);
                         // boolA holds the mirage container's own active flag; its visual state
                         // goes into the state field.
-                        containerSnapshot.boolA = ((Component)mirageLuggage).gameObject.activeSelf;
-                        ContainerSnapshot snap = containerSnapshot;
-                        output.Add(snap);
+                        containerSnapshot.boolA = mirageLuggage.gameObject.activeSelf;
+                        output.Add(containerSnapshot);
                     }
                     catch (Exception ex)
                     {
-                        Logger.LogWarning(string.Format("Failed to capture MirageLuggage state: {0}", (object)ex.Message));
+                        Logger.LogWarning(string.Format("Failed to capture MirageLuggage state: {0}", ex.Message));
                     }
                 }
             }
@@ -121,18 +119,18 @@ namespace GarreLor
                 // Items that fail the candidate check get no snapshot at all.
                 if (!IsGroundItemCandidate(item))
                     continue;
-                Transform transform = ((Component)item).transform;
+                Transform transform = item.transform;
                 GroundItemSnapshot snapshot = new GroundItemSnapshot();
                 snapshot.itemId = item.itemID;
-                snapshot.objectName = NormalizeObjectName(((UnityEngine.Object)item).name);
+                snapshot.objectName = NormalizeObjectName(item.name);
                 snapshot.objectPath = BuildTransformPath(transform);
                 snapshot.position = new Vector3Snapshot(transform.position);
                 snapshot.rotation = new Vector3Snapshot(transform.eulerAngles);
                 // Items without a rigidbody are saved with zero linear and angular velocity and
                 // with isKinematic false.
-                snapshot.velocity = (UnityEngine.Object)item.rig != (UnityEngine.Object)null ? new Vector3Snapshot(item.rig.linearVelocity) : new Vector3Snapshot(Vector3.zero);
-                snapshot.angularVelocity = (UnityEngine.Object)item.rig != (UnityEngine.Object)null ? new Vector3Snapshot(item.rig.angularVelocity) : new Vector3Snapshot(Vector3.zero);
-                snapshot.isKinematic = (UnityEngine.Object)item.rig != (UnityEngine.Object)null && item.rig.isKinematic;
+                snapshot.velocity = item.rig != null ? new Vector3Snapshot(item.rig.linearVelocity) : new Vector3Snapshot(Vector3.zero);
+                snapshot.angularVelocity = item.rig != null ? new Vector3Snapshot(item.rig.angularVelocity) : new Vector3Snapshot(Vector3.zero);
+                snapshot.isKinematic = item.rig != null && item.rig.isKinematic;
                 ItemInstanceData instanceData;
                 // Usage data comes from the item's instance data when it can be read; the
                 // reflected total-uses field is only a fallback.
@@ -144,7 +142,7 @@ namespace GarreLor
                 {
                     try
                     {
-                        int itemTotalUses = (int)ItemTotalUsesField.GetValue((object)item);
+                        int itemTotalUses = (int)ItemTotalUsesField.GetValue(item);
                         // A negative total-uses value leaves itemUses null, and a read or cast
                         // failure is swallowed the same way, so the item is still saved.
                         if (itemTotalUses >= 0)
@@ -191,7 +189,7 @@ namespace GarreLor
             {
                 snapshot.floatA = component.ropeSegmentLength;
                 // boolA is true when either the rope instance or the rope reference is set.
-                snapshot.boolA = (UnityEngine.Object)component.ropeInstance != (UnityEngine.Object)null || (UnityEngine.Object)component.rope != (UnityEngine.Object)null;
+                snapshot.boolA = component.ropeInstance != null || component.rope != null;
             }));
             CaptureWorldObjectSnapshots(worldScan.scoutCannons.ToArray(), "ScoutCannon", output, (Action<ScoutCannon, WorldObjectSnapshot>)((component, snapshot) =>
             {
@@ -237,7 +235,7 @@ namespace GarreLor
                 // The owning player is traced from the zombie to the character it came from, then
                 // to its PhotonView and its owner.
                 Character spawnedFromCharacter = GetZombieSpawnedFromCharacter(zombie);
-                PhotonView photonView = (UnityEngine.Object)spawnedFromCharacter != (UnityEngine.Object)null ? GetPhotonView(spawnedFromCharacter) : (PhotonView)null;
+                PhotonView photonView = spawnedFromCharacter != null ? GetPhotonView(spawnedFromCharacter) : null;
                 Photon.Realtime.Player player = photonView?.Owner;
                 // When any link in that chain is missing, the snapshot keeps actor number 0 and an
                 // empty nickname.
@@ -261,12 +259,12 @@ namespace GarreLor
             {
                 // Null and destroyed components are skipped, so output order follows the input
                 // array minus those gaps.
-                if (!(component == (UnityEngine.Object)null))
+                if (!(component == null))
                 {
-                    Transform transform = ((Component)component).transform;
+                    Transform transform = component.transform;
                     WorldObjectSnapshot snapshot = new WorldObjectSnapshot();
                     snapshot.kind = kind;
-                    snapshot.objectName = NormalizeObjectName(((UnityEngine.Object)component).name);
+                    snapshot.objectName = NormalizeObjectName(component.name);
                     snapshot.objectPath = BuildTransformPath(transform);
                     snapshot.position = new Vector3Snapshot(transform.position);
                     snapshot.rotation = new Vector3Snapshot(transform.eulerAngles);
@@ -288,7 +286,7 @@ namespace GarreLor
             float[] checkpointStatuses;
             Character planter;
 
-            if ((UnityEngine.Object)flag == (UnityEngine.Object)null || snapshot == null)
+            if (flag == null || snapshot == null)
                 return;
 
             checkpointStatuses = GetCheckpointStatuses(flag);
@@ -304,10 +302,10 @@ namespace GarreLor
             }
 
             planter = GetCheckpointPlanter(flag);
-            if ((UnityEngine.Object)planter != (UnityEngine.Object)null)
+            if (planter != null)
             {
                 PhotonView planterView = GetPhotonView(planter);
-                Photon.Realtime.Player planterPlayer = (UnityEngine.Object)planterView != (UnityEngine.Object)null ? planterView.Owner : null;
+                Photon.Realtime.Player planterPlayer = planterView != null ? planterView.Owner : null;
                 // A planter with a networked owner is saved by actor number and nickname.
                 // Otherwise stringA gets the planter's normalized object name and intA keeps its
                 // default.
@@ -318,11 +316,11 @@ namespace GarreLor
                 }
                 else
                 {
-                    snapshot.stringA = NormalizeObjectName(((UnityEngine.Object)planter).name);
+                    snapshot.stringA = NormalizeObjectName(planter.name);
                 }
                 // The planter's transform path is stored whenever a planter exists, whichever
                 // identity branch ran.
-                snapshot.stringB = BuildTransformPath(((Component)planter).transform);
+                snapshot.stringB = BuildTransformPath(planter.transform);
             }
         }
 
@@ -354,7 +352,7 @@ namespace GarreLor
                     // not cut short.
                     if (Time.realtimeSinceStartup > watchdogDeadline)
                     {
-                        Logger.LogError((object)("Load watchdog timeout for '" + fullPath + "': load did not complete within 180s."));
+                        Logger.LogError("Load watchdog timeout for '" + fullPath + "': load did not complete within 180s.");
                         SetStatus("Load timed out. Please try again.", Color.red, 6f);
                         break;
                     }
@@ -368,7 +366,7 @@ namespace GarreLor
                     }
                     catch (Exception ex)
                     {
-                        Logger.LogError((object)string.Format("Load failed for '{0}': {1}", (object)fullPath, (object)ex));
+                        Logger.LogError(string.Format("Load failed for '{0}': {1}", fullPath, ex));
                         SetStatus(BuildLoadFailureStatus(ex), Color.red, 6f);
                         break;
                     }

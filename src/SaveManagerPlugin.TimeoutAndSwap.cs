@@ -1128,11 +1128,11 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
         }
         if (renderers == null || renderers.Length == 0)
         {
-            return ((Component)mirage).gameObject.activeSelf ? 1 : 0;
+            return mirage.gameObject.activeSelf ? 1 : 0;
         }
         foreach (Renderer renderer in renderers)
         {
-            if (!((Object)renderer == (Object)null) && renderer.enabled)
+            if (!(renderer == null) && renderer.enabled)
             {
                 return 1;
             }
@@ -1215,52 +1215,52 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
         {
             return false;
         }
-        if (!((Component)ropeShooter).gameObject.activeInHierarchy)
+        if (!ropeShooter.gameObject.activeInHierarchy)
         {
             return false;
         }
-        if ((Object)((ItemComponent)ropeShooter).item != (Object)null)
+        if (ropeShooter.item != null)
         {
             return IsGroundItemCandidate(((ItemComponent)ropeShooter).item);
         }
-        Transform transform = ((Component)ropeShooter).transform;
-        if ((Object)transform == (Object)null)
+        Transform transform = ropeShooter.transform;
+        if (transform == null)
         {
             return false;
         }
-        if ((Object)((Component)transform).GetComponentInParent<Player>() != (Object)null || (Object)((Component)transform).GetComponentInParent<global::Character>() != (Object)null)
+        if (transform.GetComponentInParent<Player>() != null || transform.GetComponentInParent<global::Character>() != null)
         {
             return false;
         }
-        Scene scene = ((Component)transform).gameObject.scene;
+        Scene scene = transform.gameObject.scene;
         Scene val = scene;
         return val.IsValid();
     }
     private static Campfire[] FindNonSegmentCampfires(List<Campfire>? prescannedCampfires)
     {
-        Campfire[] allCampfires = prescannedCampfires?.ToArray() ?? Object.FindObjectsByType<Campfire>((FindObjectsSortMode)0);
+        Campfire[] allCampfires = prescannedCampfires?.ToArray() ?? Object.FindObjectsByType<Campfire>(FindObjectsSortMode.None);
         if (allCampfires.Length == 0)
         {
             return Array.Empty<Campfire>();
         }
         HashSet<Campfire> segmentCampfires = GetSegmentCampfires();
-        return [.. allCampfires.Where(campfire => (Object)campfire != (Object)null && !segmentCampfires.Contains(campfire))];
+        return [.. allCampfires.Where(campfire => campfire != null && !segmentCampfires.Contains(campfire))];
     }
     private static HashSet<Campfire> GetSegmentCampfires()
     {
         HashSet<Campfire> campfires = new HashSet<Campfire>();
         MapHandler? mapHandler = Object.FindFirstObjectByType<MapHandler>();
-        if ((Object)mapHandler == (Object)null || mapHandler.segments == null)
+        if (mapHandler == null || mapHandler.segments == null)
         {
             return campfires;
         }
         for (int i = 0; i < mapHandler.segments.Length; i++)
         {
             MapHandler.MapSegment? segment = mapHandler.segments[i];
-            if (segment != null && !((Object)segment.segmentCampfire == (Object)null))
+            if (segment != null && !(segment.segmentCampfire == null))
             {
                 Campfire? campfire = segment.segmentCampfire.GetComponentInChildren<Campfire>(true);
-                if ((Object)campfire != (Object)null)
+                if (campfire != null)
                 {
                     campfires.Add(campfire);
                 }
@@ -1270,7 +1270,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
     }
     private static WobbleSpinBounce[] FindBounceFungusObjects(List<WobbleSpinBounce>? prescannedWobbleSpinBounces)
     {
-        WobbleSpinBounce[] allBounceObjects = prescannedWobbleSpinBounces?.ToArray() ?? Object.FindObjectsByType<WobbleSpinBounce>((FindObjectsSortMode)0);
+        WobbleSpinBounce[] allBounceObjects = prescannedWobbleSpinBounces?.ToArray() ?? Object.FindObjectsByType<WobbleSpinBounce>(FindObjectsSortMode.None);
         if (allBounceObjects.Length == 0)
         {
             return Array.Empty<WobbleSpinBounce>();
@@ -1279,35 +1279,35 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
     }
     private static bool IsBounceFungusCandidate(WobbleSpinBounce? component)
     {
-        if (component == null || !((Component)component).gameObject.activeInHierarchy)
+        if (component == null || !component.gameObject.activeInHierarchy)
         {
             return false;
         }
-        Transform transform = ((Component)component).transform;
-        if ((Object)transform == (Object)null)
+        Transform transform = component.transform;
+        if (transform == null)
         {
             return false;
         }
-        Scene scene = ((Component)transform).gameObject.scene;
+        Scene scene = transform.gameObject.scene;
         Scene val = scene;
         if (!val.IsValid())
         {
             return false;
         }
-        if ((Object)((Component)transform).GetComponentInParent<Player>() != (Object)null || (Object)((Component)transform).GetComponentInParent<global::Character>() != (Object)null)
+        if (transform.GetComponentInParent<Player>() != null || transform.GetComponentInParent<global::Character>() != null)
         {
             return false;
         }
-        string name = NormalizeObjectName(((Object)component).name);
+        string name = NormalizeObjectName(component.name);
         if (!string.IsNullOrWhiteSpace(name) && (name.IndexOf("fung", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("bounce", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("mushroom", StringComparison.OrdinalIgnoreCase) >= 0))
         {
             return true;
         }
-        return (Object)((Component)component).GetComponent<PhotonView>() != (Object)null;
+        return component.GetComponent<PhotonView>() != null;
     }
     private static int GetChainLauncherAmmo(RopeShooter? ropeShooter)
     {
-        if ((Object)ropeShooter == (Object)null)
+        if (ropeShooter == null)
         {
             return 0;
         }
@@ -1326,7 +1326,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
         catch
         {
         }
-        if ((Object)((ItemComponent)ropeShooter).item != (Object)null && ItemTotalUsesField != null)
+        if (ropeShooter.item != null && ItemTotalUsesField != null)
         {
             try
             {
@@ -1344,7 +1344,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
     }
     private static void SetChainLauncherAmmo(RopeShooter? ropeShooter, int ammo)
     {
-        if ((Object)ropeShooter == (Object)null)
+        if (ropeShooter == null)
         {
             return;
         }
@@ -1361,7 +1361,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
         catch
         {
         }
-        if (!itemDataWritten && (Object)((ItemComponent)ropeShooter).item != (Object)null && ItemTotalUsesField != null)
+        if (!itemDataWritten && ropeShooter.item != null && ItemTotalUsesField != null)
         {
             try
             {
@@ -1410,7 +1410,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
         try
         {
             RunManager? runManager = RunManager.Instance;
-            if ((Object)runManager != (Object)null)
+            if (runManager != null)
             {
                 currentRunId = runManager.RunId;
             }

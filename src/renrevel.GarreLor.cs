@@ -60,11 +60,11 @@ namespace GarreLor
                             revivePhotonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, new object[]{revivePosition, false, -1});
                             alreadyWarpedByRevive = true;
                             if (enableLogs)
-                                base.Logger.LogInfo((object)("[LoadDiag] '" + snapshot.playerName + "' was dead but the save says they should be alive - revived via RPCA_ReviveAtPosition before restoring inventory."));
+                                base.Logger.LogInfo("[LoadDiag] '" + snapshot.playerName + "' was dead but the save says they should be alive - revived via RPCA_ReviveAtPosition before restoring inventory.");
                         }
                         else if (enableLogs)
                         {
-                            base.Logger.LogWarning((object)("[LoadDiag] '" + snapshot.playerName + "' was dead and needs reviving, but no PhotonView was found - falling back to the direct (host-local-only) field write in ApplyCharacterSnapshot, which may not reach their own client."));
+                            base.Logger.LogWarning("[LoadDiag] '" + snapshot.playerName + "' was dead and needs reviving, but no PhotonView was found - falling back to the direct (host-local-only) field write in ApplyCharacterSnapshot, which may not reach their own client.");
                         }
                     }
                     // Wakes only living characters that are passed out when the save says they
@@ -76,11 +76,11 @@ namespace GarreLor
                         {
                             unPassOutPhotonView.RPC("RPCA_UnPassOut", RpcTarget.All, Array.Empty<object>());
                             if (enableLogs)
-                                base.Logger.LogInfo((object)("[LoadDiag] '" + snapshot.playerName + "' was passed out but the save says they should be up - restored via RPCA_UnPassOut before restoring inventory."));
+                                base.Logger.LogInfo("[LoadDiag] '" + snapshot.playerName + "' was passed out but the save says they should be up - restored via RPCA_UnPassOut before restoring inventory.");
                         }
                         else if (enableLogs)
                         {
-                            base.Logger.LogWarning((object)("[LoadDiag] '" + snapshot.playerName + "' was passed out and needs restoring, but no PhotonView was found - falling back to the direct (host-local-only) field write in ApplyCharacterSnapshot, which may not reach their own client."));
+                            base.Logger.LogWarning("[LoadDiag] '" + snapshot.playerName + "' was passed out and needs restoring, but no PhotonView was found - falling back to the direct (host-local-only) field write in ApplyCharacterSnapshot, which may not reach their own client.");
                         }
                     }
                     // The order matters. Skeleton state is applied before ApplyCharacterSnapshot,
@@ -102,17 +102,17 @@ namespace GarreLor
                     if (character != Character.localCharacter && _placeAtHostNames.Contains(snapshot.playerName) && !alreadyWarpedByRevive)
                     {
                         if (enableLogs)
-                            base.Logger.LogInfo((object)("[WarpDiag] '" + snapshot.playerName + "': skipping the warp to the saved position - this load's map layout is suspect, so they are placed next to the host instead."));
+                            base.Logger.LogInfo("[WarpDiag] '" + snapshot.playerName + "': skipping the warp to the saved position - this load's map layout is suspect, so they are placed next to the host instead.");
                     }
                     else if (alreadyWarpedByRevive)
                     {
                         if (enableLogs)
-                            base.Logger.LogInfo((object)$"[WarpDiag] '{snapshot.playerName}': skipping the separate warp - RPCA_ReviveAtPosition already warped them to {warpPosition} while reviving.");
+                            base.Logger.LogInfo($"[WarpDiag] '{snapshot.playerName}': skipping the separate warp - RPCA_ReviveAtPosition already warped them to {warpPosition} while reviving.");
                     }
                     else
                     {
                         if (enableLogs)
-                            base.Logger.LogInfo((object)$"[WarpDiag] '{snapshot.playerName}': target warp position={warpPosition}, current position before warp={GetCharacterPosition(character)}, hasPhotonView={photonView != null}, hasOwner={photonPlayer != null}.");
+                            base.Logger.LogInfo($"[WarpDiag] '{snapshot.playerName}': target warp position={warpPosition}, current position before warp={GetCharacterPosition(character)}, hasPhotonView={photonView != null}, hasOwner={photonPlayer != null}.");
                         // The networked warp needs both a view and an owner. Without them, only
                         // this client's transform is moved.
                         if (photonView != null && photonPlayer != null)
@@ -162,7 +162,7 @@ namespace GarreLor
                 catch (Exception ex)
                 {
                     if (enableLogs)
-                        base.Logger.LogWarning((object)$"ApplyPlayerSnapshotRoutine failed for '{snapshot.playerName}': {ex}");
+                        base.Logger.LogWarning($"ApplyPlayerSnapshotRoutine failed for '{snapshot.playerName}': {ex}");
                 }
                 // The short real-time pause is outside the try block because C# forbids yield
                 // return inside a try that has a catch clause.
@@ -451,7 +451,7 @@ namespace GarreLor
             catch (Exception ex)
             {
                 if (Instance != null && Instance.enableLogs)
-                    Instance.Logger.LogWarning((object)("ApplyCharacterStatuses: failed to send status delta RPC for '" + character.characterName + "': " + ex.Message));
+                    Instance.Logger.LogWarning("ApplyCharacterStatuses: failed to send status delta RPC for '" + character.characterName + "': " + ex.Message);
             }
         }
 
