@@ -274,24 +274,24 @@ namespace GarreLor
                 // The quit decision row wraps a button row in its own vertical group and reserves
                 // 44px. Because it starts inactive, the parent group skips it until it is
                 // activated.
-                GameObject gameObject2 = new GameObject("QuitDecisionRow", new Type[]
+                GameObject quitDecisionRowObject = new GameObject("QuitDecisionRow", new Type[]
                 {
                     typeof(RectTransform),
                     typeof(VerticalLayoutGroup),
                     typeof(LayoutElement)
                 });
-                this.quitDecisionRow = gameObject2.GetComponent<RectTransform>();
+                this.quitDecisionRow = quitDecisionRowObject.GetComponent<RectTransform>();
                 this.quitDecisionRow.SetParent(this.rootContainer, false);
-                VerticalLayoutGroup verticalLayoutGroup3 = gameObject2.GetComponent<VerticalLayoutGroup>();
-                verticalLayoutGroup3.spacing = 6f;
-                verticalLayoutGroup3.padding = new RectOffset(0, 0, 0, 0);
-                verticalLayoutGroup3.childControlHeight = true;
-                verticalLayoutGroup3.childControlWidth = true;
-                verticalLayoutGroup3.childForceExpandHeight = false;
-                verticalLayoutGroup3.childForceExpandWidth = true;
-                LayoutElement layoutElement2 = gameObject2.GetComponent<LayoutElement>();
-                layoutElement2.minHeight = 44f;
-                layoutElement2.preferredHeight = 44f;
+                VerticalLayoutGroup quitDecisionRowLayout = quitDecisionRowObject.GetComponent<VerticalLayoutGroup>();
+                quitDecisionRowLayout.spacing = 6f;
+                quitDecisionRowLayout.padding = new RectOffset(0, 0, 0, 0);
+                quitDecisionRowLayout.childControlHeight = true;
+                quitDecisionRowLayout.childControlWidth = true;
+                quitDecisionRowLayout.childForceExpandHeight = false;
+                quitDecisionRowLayout.childForceExpandWidth = true;
+                LayoutElement quitDecisionRowElement = quitDecisionRowObject.GetComponent<LayoutElement>();
+                quitDecisionRowElement.minHeight = 44f;
+                quitDecisionRowElement.preferredHeight = 44f;
                 RectTransform parent = this.CreateRow(this.quitDecisionRow, 42f);
                 this.CreateButton(parent, "SAVE & QUIT", new Action(this.SaveAndQuitClicked), 176f,
                     ButtonVisualStyle.Blues);
@@ -334,15 +334,15 @@ namespace GarreLor
                     typeof(HorizontalLayoutGroup),
                     typeof(LayoutElement)
                 });
-                RectTransform component3 = statusRow.GetComponent<RectTransform>();
-                component3.SetParent(this.rootContainer, false);
-                HorizontalLayoutGroup horizontalLayoutGroup2 = statusRow.GetComponent<HorizontalLayoutGroup>();
-                horizontalLayoutGroup2.spacing = 10f;
-                horizontalLayoutGroup2.childAlignment = TextAnchor.MiddleLeft;
-                horizontalLayoutGroup2.childControlWidth = true;
-                horizontalLayoutGroup2.childControlHeight = true;
-                horizontalLayoutGroup2.childForceExpandWidth = false;
-                horizontalLayoutGroup2.childForceExpandHeight = false;
+                RectTransform statusRowRect = statusRow.GetComponent<RectTransform>();
+                statusRowRect.SetParent(this.rootContainer, false);
+                HorizontalLayoutGroup statusRowLayout = statusRow.GetComponent<HorizontalLayoutGroup>();
+                statusRowLayout.spacing = 10f;
+                statusRowLayout.childAlignment = TextAnchor.MiddleLeft;
+                statusRowLayout.childControlWidth = true;
+                statusRowLayout.childControlHeight = true;
+                statusRowLayout.childForceExpandWidth = false;
+                statusRowLayout.childForceExpandHeight = false;
                 this.statusRowElement = statusRow.GetComponent<LayoutElement>();
 
                 // The row is fixed at 58px with zero flexible height, so any spare vertical space
@@ -350,43 +350,43 @@ namespace GarreLor
                 this.statusRowElement.minHeight = 58f;
                 this.statusRowElement.preferredHeight = 58f;
                 this.statusRowElement.flexibleHeight = 0f;
-                this.statusLabel = this.CreateLabel(component3, string.Empty, 26f, TextAlignmentOptions.Left,
+                this.statusLabel = this.CreateLabel(statusRowRect, string.Empty, 26f, TextAlignmentOptions.Left,
                     16);
                 // The label copies templateButtonText's color when one is available, so it matches
                 // the game's button text; otherwise it uses a light grey.
                 this.statusLabel.color = templateButtonText != null ? templateButtonText.color : new Color(0.9f, 0.9f, 0.9f, 0.95f);
                 // The expedition note banner is added to the same row, so it sits to the right of
                 // the status text.
-                this.BuildExpeditionNoteBanner(component3);
-                GameObject gameObject3 = new GameObject("SaveListContainer", new Type[]
+                this.BuildExpeditionNoteBanner(statusRowRect);
+                GameObject saveListContainer = new GameObject("SaveListContainer", new Type[]
                 {
                     typeof(RectTransform),
                     typeof(Image),
                     typeof(LayoutElement)
                 });
-                RectTransform component4 = gameObject3.GetComponent<RectTransform>();
-                component4.SetParent(this.rootContainer, false);
-                Image image = gameObject3.GetComponent<Image>();
+                RectTransform saveListContainerRect = saveListContainer.GetComponent<RectTransform>();
+                saveListContainerRect.SetParent(this.rootContainer, false);
+                Image image = saveListContainer.GetComponent<Image>();
                 image.color = new Color(0f, 0f, 0f, 0.35f);
                 // The container's sliced rounded sprite uses the main list's corner radius.
                 image.sprite = GetRoundedRectSprite(MainListCornerRadius);
                 image.type = UnityEngine.UI.Image.Type.Sliced;
                 image.fillCenter = true;
-                LayoutElement layoutElement3 = gameObject3.GetComponent<LayoutElement>();
+                LayoutElement saveListContainerElement = saveListContainer.GetComponent<LayoutElement>();
                 // The list asks for 488px and never gets less than 360px. As the only flexible row
                 // it absorbs whatever height is left in the root.
-                layoutElement3.preferredHeight = 488f;
-                layoutElement3.minHeight = 360f;
-                layoutElement3.flexibleHeight = 1f;
+                saveListContainerElement.preferredHeight = 488f;
+                saveListContainerElement.minHeight = 360f;
+                saveListContainerElement.flexibleHeight = 1f;
                 // The ScrollRect is added after creation, not in the constructor list; its
                 // viewport and content are wired up further down, once both exist.
-                ScrollRect scrollRect = gameObject3.AddComponent<ScrollRect>();
+                ScrollRect scrollRect = saveListContainer.AddComponent<ScrollRect>();
                 scrollRect.horizontal = false;
                 scrollRect.vertical = true;
                 scrollRect.movementType = ScrollRect.MovementType.Clamped;
                 // One wheel step moves the list by 32 units.
                 scrollRect.scrollSensitivity = 32f;
-                GameObject gameObject4 = new GameObject("Viewport", new Type[]
+                GameObject viewportObject = new GameObject("Viewport", new Type[]
                 {
                     typeof(RectTransform),
                     typeof(Image),
@@ -394,24 +394,24 @@ namespace GarreLor
                 });
                 // The viewport is inset 10px on the left, top and bottom and 28px on the right,
                 // which leaves room for the scrollbar beside it.
-                RectTransform component5 = gameObject4.GetComponent<RectTransform>();
-                component5.SetParent(component4, false);
-                component5.anchorMin = Vector2.zero;
-                component5.anchorMax = Vector2.one;
-                component5.offsetMin = new Vector2(10f, 10f);
-                component5.offsetMax = new Vector2(-28f, -10f);
-                gameObject4.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.12f);
+                RectTransform viewportRect = viewportObject.GetComponent<RectTransform>();
+                viewportRect.SetParent(saveListContainerRect, false);
+                viewportRect.anchorMin = Vector2.zero;
+                viewportRect.anchorMax = Vector2.one;
+                viewportRect.offsetMin = new Vector2(10f, 10f);
+                viewportRect.offsetMax = new Vector2(-28f, -10f);
+                viewportObject.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.12f);
                 // The mask still clips the list to the viewport even though its own graphic is not
                 // drawn.
-                gameObject4.GetComponent<Mask>().showMaskGraphic = false;
-                GameObject gameObject5 = new GameObject("Content", new Type[]
+                viewportObject.GetComponent<Mask>().showMaskGraphic = false;
+                GameObject contentObject = new GameObject("Content", new Type[]
                 {
                     typeof(RectTransform),
                     typeof(VerticalLayoutGroup),
                     typeof(ContentSizeFitter)
                 });
-                this.saveListContent = gameObject5.GetComponent<RectTransform>();
-                this.saveListContent.SetParent(component5, false);
+                this.saveListContent = contentObject.GetComponent<RectTransform>();
+                this.saveListContent.SetParent(viewportRect, false);
                 // Content is pinned to the top, stretches across the width and pivots at the top,
                 // so it grows downward as entries are added.
                 this.saveListContent.anchorMin = new Vector2(0f, 1f);
@@ -422,29 +422,29 @@ namespace GarreLor
                 // Together with the PreferredSize fitter, content height becomes the sum of its
                 // entries plus spacing and padding. Three 60px entries give 2+60+8+60+8+60+2 =
                 // 200.
-                VerticalLayoutGroup verticalLayoutGroup4 = gameObject5.GetComponent<VerticalLayoutGroup>();
-                verticalLayoutGroup4.spacing = 8f;
-                verticalLayoutGroup4.padding = new RectOffset(2, 2, 2, 2);
-                verticalLayoutGroup4.childControlHeight = true;
-                verticalLayoutGroup4.childControlWidth = true;
-                verticalLayoutGroup4.childForceExpandHeight = false;
-                verticalLayoutGroup4.childForceExpandWidth = true;
-                ContentSizeFitter contentSizeFitter2 = gameObject5.GetComponent<ContentSizeFitter>();
-                contentSizeFitter2.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
-                contentSizeFitter2.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
+                VerticalLayoutGroup contentLayout = contentObject.GetComponent<VerticalLayoutGroup>();
+                contentLayout.spacing = 8f;
+                contentLayout.padding = new RectOffset(2, 2, 2, 2);
+                contentLayout.childControlHeight = true;
+                contentLayout.childControlWidth = true;
+                contentLayout.childForceExpandHeight = false;
+                contentLayout.childForceExpandWidth = true;
+                ContentSizeFitter contentFitter = contentObject.GetComponent<ContentSizeFitter>();
+                contentFitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+                contentFitter.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
                 // The scrollbar is created in the container, not in the viewport, so the mask does
                 // not clip it.
-                Scrollbar scrollbar = this.CreateVerticalScrollbar(component4);
+                Scrollbar scrollbar = this.CreateVerticalScrollbar(saveListContainerRect);
                 // All three references must be set, or the ScrollRect cannot clip, scroll or drive
                 // the scrollbar.
-                scrollRect.viewport = component5;
+                scrollRect.viewport = viewportRect;
                 scrollRect.content = this.saveListContent;
                 scrollRect.verticalScrollbar = scrollbar;
                 scrollRect.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.Permanent;
                 // Rim is added here, after all children exist, so it renders on top of
                 // everything — including the scrollbar handle which otherwise draws over
                 // the bottom-right sibling corner border.
-                AddRoundedRim(component4, 12, 2, LevelPickerBorderColor, false, false);
+                AddRoundedRim(saveListContainerRect, 12, 2, LevelPickerBorderColor, false, false);
 
                 // Re-parent absolutely-positioned top-right buttons to the very end of
                 // rootContainer so they render above the save list (which is a sibling
