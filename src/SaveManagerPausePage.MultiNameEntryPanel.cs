@@ -17,12 +17,12 @@ namespace GarreLor
                 typeof(Image),
                 typeof(LayoutElement)
             });
-            var val = this.multiNameEntryPanel.GetComponent<RectTransform>();
-            val.SetParent(this.rootContainer, false);
-            val.anchorMin = Vector2.zero;
-            val.anchorMax = Vector2.one;
-            val.offsetMin = Vector2.zero;
-            val.offsetMax = Vector2.zero;
+            var panelRect = this.multiNameEntryPanel.GetComponent<RectTransform>();
+            panelRect.SetParent(this.rootContainer, false);
+            panelRect.anchorMin = Vector2.zero;
+            panelRect.anchorMax = Vector2.one;
+            panelRect.offsetMin = Vector2.zero;
+            panelRect.offsetMax = Vector2.zero;
             this.multiNameEntryPanel.GetComponent<LayoutElement>().ignoreLayout = true;
             var layoutImage = this.multiNameEntryPanel.GetComponent<Image>();
             layoutImage.color = new Color(0f, 0f, 0f, 0.62f);
@@ -33,7 +33,7 @@ namespace GarreLor
                 typeof(Image),
                 typeof(VerticalLayoutGroup)
             }).GetComponent<RectTransform>();
-            rectTransform.SetParent(val, false);
+            rectTransform.SetParent(panelRect, false);
             rectTransform.anchorMin = new Vector2(0.5f, 0.5f);
             rectTransform.anchorMax = new Vector2(0.5f, 0.5f);
             rectTransform.pivot = new Vector2(0.5f, 0.5f);

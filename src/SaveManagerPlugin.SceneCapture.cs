@@ -588,7 +588,7 @@ namespace GarreLor
                 foreach (var entry in checkpointCollection)
                 {
                     var flag = entry as CheckpointFlag;
-                    if (flag == null || flag == null)
+                    if (flag == null)
                     {
                         continue;
                     }
