@@ -590,7 +590,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
                 Logger.LogInfo($"[InvDiag] '{character?.characterName}': SyncInventoryRPC sent (payload {syncPayload.Length} bytes).");
                 if (!isMine)
                 {
-                    StartCoroutine(ResendInventoryRpcAfterDelay(syncView, syncPayload, character?.characterName));
+                    StartCoroutine(ResendInventoryRpcAfterDelay(syncView, player, character?.characterName));
                 }
             }
             else if (enableLogs)
@@ -602,7 +602,7 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
         ApplyEquippedSelection(player, character, snapshot);
     }
 
-    private IEnumerator ResendInventoryRpcAfterDelay(PhotonView photonView, byte[] payload, string characterName)
+    private IEnumerator ResendInventoryRpcAfterDelay(PhotonView photonView, Player player, string characterName)
     {
         float[] delaysSeconds = { 2.5f, 5f, 10f, 20f };
         for (var i = 0; i < delaysSeconds.Length; i++)
@@ -616,6 +616,8 @@ public sealed partial class SaveManagerPlugin : BaseUnityPlugin, IOnEventCallbac
 
             try
             {
+                // Rebuilt at each resend, so items the player took or dropped since the restore are kept.
+                var payload = new InventorySyncData(player.itemSlots, player.backpackSlot, player.tempFullSlot).ToManagedArray();
                 photonView.RPC("SyncInventoryRPC", RpcTarget.All, payload, true);
                 if (enableLogs)
                 Logger.LogInfo($"[InvDiag] '{characterName}': SyncInventoryRPC resent after delay #{i + 1} ({delaysSeconds[i]}s, payload {payload.Length} bytes).");

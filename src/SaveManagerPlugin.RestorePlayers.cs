@@ -1,9 +1,10 @@
 /*
  * Restores a saved expedition into the running game and pushes the result to the other players
  * over Photon. Player restore goes through ApplyInventory: it empties every slot, rebuilds the
- * main slots and backpack from saved item ids through ItemDatabase, and broadcasts one
- * SyncInventoryRPC payload, which ResendInventoryRpcAfterDelay repeats for characters that are not
- * locally owned. World restore runs through RestoreWorldInteractablesRoutine, which calls
+ * main slots and backpack from saved item ids through ItemDatabase, and broadcasts a
+ * SyncInventoryRPC payload, which ResendInventoryRpcAfterDelay sends again, rebuilt from the
+ * inventory as it then stands, for characters that are not locally owned. World restore runs
+ * through RestoreWorldInteractablesRoutine, which calls
  * RunWorldRestorePassSafely three times to reapply campfires, containers, world objects, temples,
  * gloom fog and lava, adding ground items only on the last pass. RestoreRunMetadata sets
  * day/night, orb fog, gloom fog height and the run timer once per load, guarded by
@@ -242,13 +243,13 @@ namespace GarreLor
                     {
                         Logger.LogInfo($"[InvDiag] '{character.characterName}': SyncInventoryRPC sent (payload {payload.Length} bytes).");
                     }
-                    // When another client controls the character, the same payload is sent again
-                    // on the delay schedule of ResendInventoryRpcAfterDelay. The payload array is
-                    // shared with the coroutine and is not rebuilt, so every resend carries the
-                    // state captured here.
+                    // When another client controls the character, the inventory is sent again on
+                    // the delay schedule of ResendInventoryRpcAfterDelay. Each resend is rebuilt
+                    // from the player's slots at that moment, so items the player took, dropped or
+                    // used since the restore are not undone.
                     if (!characterIsMineForInventory)
                     {
-                        StartCoroutine(ResendInventoryRpcAfterDelay(photonView, payload, character.characterName));
+                        StartCoroutine(ResendInventoryRpcAfterDelay(photonView, player, character.characterName));
                     }
                 }
                 else if (enableLogs)
@@ -262,12 +263,13 @@ namespace GarreLor
         }
 
         /// <summary>
-        /// Resends a captured inventory payload four times. Each wait is measured from the previous
-        /// send, so the sends come about 2.5, 7.5, 17.5 and 37.5 seconds after the start.
+        /// Resends the player's inventory four times, each time as it stands then. Each wait is
+        /// measured from the previous send, so the sends come about 2.5, 7.5, 17.5 and 37.5
+        /// seconds after the start.
         /// WaitForSecondsRealtime ignores Time.timeScale, so pausing or slowing the game does not
         /// stretch the schedule.
         /// </summary>
-        private IEnumerator ResendInventoryRpcAfterDelay(PhotonView photonView, byte[] payload, string characterName)
+        private IEnumerator ResendInventoryRpcAfterDelay(PhotonView photonView, Player player, string characterName)
         {
             float[] delaysSeconds = { 2.5f, 5.0f, 10.0f, 20.0f };
             for (int i = 0; i < delaysSeconds.Length; i++)
@@ -282,6 +284,8 @@ namespace GarreLor
                 // A failed send is logged and the later scheduled sends still go ahead.
                 try
                 {
+                    byte[] payload = IBinarySerializable.ToManagedArray(
+                        new InventorySyncData(player.itemSlots, player.backpackSlot, player.tempFullSlot));
                     photonView.RPC("SyncInventoryRPC", RpcTarget.All, payload, true);
                     if (enableLogs)
                     {

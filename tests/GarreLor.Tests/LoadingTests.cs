@@ -131,6 +131,11 @@ namespace GarreLor.Tests
             Assert.Contains(UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None), i => i.itemID == ItemDatabase.RopeSpool && i.transform.position == ropeAt);
             Assert.Contains("Loaded save successfully (2/2 players).", PageScreen());
             Assert.Contains("Loaded = 1", TestHost.Config);
+
+            // Bob drops what he carries just after the load: the resends of his restored inventory keep up with it.
+            bob.player.itemSlots[0].EmptyOut();
+            TestHost.Do("frames 200");
+            Assert.True(bob.player.itemSlots[0].IsEmpty());
         }
 
         [Fact]
